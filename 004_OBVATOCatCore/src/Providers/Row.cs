@@ -26,7 +26,7 @@ public class Row : Dictionary<string, object>
     /// <see cref="MissingValueException"/> when the value is null or empty. With
     /// <paramref name="resolve"/>, %VAR% environment variables in a text value are expanded.
     /// </summary>
-    public T GetRequiredValue<T>(SynonymSet keys, bool resolve = false)
+    public T GetRequiredValue<T>(SynonymSet keys, bool resolve = true)
     {
         string key = FindKey(keys) ?? throw new MissingKeyException(keys, Keys, Context);
         object? value = this[key];
@@ -42,7 +42,7 @@ public class Row : Dictionary<string, object>
     /// Gives <paramref name="defaultValue"/> when no synonym is present or the value is null or
     /// empty.
     /// </summary>
-    public T GetOptionalValue<T>(SynonymSet keys, T defaultValue = default!, bool resolve = false)
+    public T GetOptionalValue<T>(SynonymSet keys, T defaultValue = default!, bool resolve = true)
     {
         string? key = FindKey(keys);
         object? value = key == null ? null : this[key];

@@ -184,6 +184,56 @@ public class SessionTests
     }
 
     [Fact]
+    public void VariablesAreExpandedInTestsAndDataSourcesAndSavedAsWritten()
+    {
+        var session = Cat.SignedInSession(out var host);
+        using var _ = host;
+        string postgres = Environment.GetEnvironmentVariable("CAT_TEST_POSTGRES")
+            ?? throw new InvalidOperationException("CAT_TEST_POSTGRES is not set: source .ci/services first (see README).");
+        string folder = Cat.WriteProject($$"""
+            Data Sources:
+              - Name: Files
+                Provider: Csv@2
+                Connection String: "%CAT_T14_DIR%/data/*.csv"
+              - Name: Pg
+                Provider: Postgres@1
+                Connection String: "{{postgres.Replace("Password=cat", "Password=%CAT_T14_PGPASS%")}}"
+            Tests:
+              - Name: Says %CAT_T14_WORD%
+                Suite: "%CAT_T14_SUITE%"
+                Test Case: case-%CAT_T14_WORD%
+                Expectation: Set Row Count
+                Data Source: Files
+                Query: SELECT * FROM Files.fruit
+                Expected Row Count: "%CAT_T14_COUNT%"
+              - Name: Postgres answers
+                Expectation: Set Is Not Empty
+                Data Source: Pg
+                Query: SELECT 1 AS one
+            """, ("data/fruit.csv", "name\napple\npear\n"));
+        (string, string)[] variables = [("CAT_T14_DIR", folder), ("CAT_T14_PGPASS", "cat"), ("CAT_T14_WORD", "hello"), ("CAT_T14_SUITE", "Greetings"), ("CAT_T14_COUNT", "2")];
+        foreach (var (name, value) in variables) Environment.SetEnvironmentVariable(name, value);
+        try
+        {
+            session.OpenProject(folder);
+            var summary = Run(session);
+            string copy = Path.Combine(folder, "Copy.cat.yaml");
+            session.SaveProject(copy);
+
+            Assert.Equal((2, 2), (summary.TotalCount, summary.PassedCount));
+            var result = summary.Results.Single(r => r.TestSuite == "Greetings");
+            Assert.Equal(("Says hello", "case-hello"), (result.TestName, result.TestCase));
+            string saved = File.ReadAllText(copy);
+            Assert.Contains("Says %CAT_T14_WORD%", saved);
+            Assert.Contains("Password=%CAT_T14_PGPASS%", saved);
+        }
+        finally
+        {
+            foreach (var (name, _) in variables) Environment.SetEnvironmentVariable(name, null);
+        }
+    }
+
+    [Fact]
     public void ReloadReadsTheChangedProjectFile()
     {
         var session = Cat.SignedInSession(out var host);
