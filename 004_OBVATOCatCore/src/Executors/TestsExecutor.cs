@@ -20,14 +20,14 @@ namespace OBVATO.Cat.Core.Executors
     class TestsExecutor : ITestsExecutor
     {
         private readonly ILogger logger;
-        private readonly ITableFormatter tableFormatter;
+        private readonly Func<ITableFormatter> tableFormatter;
         private readonly IExecutionThreadFactory executionThreadFactory;
         private readonly DatabaseObjectNameParser databaseNameParser;
         private readonly IEventAggregator eventAggregator;
         private readonly IPathResolver pathResolver;
         private readonly ILifetimeScope lifetimeScope;
 
-        public TestsExecutor(ILogger logger, ITableFormatter tableFormatter, IExecutionThreadFactory executionThreadFactory, DatabaseObjectNameParser databaseNameParser,
+        public TestsExecutor(ILogger logger, Func<ITableFormatter> tableFormatter, IExecutionThreadFactory executionThreadFactory, DatabaseObjectNameParser databaseNameParser,
             IEventAggregator eventAggregator, IPathResolver pathResolver, ILifetimeScope lifetimeScope)
         {
             this.logger = logger;
@@ -60,7 +60,7 @@ namespace OBVATO.Cat.Core.Executors
 
             logger.Debug("Preparing execution of tests - creating a queue for test to be processed.");
 
-            var output = new TestExecutionSummary(this.tableFormatter) { ExecutionGuid = executionGuid };
+            var output = new TestExecutionSummary(this.tableFormatter()) { ExecutionGuid = executionGuid };
 
             IEnumerable<TestDefinition> includedTests = testsFilter != null
                 ? testsFilter.FilterTestDefinitions(tests)

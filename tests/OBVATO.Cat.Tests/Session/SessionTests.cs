@@ -72,6 +72,22 @@ public class SessionTests
     }
 
     [Fact]
+    public void EachRunOfOneSessionGivesItsOwnShortSummary()
+    {
+        var session = Cat.SignedInSession(out var host);
+        using var _ = host;
+        session.OpenProject(Cat.WriteProject(Project));
+        static string Counts(TestExecutionSummary summary) =>
+            string.Join(" ", System.Text.RegularExpressions.Regex.Matches(summary.GetShortSummary(), @"\d+").Select(m => m.Value));
+
+        var first = Run(session);
+        var second = Run(session);
+
+        Assert.Equal("1 1 0 0 2", Counts(first));
+        Assert.Equal("1 1 0 0 2", Counts(second));
+    }
+
+    [Fact]
     public void TagsGivenCommaSeparatedSelectTheTestsThatRun()
     {
         var session = Cat.SignedInSession(out var host);
