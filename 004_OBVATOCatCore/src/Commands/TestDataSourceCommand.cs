@@ -2,9 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
+using OBVATO.Cat.Core.Executors.Initializers;
 using OBVATO.Cat.Core.Providers;
 using OBVATO.Cat.Core.Telemetry;
 using OBVATO.Cat.Core.Telemetry.Events;
+using OBVATO.Cat.Core.Utils.FilePathResolver;
 using Serilog;
 
 namespace OBVATO.Cat.Core.Commands {
@@ -49,13 +51,16 @@ namespace OBVATO.Cat.Core.Commands {
         public DataSourceTestResult? Result;
 
         private readonly IProviderFactory providerFactory;
+        private readonly IPathResolver pathResolver;
 
         public TestDataSourceCommand(
             ILogger logger,
             ITelemetryService telemetryService,
-            IProviderFactory providerFactory)
+            IProviderFactory providerFactory,
+            IPathResolver pathResolver)
             : base(logger, telemetryService) {
             this.providerFactory = providerFactory;
+            this.pathResolver = pathResolver;
         }
 
         /// <summary>
@@ -119,6 +124,17 @@ namespace OBVATO.Cat.Core.Commands {
                 }
                 ((Dictionary<string, object>)config)["Query"] = PlaceholderQuery;
                 ((Dictionary<string, object>)config)["Timeout"] = ProbeTimeoutInSeconds;
+
+                // Csv@2 and Excel@2 load their files as a run does, so a missing folder or
+                // workbook fails the probe with the loader's message.
+                if (DuckDbSourceFiles.IsCsv(dataSource) || DuckDbSourceFiles.IsExcel(dataSource)) {
+                    var loader = new DuckDBLoader(pathResolver, logger);
+                    try {
+                        DuckDbSourceFiles.Load(dataSource, loader, pathResolver, logger);
+                    } finally {
+                        loader.CleanUp();
+                    }
+                }
 
                 // Receives the raw string rather than the parsed pair; a null raw value arrives as
                 // "".

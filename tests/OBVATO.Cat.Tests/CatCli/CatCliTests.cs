@@ -88,6 +88,35 @@ public sealed class CatCliTests : IDisposable
     }
 
     [Fact]
+    public void PingLoadsCsvAndExcelFilesAsARunDoes()
+    {
+        Cli.SignIn();
+        string p = Cli.NewProject();
+        Directory.CreateDirectory(Path.Combine(p, "csv"));
+        File.WriteAllText(Path.Combine(p, "csv", "fruit.csv"), "name\napple\n");
+        Cli.Edit(p, "Tests:", """
+              - Name: No folder
+                Provider: Csv@2
+                Connection String: nofolder/*.csv
+              - Name: No workbook
+                Provider: Excel@2
+                Connection String: nosuch.xlsx
+              - Name: Fruit files
+                Provider: Csv@2
+                Connection String: csv/*.csv
+
+            Tests:
+            """);
+
+        var run = Cli.Run("ping", "-p", p, "--format", "csv").Expect(12);
+
+        Assert.Contains("FAIL,No folder,Csv@2,", run.Out);
+        Assert.Contains("FAIL,No workbook,Excel@2,", run.Out);
+        Assert.Contains("nosuch.xlsx", run.Out);
+        Assert.Contains("OK,Fruit files,Csv@2,", run.Out);
+    }
+
+    [Fact]
     public void ExecPrintsRowsAsTableOrCsv()
     {
         Cli.SignIn();
