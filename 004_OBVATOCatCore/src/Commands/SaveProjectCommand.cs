@@ -2,6 +2,7 @@ using OBVATO.Cat.Core.Projects;
 using OBVATO.Cat.Core.Projects.Persistence;
 using OBVATO.Cat.Core.Telemetry;
 using OBVATO.Cat.Core.Telemetry.Events;
+using OBVATO.Cat.Core.Utils.FilePathResolver;
 using Serilog;
 
 namespace OBVATO.Cat.Core.Commands;
@@ -12,10 +13,12 @@ namespace OBVATO.Cat.Core.Commands;
 internal class SaveProjectCommand : CatCommand
 {
     private readonly IProjectSaver projectSaver;
+    private readonly IPathResolver pathResolver;
 
-    public SaveProjectCommand(ILogger logger, ITelemetryService telemetryService, IProjectSaver projectSaver) : base(logger, telemetryService)
+    public SaveProjectCommand(ILogger logger, ITelemetryService telemetryService, IProjectSaver projectSaver, IPathResolver pathResolver) : base(logger, telemetryService)
     {
         this.projectSaver = projectSaver;
+        this.pathResolver = pathResolver;
     }
 
     protected override string CommandName => "save_project";
@@ -35,7 +38,9 @@ internal class SaveProjectCommand : CatCommand
         string directory = Path.GetDirectoryName(projectFilePath) ?? throw new Exception("Cannot save the project to " + projectFilePath + ".");
         Directory.CreateDirectory(directory);
 
-        // The project is saved where it is asked to be, and from now on belongs to that file.
+        // The project is saved where it is asked to be, and from now on belongs to that file: its
+        // lists and relative paths resolve beside it, as on opening.
+        pathResolver.SetGlobalWorkingDirectory(directory);
         Parameters.Project.ProjectPathInfo = new ProjectPathInfo
         {
             ProvidedPath = Parameters.ProjectFilePath,

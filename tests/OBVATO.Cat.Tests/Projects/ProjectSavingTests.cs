@@ -30,14 +30,16 @@ public class ProjectSavingTests
         project.Tests.Single(t => t.Name == "Two people").DescriptionRaw = "edited: in the project file";
         project.Tests.Single(t => t.Name == "Listed").DescriptionRaw = "edited: in the list file";
         string before = Describe(project);
-        string savedPath = Path.Combine(Path.GetDirectoryName(path)!, "Saved.cat.yaml");
+        // Into another folder: the list file is written beside the copy, the original stays as it was.
+        string savedPath = Path.Combine(Directory.CreateTempSubdirectory("cat-saved-").FullName, "Saved.cat.yaml");
 
         session.SaveProject(savedPath);
         var reopened = session.OpenProject(savedPath);
 
         Assert.Equal(savedPath, reopened.ProjectPathInfo.ResolvedPath);
         Assert.Equal(before, Describe(reopened));
-        Assert.Contains("edited: in the list file", File.ReadAllText(Path.Combine(Path.GetDirectoryName(path)!, "more-tests.yaml")));
+        Assert.Contains("edited: in the list file", File.ReadAllText(Path.Combine(Path.GetDirectoryName(savedPath)!, "more-tests.yaml")));
+        Assert.DoesNotContain("edited", File.ReadAllText(Path.Combine(Path.GetDirectoryName(path)!, "more-tests.yaml")));
     }
 
     /// <summary>
