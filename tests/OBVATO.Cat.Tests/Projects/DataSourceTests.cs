@@ -85,9 +85,9 @@ public class DataSourceTests
                 { "Query Text", "SELECT 1" },
             };
 
-            // Any form of the key, in any case; %VAR% expands only when asked.
-            Assert.Equal("Server=db.example", row.GetRequiredValue<string>(connection, resolve: true));
-            Assert.Equal("Server=%CAT_T3_HOST%", row.GetRequiredValue<string>(connection));
+            // Any form of the key, in any case; %VAR% expands unless a raw read asks it not to.
+            Assert.Equal("Server=db.example", row.GetRequiredValue<string>(connection));
+            Assert.Equal("Server=%CAT_T3_HOST%", row.GetRequiredValue<string>(connection, resolve: false));
             Assert.Equal(30, row.GetRequiredValue<int>(new SynonymSet("TIMEOUT")));
             // Of two synonyms present, the one holding a value is read.
             Assert.Equal("SELECT 1", row.GetRequiredValue<string>(new SynonymSet("Query", "Query Text")));
