@@ -22,21 +22,7 @@ public partial class OpenCommand
         TestExecutionSummary? summary = null;
         try
         {
-            var progress = AnsiConsole.Progress();
-            progress.AutoRefresh = true;
-            progress.AutoClear = false;
-            progress.HideCompleted = false;
-
-            progress.Columns(
-            [
-                new TaskDescriptionColumn { Alignment = Justify.Left },
-                new ProgressBarColumn(),
-                new PercentageColumn(),
-                new ElapsedTimeColumn(),
-                new SpinnerColumn()
-            ]);
-
-            progress.Start(ctx =>
+            ProgressBars.Start(ctx =>
             {
                 progressContext = ctx;
                 summary = session.ExecuteTests(null, null, (string?)null, null, false);

@@ -34,23 +34,9 @@ public partial class OpenCommand
         string projectPath = Options.ProjectFile ?? Environment.CurrentDirectory;
         int gateExitCode = 0;
 
-        var progress = AnsiConsole.Progress();
-        progress.AutoRefresh = true;
-        progress.AutoClear = false;
-        progress.HideCompleted = false;
-
-        progress.Columns(
-        [
-            new TaskDescriptionColumn { Alignment = Justify.Left },
-            new ProgressBarColumn(),
-            new PercentageColumn(),
-            new ElapsedTimeColumn(),
-            new SpinnerColumn()
-        ]);
-
         // The project is opened inside Start so progressContext is set before any progress
         // callback runs. The gate code leaves the closure through the captured local.
-        progress.Start(ctx =>
+        ProgressBars.Start(ctx =>
         {
             progressContext = ctx;
 

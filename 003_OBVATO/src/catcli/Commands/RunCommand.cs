@@ -100,23 +100,11 @@ public class RunCommand
             return;
         }
 
-        AnsiConsole.Progress()
-            .AutoRefresh(true)
-            .AutoClear(false)
-            .HideCompleted(false)
-            .Columns(
-            [
-                new TaskDescriptionColumn { Alignment = Justify.Left },
-                new ProgressBarColumn(),
-                new PercentageColumn(),
-                new ElapsedTimeColumn(),
-                new SpinnerColumn()
-            ])
-            .Start(ctx =>
-            {
-                progressContext = ctx;
-                work();
-            });
+        ProgressBars.Start(ctx =>
+        {
+            progressContext = ctx;
+            work();
+        });
     }
 
     /// <summary>

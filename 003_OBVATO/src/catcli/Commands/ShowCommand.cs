@@ -91,31 +91,19 @@ public class ShowCommand(ShowOptions options)
                 }
                 else
                 {
-                    AnsiConsole.Progress()
-                        .AutoRefresh(true)
-                        .AutoClear(false)
-                        .HideCompleted(false)
-                        .Columns(
-                        [
-                            new TaskDescriptionColumn { Alignment = Justify.Left },
-                            new ProgressBarColumn(),
-                            new PercentageColumn(),
-                            new ElapsedTimeColumn(),
-                            new SpinnerColumn()
-                        ])
-                        .Start(ctx =>
-                        {
-                            // The context must be set before OpenProject runs, because
-                            // ProcessProgressMessage throws while it is null.
-                            progressContext = ctx;
-                            gateExitCode = Program.OpenProject(
-                                projectPath,
-                                Options.LoggingLevel,
-                                true,
-                                ProcessProgressMessage,
-                                Options.Quiet,
-                                expandTemplates);
-                        });
+                    ProgressBars.Start(ctx =>
+                    {
+                        // The context must be set before OpenProject runs, because
+                        // ProcessProgressMessage throws while it is null.
+                        progressContext = ctx;
+                        gateExitCode = Program.OpenProject(
+                            projectPath,
+                            Options.LoggingLevel,
+                            true,
+                            ProcessProgressMessage,
+                            Options.Quiet,
+                            expandTemplates);
+                    });
                 }
             }
             catch (Exception ex)
