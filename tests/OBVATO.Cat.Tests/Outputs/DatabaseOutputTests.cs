@@ -14,8 +14,7 @@ using Cat = OBVATO.Cat.Tests.Support.Cat;
 /// </summary>
 public class DatabaseOutputTests
 {
-    private static string Postgres => Environment.GetEnvironmentVariable("CAT_TEST_POSTGRES")
-        ?? throw new InvalidOperationException("CAT_TEST_POSTGRES is not set: source .ci/services first (see README).");
+    private static string Postgres => Support.Cat.Variable("CAT_TEST_POSTGRES");
 
     private static ICatSession Open(string outputs, string dataSources, out CatCoreHost host)
     {

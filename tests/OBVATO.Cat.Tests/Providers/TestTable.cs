@@ -44,9 +44,9 @@ public sealed class TestTable : IDisposable
 
         ConnectionString = provider switch
         {
-            "Postgres@1" => Variable("CAT_TEST_POSTGRES"),
-            "MySql@1" => Variable("CAT_TEST_MYSQL"),
-            "Odbc@1" => Variable("CAT_TEST_ODBC"),
+            "Postgres@1" => Support.Cat.Variable("CAT_TEST_POSTGRES"),
+            "MySql@1" => Support.Cat.Variable("CAT_TEST_MYSQL"),
+            "Odbc@1" => Support.Cat.Variable("CAT_TEST_ODBC"),
             "Databricks@1" => $"path={duckDbFile}",
             _ => throw new ArgumentOutOfRangeException(nameof(provider), provider, null),
         };
@@ -80,9 +80,9 @@ public sealed class TestTable : IDisposable
     /// </summary>
     public static (string ConnectionString, string Message) Bad(string provider) => provider switch
     {
-        "Postgres@1" => (Replace(Variable("CAT_TEST_POSTGRES"), "Password=cat", "Password=wrong"), "password authentication failed for user \"cat\""),
-        "MySql@1" => (Replace(Variable("CAT_TEST_MYSQL"), "Password=cat", "Password=wrong"), "Access denied for user 'cat'"),
-        "Odbc@1" => (Replace(Variable("CAT_TEST_ODBC"), "Pwd=cat", "Pwd=wrong"), "password authentication failed for user \"cat\""),
+        "Postgres@1" => (Replace(Support.Cat.Variable("CAT_TEST_POSTGRES"), "Password=cat", "Password=wrong"), "password authentication failed for user \"cat\""),
+        "MySql@1" => (Replace(Support.Cat.Variable("CAT_TEST_MYSQL"), "Password=cat", "Password=wrong"), "Access denied for user 'cat'"),
+        "Odbc@1" => (Replace(Support.Cat.Variable("CAT_TEST_ODBC"), "Pwd=cat", "Pwd=wrong"), "password authentication failed for user \"cat\""),
         "Databricks@1" => ($"path={Path.Combine(Path.GetTempPath(), $"cat-missing-{Guid.NewGuid():N}", "cat.duckdb")}", "Cannot open file"),
         _ => throw new ArgumentOutOfRangeException(nameof(provider), provider, null),
     };
@@ -139,9 +139,6 @@ public sealed class TestTable : IDisposable
 
         command.ExecuteNonQuery();
     }
-
-    private static string Variable(string name) => Environment.GetEnvironmentVariable(name)
-        ?? throw new InvalidOperationException($"{name} is not set: source .ci/services first (see README).");
 
     private static string Replace(string text, string oldValue, string newValue) =>
         text.Contains(oldValue) ? text.Replace(oldValue, newValue) : throw new InvalidOperationException($"'{oldValue}' is not in the connection string.");

@@ -204,8 +204,7 @@ public class SessionTests
     {
         var session = Cat.SignedInSession(out var host);
         using var _ = host;
-        string postgres = Environment.GetEnvironmentVariable("CAT_TEST_POSTGRES")
-            ?? throw new InvalidOperationException("CAT_TEST_POSTGRES is not set: source .ci/services first (see README).");
+        string postgres = Cat.Variable("CAT_TEST_POSTGRES");
         string folder = Cat.WriteProject($$"""
             Data Sources:
               - Name: Files

@@ -11,11 +11,15 @@ namespace OBVATO.Cat.Tests.Support;
 /// </summary>
 public static class Cat
 {
-    public static string PortalUrl => Environment.GetEnvironmentVariable("CAT_PORTAL_URL")
-        ?? throw new InvalidOperationException("CAT_PORTAL_URL is not set: source .ci/services first (see README).");
+    /// <summary>
+    /// A variable that .ci/services exports.
+    /// </summary>
+    public static string Variable(string name) => Environment.GetEnvironmentVariable(name)
+        ?? throw new InvalidOperationException($"{name} is not set: source .ci/services first (see README).");
 
-    private static string CodesFile => Environment.GetEnvironmentVariable("CAT_PORTAL_CODES")
-        ?? throw new InvalidOperationException("CAT_PORTAL_CODES is not set: source .ci/services first (see README).");
+    public static string PortalUrl => Variable("CAT_PORTAL_URL");
+
+    private static string CodesFile => Variable("CAT_PORTAL_CODES");
 
     /// <summary>
     /// A new, empty configuration folder, so each test has its own token file, caches and checks.
