@@ -273,13 +273,13 @@ public class TestDefinition : IProjectListItem
         // The text is parsed case-insensitively and defaults to "Absolute". Text that names no
         // ToleranceMode makes Enum.Parse throw.
         get => Enum.Parse<ToleranceMode>((Settings.GetOptionalValue<string>(new("Tolerance Mode"), "Absolute", resolve: true) ?? "Absolute"), true);
-        set => Settings.SetValue(new("ToleranceMode"), value);
+        set => Settings.SetValue(new("Tolerance Mode"), value);
     }
 
     public string? ToleranceModeRaw
     {
         get => Settings.GetOptionalValue<string>(new("Tolerance Mode"), "Absolute", resolve: false) ?? "Absolute";
-        set => Settings.SetValue(new("ToleranceMode"), value);
+        set => Settings.SetValue(new("Tolerance Mode"), value);
     }
 
     public string? Metadata => Settings.GetOptionalValue<string?>(new("Metadata"));

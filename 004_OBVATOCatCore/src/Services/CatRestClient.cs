@@ -42,8 +42,7 @@ namespace OBVATO.Cat.Core.Services
         public string SignIn(string email, string password)
         {
             RestRequest request = new RestRequest("auth/signin", Method.Post);
-            string body = $"{{\"email\": \"{email}\", \"password\": \"{password}\"}}";
-            request.AddJsonBody(body);
+            request.AddJsonBody(new { email, password });
 
             var response = restClient.Post<AuthenticationResponse>(request) 
                 ?? throw new Exception("Failed to sign in, null.");
@@ -58,8 +57,7 @@ namespace OBVATO.Cat.Core.Services
         public void HeartBeat(Guid poolID, string testExecutorName)
         {
             var request = new RestRequest("pools/heartbeat", Method.Post);
-            string body = $"{{\"poolID\": \"{poolID}\", \"testExecutorName\": \"{testExecutorName}\"}}";
-            request.AddJsonBody(body);
+            request.AddJsonBody(new { poolID, testExecutorName });
             request.AddHeader("Authorization", $"bearer {token}");
 
             var response = restClient.Post<AuthenticationResponse>(request);
@@ -74,8 +72,8 @@ namespace OBVATO.Cat.Core.Services
             var request = new RestRequest($"api/project-templates", Method.Get);
             var response = restClient.Get<ProjectTemplatesResponse>(request);
 
-            // A response whose Templates field is null yields an empty sequence rather than null.
-            return response.Templates ?? Array.Empty<ProjectTemplate>();
+            // A missing response, or one whose Templates field is null, yields an empty sequence rather than null.
+            return response?.Templates ?? Array.Empty<ProjectTemplate>();
         }
 
         public byte[] GetProjectTemplate(string templateCode)

@@ -86,6 +86,20 @@ public class PortalSignInTests
     }
 
     [Fact]
+    public void ServerClientSignsInWithAPasswordThatHasQuotes()
+    {
+        string email = Cat.NewEmail(), password = "pa\"ss\\word";
+        using var http = new HttpClient { BaseAddress = new Uri(Cat.PortalUrl) };
+        http.PostAsJsonAsync("/api/auth/signup", new { userName = email[..13], email, password, passwordRepeat = password, acceptTermsOfUse = true, acceptPrivacyPolicy = true })
+            .Result.EnsureSuccessStatusCode();
+        http.PostAsJsonAsync("/api/auth/confirm-signup", new { email, code = Cat.LastCode(email) }).Result.EnsureSuccessStatusCode();
+
+        string token = new OBVATO.Cat.Core.Services.CatRestClient(Cat.PortalUrl.TrimEnd('/') + "/").SignIn(email, password);
+
+        Assert.False(string.IsNullOrEmpty(token));
+    }
+
+    [Fact]
     public void PatSignInIsTheUnpaidPlanAndSendsTheTokenAsBearer()
     {
         string email = Cat.NewEmail();

@@ -1,5 +1,7 @@
 using OBVATO.Cat.Core.Executors;
 using OBVATO.Cat.Core.Expectations;
+using OBVATO.Cat.Core.Expectations.SetsMatch.Utils;
+using OBVATO.Cat.Core.Expectations.Utils.SetsComparison;
 using Xunit;
 
 namespace OBVATO.Cat.Tests.Expectations;
@@ -365,6 +367,24 @@ public class ExpectationsTests
         Assert.Equal(["Veg count"], Run(null, "veg", "slow"));
         Assert.Equal(["Fruit names"], Run("* names", "fruit", null));
         Assert.Equal(4, session.ExecuteTests(filterTestName: null, includeTags: (string?)null).PassedCount);
+    }
+
+    [Fact]
+    public void KeyOfSetsOfDifferentWidthsAndAFullBufferSideAreHandled()
+    {
+        var locator = new KeyColumnsLocator();
+        // A key found only in the second set, the first having no columns.
+        Assert.Equal(["id"], locator.Locate([], ["id", "name"], "id").FirstSetKeyNames);
+        // An ordinal beyond the second set's columns is a key error, not an index error.
+        var error = Assert.ThrowsAny<Exception>(() => locator.Locate(["id", "name"], ["id"], "2"));
+        Assert.Contains("was not successfully resolved", error.Message);
+
+        // Removing matched rows from a full side leaves only the rows after them.
+        var side = new BufferSide(null!);
+        for (int i = 0; i < side.Rows.Length; i++) side.Rows[i] = [i, null!];
+        side.RemoveTillIndex(1);
+        Assert.Equal(side.Rows.Length - 2, side.Count);
+        Assert.Equal(["2", ""], side.GetValuesAsStrings(0));
     }
 
     private static ITestOutput Result(TestExecutionSummary summary, string name) =>

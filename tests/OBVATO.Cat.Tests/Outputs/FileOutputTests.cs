@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json.Nodes;
 using System.Xml.Linq;
 using DocumentFormat.OpenXml.Packaging;
@@ -76,10 +77,22 @@ public class FileOutputTests
     [Fact]
     public void JUnitFileHasATestcasePerResultAndAFailureForTheFailedOne()
     {
-        var (folder, _) = Run("""
-            - Format: junit
-              File: Results/out.xml
-            """);
+        // Under a decimal comma, the times are still written with a point.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+        string folder;
+        try
+        {
+            (folder, _) = Run("""
+                - Format: junit
+                  File: Results/out.xml
+                """);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+            CultureInfo.DefaultThreadCurrentCulture = null;
+        }
 
         var doc = XDocument.Load(Path.Combine(folder, "Results/out.xml"));
         Assert.Equal("testsuites", doc.Root!.Name.LocalName);
@@ -92,6 +105,8 @@ public class FileOutputTests
         var suite = doc.Root.Element("testsuite")!;
         Assert.Equal("2", (string)suite.Attribute("tests")!);
         Assert.Equal("1", (string)suite.Attribute("failures")!);
+        Assert.All(doc.Descendants().Attributes("time"), time => double.Parse(time.Value, NumberStyles.Float, CultureInfo.InvariantCulture));
+        Assert.Contains(doc.Descendants().Attributes("time"), time => time.Value.Contains('.'));
     }
 
     [Fact]

@@ -69,6 +69,15 @@ public class DataSourceTests
     }
 
     [Fact]
+    public void CsvOleDbDirectoryCarriesItsExtendedPropertiesAfterAPipe()
+    {
+        var settings = (OBVATO.Cat.Core.Providers.CsvOleDB.v1.CsvOleDBProviderSettings)new OBVATO.Cat.Core.Providers.CsvOleDB.v1.CsvOleDBProviderSettingsParser(
+            new Row("csv") { { "Directory", "data|Text;HDR=NO;" }, { "Query", "SELECT * FROM a.csv" } }, "csv").ParsedSettings;
+
+        Assert.Equal(("data", "Text;HDR=NO;"), (settings.Directory, settings.ExtendedProperties));
+    }
+
+    [Fact]
     public void RowFindsKeysBySynonymAndEnforcesRequiredAndOptionalValues()
     {
         Environment.SetEnvironmentVariable("CAT_T3_HOST", "db.example");

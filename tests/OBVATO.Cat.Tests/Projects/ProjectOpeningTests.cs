@@ -75,6 +75,8 @@ public class ProjectOpeningTests
         // Threads that is not a positive integer.
         { "Threads: many\n" + ValidBody },
         { "Threads: 0\n" + ValidBody },
+        // An empty entry in the outputs list.
+        { ValidBody + "Outputs:\n  -\n  - Format: json\n" },
     };
 
     private const string ValidBody =
@@ -92,6 +94,15 @@ public class ProjectOpeningTests
         var error = Assert.ThrowsAny<Exception>(() => session.OpenProject(path, errorAction: ErrorAction.Throw));
 
         Assert.Contains("The project file is not valid", error.Message);
+    }
+
+    [Fact]
+    public void ParserReportsOnlyTheProblemsOfTheFileItParsedLast()
+    {
+        var parser = new OBVATO.Cat.Core.Projects.Providers.Yaml.ProjectFileParser();
+        Assert.NotEmpty(parser.ParseAndValidate("Outputs:\n  - 5\n" + ValidBody).parsingProblems);
+
+        Assert.Empty(parser.ParseAndValidate(ValidBody).parsingProblems);
     }
 
     [Fact]

@@ -42,6 +42,17 @@ public class ProjectSavingTests
         Assert.DoesNotContain("edited", File.ReadAllText(Path.Combine(Path.GetDirectoryName(path)!, "more-tests.yaml")));
     }
 
+    [Fact]
+    public void EditedToleranceModeIsReadBack()
+    {
+        var test = new TestDefinition(new Row("test") { { "Tolerance Mode", "Absolute" } }, Guid.NewGuid(), null, null);
+
+        test.ToleranceMode = OBVATO.Cat.Core.Expectations.Utils.SetsComparison.ToleranceMode.Percent;
+        Assert.Equal("Percent", test.ToleranceModeRaw);
+        test.ToleranceModeRaw = "Absolute";
+        Assert.Equal(OBVATO.Cat.Core.Expectations.Utils.SetsComparison.ToleranceMode.Absolute, test.ToleranceMode);
+    }
+
     /// <summary>
     /// Everything the project file says, as text: lists, items (their settings that hold a value),
     /// generated test names, outputs and threads.

@@ -58,6 +58,8 @@ public class SessionTests
         using var _ = host;
         var finished = new List<string>();
         host.TestFinished += (_, message) => finished.Add(message.ToString()!);
+        var percentsDone = new List<decimal>();
+        host.ProgressMessage += (_, message) => { lock (percentsDone) if (message.Total > 0 && message.Done == message.Total) percentsDone.Add(message.PercentDone); };
         string folder = Cat.WriteProject(Project);
 
         session.OpenProject(folder);
@@ -66,6 +68,8 @@ public class SessionTests
         Assert.Equal((2, 1, 1), (summary.TotalCount, summary.PassedCount, summary.FailedCount));
         Assert.Same(summary, session.LatestRunSummary);
         Assert.Equal(2, finished.Count);
+        Assert.NotEmpty(percentsDone);
+        Assert.All(percentsDone, percent => Assert.Equal(100m, percent));
         string output = File.ReadAllText(Path.Combine(folder, "Results", "out.json"));
         Assert.Contains("Two fruit", output);
         Assert.Contains("Fruit match", output);

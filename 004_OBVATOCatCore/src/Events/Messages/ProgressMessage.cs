@@ -9,7 +9,7 @@ namespace OBVATO.Cat.Core.Events.Messages
     /// <summary>
     /// A zero total counts as complete, so an empty run reports 100 and never divides by zero.
     /// </summary>
-    public decimal PercentDone => this.Total == 0 ? 100 : Math.Round((decimal)this.Done / (decimal)this.Total, 1);
+    public decimal PercentDone => this.Total == 0 ? 100 : Math.Round(100m * this.Done / this.Total, 1);
 
     public ProgressMessage(object sender, string message, bool isFinished, int done, int total) : base(sender)
     {

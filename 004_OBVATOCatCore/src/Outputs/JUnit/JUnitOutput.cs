@@ -2,6 +2,7 @@ using OBVATO.Cat.Core.Utils.FilePathResolver;
 using OBVATO.Cat.Core.Executors;
 using Serilog;
 using System;
+using System.Globalization;
 using System.Xml.Linq;
 using System.Linq;
 using System.IO;
@@ -53,7 +54,7 @@ namespace OBVATO.Cat.Core.Outputs.JUnit
                         new XAttribute("failures", testsInTestSuite.Count(r => r.TestResult == Expectations.TestResult.Failed)),
                         new XAttribute("errors", testsInTestSuite.Count(r => r.TestResult == Expectations.TestResult.Error)),
                         new XAttribute("skipped", testsInTestSuite.Count(r => r.TestResult == Expectations.TestResult.Skipped || r.TestResult == Expectations.TestResult.Inconclusive)),
-                        new XAttribute("time", testsInTestSuite.Sum(r => r.Duration?.TotalSeconds).ToString() ?? "")
+                        new XAttribute("time", testsInTestSuite.Sum(r => r.Duration?.TotalSeconds)?.ToString(CultureInfo.InvariantCulture) ?? "")
                 );
 
 
@@ -72,7 +73,7 @@ namespace OBVATO.Cat.Core.Outputs.JUnit
                             new XAttribute("failures", tests.Count(r => r.TestResult == Expectations.TestResult.Failed)),
                             new XAttribute("errors", tests.Count(r => r.TestResult == Expectations.TestResult.Error)),
                             new XAttribute("skipped", tests.Count(r => r.TestResult == Expectations.TestResult.Skipped || r.TestResult == Expectations.TestResult.Inconclusive)),
-                            new XAttribute("time", tests.Sum(r => r.Duration?.TotalSeconds).ToString() ?? "")
+                            new XAttribute("time", tests.Sum(r => r.Duration?.TotalSeconds)?.ToString(CultureInfo.InvariantCulture) ?? "")
                     );
 
                     foreach (var test in tests)
@@ -82,7 +83,7 @@ namespace OBVATO.Cat.Core.Outputs.JUnit
                         var testElement = new XElement("testcase",
                                 new XAttribute("name", test.TestFullName ?? ""),
                                 new XAttribute("classname", test.TestFullName ?? ""),
-                                new XAttribute("time", (test.Duration?.TotalSeconds.ToString() ?? ""))
+                                new XAttribute("time", (test.Duration?.TotalSeconds.ToString(CultureInfo.InvariantCulture) ?? ""))
                             );
 
                         // Error becomes an "error" element, Skipped or Inconclusive becomes

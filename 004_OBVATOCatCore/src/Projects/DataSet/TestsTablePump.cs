@@ -27,7 +27,7 @@ namespace OBVATO.Cat.Core.Projects.DataSet
                     test.MaximumErrorsLogged,
                     test.Key,
                     test.Metadata,
-                    test.Tags,
+                    string.Join(",", test.Tags),
                     test.NamedSetDefinitionID.HasValue,
                 };
 
@@ -53,7 +53,7 @@ namespace OBVATO.Cat.Core.Projects.DataSet
                     testTemplate.MaximumErrorsLogged,
                     testTemplate.Key,
                     testTemplate.Metadata,
-                    testTemplate.Tags,
+                    string.Join(",", testTemplate.Tags),
                     false,
                 };
 

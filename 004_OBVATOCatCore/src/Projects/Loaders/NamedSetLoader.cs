@@ -103,6 +103,10 @@ namespace OBVATO.Cat.Core.Projects.Loaders
 
                     throw new CatException(tips, logMessage, ex);
                 }
+                finally
+                {
+                    namedSetProvider.Destroy();
+                }
                 // Progress is reported only after a set loads successfully; the first failure ends
                 // the method without a completion message.
                 eventAggregator.PublishMessage(new ProgressMessage(this, "Loading named sets.", false, loadedIndex, namedSetDefinitions.Count()));

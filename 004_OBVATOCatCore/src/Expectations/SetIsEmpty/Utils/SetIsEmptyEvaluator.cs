@@ -36,6 +36,8 @@ public class SetIsEmptyEvaluator(IOutputDetailsConnectionProvider outputDetailsC
             }
         }
 
+        // The inserter and its connection are released however the evaluation ends.
+        using var inserter = bulkInserter;
         var result = new SetIsEmptyResult() { SetIsEmpty = true };
 
         while (provider.Read())

@@ -127,7 +127,7 @@ public record BufferSide(Provider Provider)
     
     public string[] GetValuesAsStrings(int rowNumber)
     {
-        return ((object[])Rows[rowNumber]).Select(v => v.ToString() ?? "").ToArray()
+        return ((object[])Rows[rowNumber]).Select(v => v?.ToString() ?? "").ToArray()
             ?? throw new Exception();
     }
     
@@ -164,6 +164,12 @@ public record BufferSide(Provider Provider)
             {
                 Rows[i - indexOfRow - 1] = null!;
             }
+        }
+
+        // The last indexOfRow + 1 slots were moved left, so they are emptied.
+        for (var i = BufferCapacity - indexOfRow - 1; i < BufferCapacity; i++)
+        {
+            Rows[i] = null!;
         }
 
         CurrentRow = null;

@@ -5,7 +5,7 @@ namespace OBVATO.Cat.Core.Expectations.Utils.SetsComparison;
 
 /// <summary>
 /// Turns a key specification into zero-based key positions plus the matching column names from both
-/// sets. Each position indexes both name arrays.
+/// sets. Each position indexes the second set's names, and the first set's where it has that many.
 /// </summary>
 public class KeyColumnsLocator : IKeyColumnsLocator
 {
@@ -23,7 +23,11 @@ public class KeyColumnsLocator : IKeyColumnsLocator
         // A blank specification, or one that yields no usable reference, ends up here and throws.
         if (resolvedPositions.Length == 0) ThrowKeyNotFoundException(firstColumnNames, secondColumnNames, keySpecification);
 
-        var firstColumns = resolvedPositions.Select(pos => firstColumnNames[pos]).ToArray();
+        // A position beyond the second set's columns is no key in it.
+        if (resolvedPositions.Any(pos => pos >= secondColumnNames.Length)) ThrowKeyNotFoundException(firstColumnNames, secondColumnNames, keySpecification);
+
+        // A key found only in the second set (the first set is shorter, e.g. empty) takes its name there.
+        var firstColumns = resolvedPositions.Select(pos => pos < firstColumnNames.Length ? firstColumnNames[pos] : secondColumnNames[pos]).ToArray();
         var secondColumns = resolvedPositions.Select(pos => secondColumnNames[pos]).ToArray();
 
         return new KeyColumnsLocation(resolvedPositions, firstColumns, secondColumns);

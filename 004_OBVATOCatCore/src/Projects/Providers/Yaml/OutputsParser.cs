@@ -57,7 +57,7 @@ public class OutputsParser : Parser
                     else
                     {
                         parsingProblems.Add(
-                            $"Output definition # {outputNumber} has unexpected type: {item.GetType().Name}");
+                            $"Output definition # {outputNumber} has unexpected type: {item?.GetType().Name}");
                     }
                 }
             }

@@ -19,6 +19,7 @@ public class ProjectFileParser : IProjectFileParser
         // Malformed or empty YAML throws here, before any parser runs, so no partial result is
         // produced.
         IDictionary<string, object> projectYaml = ParseAsDictionary(yamlText);
+        problems.Clear();
 
         GetListOfDataSourcesFromParser dsListParser = new GetListOfDataSourcesFromParser(projectYaml);
         GetListOfTestsFromParser testListParser = new GetListOfTestsFromParser(projectYaml);
@@ -36,8 +37,7 @@ public class ProjectFileParser : IProjectFileParser
         foreach (Parser parser in parsers)
         {
             parser.Parse();
-            // Problems are accumulated on the instance and never cleared, so reusing one parser
-            // instance for a second file carries the earlier problems forward.
+            // Problems are gathered on the instance, emptied at the start of each file.
             problems.AddRange(parser.ParsingProblems);
         }
 

@@ -33,11 +33,10 @@ namespace OBVATO.Cat.Core.Providers.CsvOleDB.v1
 
 			if (string.IsNullOrWhiteSpace(extendedProperties))
 			{
-				// An explicit Extended Properties value wins. Otherwise the part after the last
-				// '|' is used, or text with a header row by default. The folder was already cut at
-				// the first '|', so only the default applies from this branch.
-				if (settings.Directory.Contains('|'))
-					settings.ExtendedProperties = settings.Directory.Split('|').Last();
+				// An explicit Extended Properties value wins. Otherwise the part of Directory after
+				// the last '|' is used, or text with a header row by default.
+				if (directory.Contains('|'))
+					settings.ExtendedProperties = directory.Split('|').Last();
 				else
 					settings.ExtendedProperties = "Text;HDR=YES;FMT=Delimited;";
             }

@@ -52,8 +52,8 @@ namespace OBVATO.Cat.Core.Providers.Teradata.v1
                 catch (Exception ex)
                 {
                     logger.Warning("{context} - failed to reopen connection, will create a new one. {message}", this.Context, ex.Message);
-                    // The replacement is created from settings, but preparedConnection stays
-                    // non-null, so Destroy will not dispose this new connection.
+                    // The replacement is created from settings; Destroy disposes it, as it is not
+                    // the prepared connection.
                     connection = new TdConnection(settings.ConnectionString);
                     connection.Open();
                 }
@@ -132,7 +132,7 @@ namespace OBVATO.Cat.Core.Providers.Teradata.v1
 
             // Only connections opened by this provider are disposed; a prepared connection belongs
             // to the caller.
-            if (preparedConnection == null && connection != null)
+            if (connection != null && !ReferenceEquals(connection, preparedConnection))
             {
                 try
                 {
