@@ -191,8 +191,8 @@ namespace OBVATO.Cat.Core.Projects
 		/// </summary>
 		static List<CatName> executionPropertiesNames;
 		/// <summary>
-		/// The list is built once and cached. The check and the fill are not locked, so two first
-		/// callers on different threads may both build it.
+		/// The list is built once and cached; it is published only when filled, so two first
+		/// callers on different threads may both build it but never see it half built.
 		/// </summary>
 		public static IEnumerable<CatName> GetExecutionPropertiesSynonyms()
 		{
@@ -200,7 +200,7 @@ namespace OBVATO.Cat.Core.Projects
 				return executionPropertiesNames;
 
 			// execution properties begin with test_ or execution_
-			executionPropertiesNames = new List<CatName>();
+			var names = new List<CatName>();
 
 			// enumerate all catNames
 			foreach (CatName catName in System.Enum.GetValues(typeof(CatName)))
@@ -213,13 +213,13 @@ namespace OBVATO.Cat.Core.Projects
 					if (synonymName.StartsWith("test_", System.StringComparison.CurrentCultureIgnoreCase) 
 						|| (synonymName.StartsWith("execution_", System.StringComparison.CurrentCultureIgnoreCase)))
 					{
-						executionPropertiesNames.Add(catName);
+						names.Add(catName);
 					}
 				}
 					
 			}
 
-			return executionPropertiesNames;
+			return executionPropertiesNames = names;
 		}
 	}
 }

@@ -68,9 +68,8 @@ namespace OBVATO.Cat.Core.Projects
 		public string GetSummary()
 		{
 			var oneLineProjectPath = Path.GetFileName(ProjectPathInfo?.ResolvedPath) ?? "";
-			// GetDirectoryName of the working directory gives its parent, so "C:\a\b" shows
-			// "C:\a".
-			var oneLineProjectContainingFolder = Path.GetDirectoryName(ProjectPathInfo?.ResolvedDirectory) ?? "";
+			// The folder that holds the project file.
+			var oneLineProjectContainingFolder = Path.GetDirectoryName(ProjectPathInfo?.ResolvedPath) ?? "";
 
 			var sb = new System.Text.StringBuilder();
 			sb.AppendLine($"Open project: {oneLineProjectPath}" );

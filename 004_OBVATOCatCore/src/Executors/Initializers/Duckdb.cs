@@ -166,7 +166,7 @@ namespace OBVATO.Cat.Core.Executors.Initializers
         /// <param name="commandText">Self-explanatory.</param>
         public void ExecuteNonQuery(string commandText)
         {
-            var command = connection.CreateCommand();
+            using var command = connection.CreateCommand();
             command.CommandText = commandText;
             command.ExecuteNonQuery();
         }
@@ -179,13 +179,13 @@ namespace OBVATO.Cat.Core.Executors.Initializers
         /// <exception cref="Exception">Throws, if null was returned.</exception>
         public object ExecuteScalar(string commandText)
         {
-            var command = connection.CreateCommand();
+            using var command = connection.CreateCommand();
             command.CommandText = commandText;
             var res = command.ExecuteScalar();
 
-            // A NULL result, which ExecuteScalar returns as null, is treated as an error, so
-            // callers never receive null.
-            return res ?? throw new Exception("Null returned from DuckkDB provider.");
+            // No row (null) or a NULL first cell (DBNull) is treated as an error, so callers never
+            // receive either.
+            return res is null or DBNull ? throw new Exception("Null returned from DuckkDB provider.") : res;
         }
 
         /// <inheritdoc />

@@ -62,9 +62,9 @@ public class OracleInitializer(ILogger logger) : AbstractDatasourceInitializer(l
     }
 
     /// <summary>
-    /// Opens three connections per Oracle source from one connection string, one per slot. Every
-    /// connection is opened before any is registered, so if one fails to open, none of that
-    /// source's connections reach the manager.
+    /// Opens three connections per Oracle source from one connection string, one per slot. Each
+    /// connection is registered once open, so if a later one fails to open, the finalizer still
+    /// closes the earlier ones.
     /// </summary>
     public override void InitializeDataSources(IConnectionManager connectionManager, IEnumerable<DataSourceDefinition> dataSources)
     {
@@ -82,15 +82,14 @@ public class OracleInitializer(ILogger logger) : AbstractDatasourceInitializer(l
 
             logger.Debug("Data source {dataSourceName}: - opening first prepared ORACLE connection. Hash: {hash}.", dataSource.Name, conn1.GetHashCode());
             this.OpenConnection(conn1, dataSource.Name, threadNumber, ConnectionSlot.FirstQuery);
+            connectionManager.AddPerThreadAndDataSourceConnection(dataSource.Name, ConnectionSlot.FirstQuery, conn1);
 
             logger.Debug("Data source {dataSourceName}: - opening second prepared ORACLE connection. Hash: {hash}.", dataSource.Name, conn2.GetHashCode());
             this.OpenConnection(conn2, dataSource.Name, threadNumber, ConnectionSlot.SecondQuery);
+            connectionManager.AddPerThreadAndDataSourceConnection(dataSource.Name, ConnectionSlot.SecondQuery, conn2);
 
             logger.Debug("Data source {dataSourceName}: - opening third prepared ORACLE connection. Hash: {hash}.", dataSource.Name, conn3.GetHashCode());
             this.OpenConnection(conn3, dataSource.Name, threadNumber, ConnectionSlot.Output);
-
-            connectionManager.AddPerThreadAndDataSourceConnection(dataSource.Name, ConnectionSlot.FirstQuery, conn1);
-            connectionManager.AddPerThreadAndDataSourceConnection(dataSource.Name, ConnectionSlot.SecondQuery, conn2);
             connectionManager.AddPerThreadAndDataSourceConnection(dataSource.Name, ConnectionSlot.Output, conn3);
         }
     }

@@ -83,15 +83,14 @@ public class PostgresInitializer(ILogger logger) : AbstractDatasourceInitializer
 
             logger.Debug("Data source {dataSourceName}: - opening first prepared PostgreSQL connection. Hash: {hash}.", dataSource.Name, conn1.GetHashCode());
             this.OpenConnection(conn1, dataSource.Name, threadNumber, ConnectionSlot.FirstQuery);
+            connectionManager.AddPerThreadAndDataSourceConnection(dataSource.Name, ConnectionSlot.FirstQuery, conn1);
 
             logger.Debug("Data source {dataSourceName}: - opening second prepared PostgreSQL connection. Hash: {hash}.", dataSource.Name, conn2.GetHashCode());
             this.OpenConnection(conn2, dataSource.Name, threadNumber, ConnectionSlot.SecondQuery);
+            connectionManager.AddPerThreadAndDataSourceConnection(dataSource.Name, ConnectionSlot.SecondQuery, conn2);
 
             logger.Debug("Data source {dataSourceName}: - opening third prepared PostgreSQL connection. Hash: {hash}.", dataSource.Name, conn3.GetHashCode());
             this.OpenConnection(conn3, dataSource.Name, threadNumber, ConnectionSlot.Output);
-
-            connectionManager.AddPerThreadAndDataSourceConnection(dataSource.Name, ConnectionSlot.FirstQuery, conn1);
-            connectionManager.AddPerThreadAndDataSourceConnection(dataSource.Name, ConnectionSlot.SecondQuery, conn2);
             connectionManager.AddPerThreadAndDataSourceConnection(dataSource.Name, ConnectionSlot.Output, conn3);
         }
     }

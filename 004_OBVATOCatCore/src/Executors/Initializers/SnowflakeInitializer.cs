@@ -82,15 +82,14 @@ namespace OBVATO.Cat.Core.Executors.Initializers
 
         this.logger.Debug("Data source {dataSourceName}: - opening first prepared Snowflake connection. Hash: {hash}.", dataSource.Name,
           connection1.GetHashCode());
-        // Both connections are opened before either is registered. OpenConnection rethrows, so a
-        // failed open leaves no slot of this source set.
+        // Each connection is registered once open. OpenConnection rethrows, so a failed second
+        // open leaves the first for the finalizer to close.
         this.OpenConnection(connection1, dataSource.Name, threadNumber, ConnectionSlot.FirstQuery);
+        connectionManager.AddPerThreadAndDataSourceConnection(dataSource.Name, ConnectionSlot.FirstQuery, connection1);
 
         this.logger.Debug("Data source {dataSourceName}: - opening second prepared Snowflake connection. Hash: {hash}.", dataSource.Name,
           connection2.GetHashCode());
         this.OpenConnection(connection2, dataSource.Name, threadNumber, ConnectionSlot.SecondQuery);
-
-        connectionManager.AddPerThreadAndDataSourceConnection(dataSource.Name, ConnectionSlot.FirstQuery, connection1);
         connectionManager.AddPerThreadAndDataSourceConnection(dataSource.Name, ConnectionSlot.SecondQuery, connection2);
       }
     }

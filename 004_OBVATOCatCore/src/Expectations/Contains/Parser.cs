@@ -57,6 +57,8 @@ public class Parser(Row settings, IEnumerable<DataSourceDefinition> dataSources,
 
             MaximumErrorsLogged = settings.MaximumErrorsLogged,
 
+            MaximumSampleColumnLength = settings.MaximumSampleColumnLength,
+
             TimeoutInSeconds = settings.TimeoutInSeconds
         };
     }    

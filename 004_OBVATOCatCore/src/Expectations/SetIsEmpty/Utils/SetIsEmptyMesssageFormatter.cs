@@ -51,8 +51,8 @@ public class SetIsEmptyMesssageFormatter(ITableFormatter tableFormatter)
         {
             sb.AppendLine();
 
-            // The heading appears only when fewer rows are allowed than were collected.
-            if (maximumErrorsLogged < result.ErroneousRows.Count)
+            // The heading appears only when more rows were found than are shown.
+            if (maximumErrorsLogged < result.NumberOfErrorsFound)
             {
                 sb.AppendLine($"First {"row".ToQuantity(maximumErrorsLogged)} out of total {"row".ToQuantity(result.NumberOfErrorsFound)} found:");
             }

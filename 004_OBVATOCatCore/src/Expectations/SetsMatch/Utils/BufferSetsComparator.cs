@@ -124,7 +124,7 @@ namespace OBVATO.Cat.Core.Expectations.SetsMatch.Utils
             // When enough rows pile up, for example 3 buffered on the first side against a limit
             // of 3, the slots are reported pairwise as mismatched, or as missing where only one
             // side has a row.
-            if (buffer.First.Count >= maximumErrorsLogged && buffer.First.Count > 1 || buffer.Second.Count > maximumErrorsLogged && buffer.Second.Count > 1)
+            if (buffer.First.Count >= maximumErrorsLogged && buffer.First.Count > 1 || buffer.Second.Count >= maximumErrorsLogged && buffer.Second.Count > 1)
             {
                 for (int n = 0; n < Math.Max(buffer.First.Count, buffer.Second.Count); n++)
                 {

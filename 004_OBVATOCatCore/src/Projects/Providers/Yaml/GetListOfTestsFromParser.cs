@@ -66,7 +66,7 @@ public class GetListOfTestsFromParser : Parser
                         // A non-mapping item, such as a bare string, is skipped and only reported,
                         // so numbering still counts it.
                         parsingProblems.Add(
-                            $"Item #{listNumber} in {key} has unexpected type: {item.GetType().FullName}. Check the YAML syntax.");
+                            $"Item #{listNumber} in {key} has unexpected type: {item?.GetType().FullName}. Check the YAML syntax.");
                     }
                 }
             }
