@@ -255,6 +255,8 @@ namespace OBVATO.Cat.Core.Executors
                 if (t.Item1.Exception != null)
                 {
                     logger.Fatal(t.Item1.Exception, "There was an error during execution of thread {threadNumber}.", t.Item1.ThreadNumber);
+                    // The outputs are not completed, but they free their file handles.
+                    outputManager.Release();
                     throw t.Item1.Exception;
                 }
             }

@@ -27,14 +27,14 @@ public class HttpTelemetryUploader : ITelemetryUploader
         var fileContent = new ByteArrayContent(gzippedPayload);
         // The payload is marked as gzip so the portal receives the compressed JSON as a file.
         fileContent.Headers.ContentType = System.Net.Http.Headers.MediaTypeHeaderValue.Parse("application/gzip");
-        var formContent = new MultipartFormDataContent
+        using var formContent = new MultipartFormDataContent
         {
             { new StringContent(telemetryEventID.ToString()), "eventID" },
             { fileContent, "file", $"{telemetryEventID}.json.gz" }
         };
         // The call blocks synchronously; the event ID goes both in the query string and as a form
         // field.
-        var response = client
+        using var response = client
             .PostAsync($"{portalUrl}/api/telemetry/gzip?eventID={telemetryEventID}", formContent)
             .GetAwaiter()
             .GetResult();

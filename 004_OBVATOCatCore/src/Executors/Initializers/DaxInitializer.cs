@@ -77,13 +77,12 @@ public class DaxInitializer : AbstractDatasourceInitializer
                 OleDbConnection secondConnection = new OleDbConnection(connectionString + $";Application Name=CAT_thread_{threadNumber}_second_query");
 
                 logger.Debug("Data source {dataSourceName}: - opening first prepared SQL server connection. Hash: {hash}.", dataSource.Name, firstConnection.GetHashCode());
-                // Both are opened before either is registered, so a failed open leaves nothing
-                // registered for this source.
+                // Each is registered once open, so a failed second open leaves the first for the
+                // finalizer to close.
                 OpenConnection(firstConnection, dataSource.Name, threadNumber, ConnectionSlot.FirstQuery);
+                connectionManager.AddPerThreadAndDataSourceConnection(dataSource.Name, ConnectionSlot.FirstQuery, firstConnection);
                 logger.Debug("Data source {dataSourceName}: - opening second prepared SQL server connection. Hash: {hash}.", dataSource.Name, secondConnection.GetHashCode());
                 OpenConnection(secondConnection, dataSource.Name, threadNumber, ConnectionSlot.SecondQuery);
-
-                connectionManager.AddPerThreadAndDataSourceConnection(dataSource.Name, ConnectionSlot.FirstQuery, firstConnection);
                 connectionManager.AddPerThreadAndDataSourceConnection(dataSource.Name, ConnectionSlot.SecondQuery, secondConnection);
             }
         }

@@ -133,12 +133,12 @@ public class PowerBI2Initializer(ILogger logger) : AbstractDatasourceInitializer
             foreach (var p in processes)
             {
                 // Use the main window title to get the name of the .pbit items currently open.
-                sb.AppendFormat("'{0}', '", p.GetParent().MainWindowTitle);
+                sb.AppendFormat("'{0}', ", p.GetParent().MainWindowTitle);
             }
-            // Strips the trailing two characters of the last appended entry.
+            // Strips the trailing ", " of the last appended entry.
             sb = sb.Remove(sb.Length - 2, 2);
 
-            throw new Exception($"Did you open {name} file? No window with title {name} found.");
+            throw new Exception($"Did you open {name} file? No window with title {name} found. Open files: {sb}.");
         }
 
         // With PowerBI exe file we can locate the corresponding msmdsrv process, i.e the connection point to the data.

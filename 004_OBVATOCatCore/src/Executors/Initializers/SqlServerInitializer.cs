@@ -86,18 +86,17 @@ namespace OBVATO.Cat.Core.Executors.Initializers
 
         logger.Debug("Data source {dataSourceName}: - opening first prepared SQL server connection. Hash: {hash}.", dataSource.Name, connection1.GetHashCode());
         OpenConnection(connection1, dataSource.Name, threadNumber, ConnectionSlot.FirstQuery);
+        connectionManager.AddPerThreadAndDataSourceConnection(dataSource.Name, ConnectionSlot.FirstQuery, connection1);
 
         logger.Debug("Data source {dataSourceName}: - opening second prepared SQL server connection. Hash: {hash}.", dataSource.Name, connection2.GetHashCode());
         OpenConnection(connection2, dataSource.Name, threadNumber, ConnectionSlot.SecondQuery);
+        connectionManager.AddPerThreadAndDataSourceConnection(dataSource.Name, ConnectionSlot.SecondQuery, connection2);
 
         logger.Debug("Data source {dataSourceName}: - opening third prepared SQL server connection. Hash: {hash}.", dataSource.Name, connection3.GetHashCode());
         OpenConnection(connection3, dataSource.Name, threadNumber, ConnectionSlot.Output);
-
-        // All three are registered only after all open; since OpenConnection rethrows, a failed
-        // open leaves none of this source's slots set.
-        connectionManager.AddPerThreadAndDataSourceConnection(dataSource.Name, ConnectionSlot.FirstQuery, connection1);
-        connectionManager.AddPerThreadAndDataSourceConnection(dataSource.Name, ConnectionSlot.SecondQuery, connection2);
         connectionManager.AddPerThreadAndDataSourceConnection(dataSource.Name, ConnectionSlot.Output, connection3);
+        // Each is registered once open; since OpenConnection rethrows, a failed open leaves the
+        // earlier ones for the finalizer to close.
       }
     }
 

@@ -124,8 +124,8 @@ public static class ProjectValidator
                                                                      maxThreadsString +
                                                                      ". It must be a positive integer."));
         }
-        // TryParse sets maxThreads to 0 on failure, so non-numeric text also fails this check.
-        if (maxThreads < 1)
+        // Non-numeric text is reported once, above.
+        else if (maxThreads < 1)
         {
             problems.Add(new ProjectValidationResult(Severity.Error, "Invalid value for 'Threads': " +
                                                                      maxThreadsString +

@@ -166,7 +166,7 @@ public class SetsMatchBufferComparator
         // When a buffer grows past the error limit, rows are reported position by position: an
         // index filled on both sides counts as differing values, one side alone counts as missing.
         if ((buffer.First.Count >= _maximumErrorsLogged && buffer.First.Count > 1) || 
-            (buffer.Second.Count > _maximumErrorsLogged && buffer.Second.Count > 1))
+            (buffer.Second.Count >= _maximumErrorsLogged && buffer.Second.Count > 1))
         {
             for (int i = 0; i < Math.Max(buffer.First.Count, buffer.Second.Count); i++)
             {

@@ -51,7 +51,7 @@ namespace OBVATO.Cat.Core.Projects.Providers.Yaml
                         }
                         else
                         {
-                            parsingProblems.Add($"Item #{entryNumber} in {key} has unexpected type: {namedset.GetType().FullName}. Check the YAML syntax.");
+                            parsingProblems.Add($"Item #{entryNumber} in {key} has unexpected type: {namedset?.GetType().FullName}. Check the YAML syntax.");
                         }
                     }
                 }
