@@ -7,16 +7,16 @@ public class SelectParser
 	: ISelectParser
 {
 	/// <summary>
-	/// Comments are removed only after trimming and stripping trailing semicolons. SQL keeps the
-	/// untouched input.
+	/// Comments are removed before trimming and stripping trailing semicolons, so a semicolon
+	/// followed by a comment is stripped too. SQL keeps the untouched input.
 	/// </summary>
 	public ISelectStructure Parse(string sql)
 	{
 		string originalSQL = sql;
 		string wipSQL = sql;
 
-		wipSQL = sanitize(wipSQL);
 		wipSQL = removeComments(wipSQL);
+		wipSQL = sanitize(wipSQL);
 		var splitter = new Splitter(wipSQL);
 
 		return parse(originalSQL, splitter);
@@ -83,7 +83,7 @@ public class SelectParser
 
 		foreach (string condition in whereConditions)
 		{
-			string[] conditionParts = condition.Split('=').Select(s => s.Trim()).ToArray();
+			string[] conditionParts = condition.Split('=', 2).Select(s => s.Trim()).ToArray();
 			// Add throws on a duplicate column name. Single quotes are stripped from the value.
 			result.Where.Add(conditionParts[0].TrimStart('[').TrimEnd(']'),
 											 conditionParts[1].TrimStart('\'').TrimEnd('\''));

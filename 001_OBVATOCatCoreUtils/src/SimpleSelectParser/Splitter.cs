@@ -29,8 +29,8 @@ internal class Splitter
 	}
 
 	/// <summary>
-	/// Each loop keeps the last match, so the final SELECT, FROM or WHERE in the text wins. The
-	/// optional leading whitespace is skipped by searching inside the match.
+	/// Each loop keeps the last match, so the final SELECT, WHERE, or FROM before that WHERE, in the
+	/// text wins. The optional leading whitespace is skipped by searching inside the match.
 	/// </summary>
 	private void findPositions()
 	{
@@ -41,18 +41,19 @@ internal class Splitter
 			indexOfSelect = m.Index + m.Value.ToLower().IndexOf("select");
 		}
 
-		var regexFrom = new Regex(@"\s?FROM\s+", RegexOptions.IgnoreCase);
-
-		foreach (Match m in regexFrom.Matches(SQL))
-		{
-			indexOfFrom = m.Index + m.Value.ToLower().IndexOf("from");
-		}
-
 		var regexWhere = new Regex(@"\s?WHERE\s+", RegexOptions.IgnoreCase);
 
 		foreach (Match m in regexWhere.Matches(SQL))
 		{
 			indexOfWhere = m.Index + m.Value.ToLower().IndexOf("where");
+		}
+
+		var regexFrom = new Regex(@"\s?FROM\s+", RegexOptions.IgnoreCase);
+
+		// WHERE is found first, so that a "from " inside a WHERE value is not taken for FROM.
+		foreach (Match m in regexFrom.Matches(SQL).Where(m => indexOfWhere is null || m.Index < indexOfWhere))
+		{
+			indexOfFrom = m.Index + m.Value.ToLower().IndexOf("from");
 		}
 	}
 
@@ -78,7 +79,7 @@ internal class Splitter
 				indexOfFrom.Value - (indexOfSelect.Value + "select".Length));
 		}
 
-		// Substring throws if WHERE comes before FROM, because the length would be negative.
+		// FROM lies before WHERE here, because findPositions skips FROM matches after WHERE.
 		if (indexOfFrom is not null && indexOfWhere is not null)
 		{
 			FromPart = SQL.Substring(indexOfFrom.Value + "from".Length,

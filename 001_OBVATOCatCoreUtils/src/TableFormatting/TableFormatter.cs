@@ -108,7 +108,7 @@ public class TableFormatter
 		if (table.Header is not null)
 		{
 			AddDataRow(table.Header);
-			AddDivider();
+			AddDivider('╧');
 		}
 
 		if (table.Rows.Any())
@@ -125,7 +125,7 @@ public class TableFormatter
 
 		if (table.Footer is not null)
 		{
-			AddDivider();
+			AddDivider('╤');
 			AddDataRow(table.Footer);
 		}
 
@@ -177,8 +177,9 @@ public class TableFormatter
 			}
 			else
 			{
-				// With no rows, the joints are drawn flat because AddEmptyRow spans all columns.
-				sb.Append(Statistics.RowCount > 0
+				// With no rows and no footer, the joints are drawn flat because AddEmptyRow spans
+				// all columns.
+				sb.Append(Statistics.RowCount > 0 || table.Footer is not null
 										? '┴'
 										: '─');
 			}
@@ -224,7 +225,7 @@ public class TableFormatter
 		sb.AppendLine();
 	}
 
-	private void AddDivider()
+	private void AddDivider(char jointWithoutRows)
 	{
 		sb.Append('╞');
 
@@ -239,10 +240,11 @@ public class TableFormatter
 			}
 			else
 			{
-				// With no rows, '╧' closes the column separators above the single empty row.
+				// With no rows, the header's divider closes the column separators above the single
+				// empty row ('╧') and the footer's divider opens them again ('╤').
 				sb.Append(Statistics.RowCount > 0
 									 ? '╪'
-									 : '╧');
+									 : jointWithoutRows);
 			}
 		}
 	}

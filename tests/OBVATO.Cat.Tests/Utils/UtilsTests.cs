@@ -31,6 +31,17 @@ public class UtilsTests
     }
 
     [Fact]
+    public void SelectParserSkipsSemicolonBeforeCommentAndFromInsideValue()
+    {
+        var parser = new SelectParser();
+
+        Assert.Equal("f.csv", parser.Parse("SELECT a FROM f.csv; -- all rows").From);
+        var result = parser.Parse("SELECT a FROM f.csv WHERE a = 'x from y'");
+        Assert.Equal("f.csv", result.From);
+        Assert.Equal("x from y", result.Where["a"]);
+    }
+
+    [Fact]
     public void SelectParserRefusesStatementWithoutSelect()
     {
         Assert.Throws<SelectKeywordMissingException>(() => new SelectParser().Parse("a, b FROM f.csv"));
