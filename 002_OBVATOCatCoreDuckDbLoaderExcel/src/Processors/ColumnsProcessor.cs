@@ -9,7 +9,7 @@ namespace OBVATO.Cat.Core.DuckDbLoaderExcel.Processors
 {
     /// <summary>
     /// Builds the column list for the current sheet and, once the sheet is loaded, converts VARCHAR
-    /// columns to BOOLEAN, DATE or DOUBLE.
+    /// columns to BOOLEAN, DATE, TIME, TIMESTAMP or DOUBLE.
     /// </summary>
     public class ColumnsProcessor
     {
@@ -25,12 +25,12 @@ namespace OBVATO.Cat.Core.DuckDbLoaderExcel.Processors
         private static readonly Dictionary<ExcelFormattingType, uint[]> formatDictionary = new()
         {
             { ExcelFormattingType.General, [0] },
-            { ExcelFormattingType.Number, [1, 2, 3, 4] },
+            { ExcelFormattingType.Number, [1, 2, 3, 4, 37, 38, 39, 40] },
             { ExcelFormattingType.Currency, [5, 6, 7, 8] },
             { ExcelFormattingType.Accounting, [9, 10, 11, 12] },
             { ExcelFormattingType.Date, [14, 15, 16, 17, 30, 36, 50, 57] },
             { ExcelFormattingType.Time, [18, 19, 20, 21, 45, 46, 47] },
-            { ExcelFormattingType.DateTime, [22, 37, 38, 39] },
+            { ExcelFormattingType.DateTime, [22] },
             { ExcelFormattingType.Percentage, [9, 10] },
             { ExcelFormattingType.Fraction, [12, 13] },
             { ExcelFormattingType.Scientific, [48] },
@@ -179,10 +179,12 @@ CREATE TABLE {Utils.QuoteIdentifier(schemaName)}.{Utils.QuoteIdentifier(tableNam
                 else if (possibleDateTypes.Contains(numberFormat))
                 {
                     // Converts spreadsheet serial days to dates by adding serial minus 2 days to
-                    // 1900-01-01, so serial 45000 becomes 2023-03-15.
+                    // 1900-01-01, so serial 45000 becomes 2023-03-15; time and date-time columns
+                    // keep the fraction of the day as TIME or TIMESTAMP.
+                    var dateType = numberFormat == ExcelFormattingType.Time ? "TIME" : numberFormat == ExcelFormattingType.DateTime ? "TIMESTAMP" : "DATE";
                     var castDate = @$"ALTER TABLE {Utils.QuoteIdentifier(schemaName)}.{Utils.QuoteIdentifier(tableName)} 
-ALTER {Utils.QuoteIdentifier(column.NameDatabase)} TYPE DATE 
-USING CAST(TIMESTAMP '1900-01-01' + INTERVAL (CAST({Utils.QuoteIdentifier(column.NameDatabase)} AS DOUBLE) - 2) DAY AS DATE);";
+ALTER {Utils.QuoteIdentifier(column.NameDatabase)} TYPE {dateType} 
+USING CAST(TIMESTAMP '1900-01-01' + INTERVAL ((CAST({Utils.QuoteIdentifier(column.NameDatabase)} AS DOUBLE) - 2) * 86400) SECOND AS {dateType});";
                     {
                         if (TryCastAndFailSilently(castDate))
                         {
@@ -191,8 +193,11 @@ USING CAST(TIMESTAMP '1900-01-01' + INTERVAL (CAST({Utils.QuoteIdentifier(column
                     }
                 }
                 // Reached when the boolean and date attempts fail or do not apply; if DOUBLE also
-                // fails, the column stays VARCHAR.
-                TryTypeAndFailSilently(column.NameDatabase, "DOUBLE");
+                // fails, or the column is formatted as Text, the column stays VARCHAR.
+                if (numberFormat != ExcelFormattingType.Text)
+                {
+                    TryTypeAndFailSilently(column.NameDatabase, "DOUBLE");
+                }
             }
         }
 

@@ -38,7 +38,7 @@ namespace OBVATO.Cat.Core.DuckDbLoaderExcel.Processors
             using var transaction = Connection.BeginTransaction();
             try
             {
-                var command = new DuckDBCommand(commandText, Connection);
+                using var command = new DuckDBCommand(commandText, Connection);
                 ((DbCommand)command).Transaction = transaction;
                 ((DbCommand)command).ExecuteNonQuery();
                 transaction.Commit();
@@ -81,7 +81,7 @@ namespace OBVATO.Cat.Core.DuckDbLoaderExcel.Processors
             using var transaction = Connection.BeginTransaction();
             try
             {
-                var appender = Connection.CreateAppender(schemaName, tableName);
+                using var appender = Connection.CreateAppender(schemaName, tableName);
 
                 foreach (var row in batchData.Rows)
                 {
@@ -107,7 +107,7 @@ namespace OBVATO.Cat.Core.DuckDbLoaderExcel.Processors
                 }
 
                 // Disposing the appender flushes the appended rows, so it must happen before the
-                // commit.
+                // commit; after a failure, the using declaration disposes it.
                 appender.Dispose();
                 transaction.Commit();
             }

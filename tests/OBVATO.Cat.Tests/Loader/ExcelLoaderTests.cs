@@ -29,10 +29,10 @@ public class ExcelLoaderTests
         Assert.Equal("BOOLEAN", types["Active"]);
         Assert.Equal("DATE", types["Born"]);
         Assert.Equal("DOUBLE", types["Score"]);
-        var rows = Query(connection, "SELECT Name, Active, Born, Score FROM main.People ORDER BY Name");
+        var rows = Query(connection, "SELECT Name, Active, Born, Score, Taken, Clock, Amount, Code FROM main.People ORDER BY Name");
         Assert.Equal(2, rows.Count);
-        Assert.Equal(new object[] { "Ann", true, new DateOnly(2023, 3, 15), 1.5 }, rows[0]);
-        Assert.Equal(new object[] { "Bob", false, new DateOnly(2023, 3, 16), 2.0 }, rows[1]);
+        Assert.Equal(new object[] { "Ann", true, new DateOnly(2023, 3, 15), 1.5, new DateTime(2023, 3, 15, 12, 0, 0), new TimeOnly(18, 0), 1234.0, "007" }, rows[0]);
+        Assert.Equal(new object[] { "Bob", false, new DateOnly(2023, 3, 16), 2.0, new DateTime(2023, 3, 16, 8, 0, 0), new TimeOnly(8, 0), 5.0, "010" }, rows[1]);
         Assert.Empty(Query(connection, "SELECT * FROM information_schema.tables WHERE table_name = 'Empty'"));
     }
 
@@ -59,12 +59,12 @@ public class ExcelLoaderTests
         var styles = workbookPart.AddNewPart<WorkbookStylesPart>();
         styles.Stylesheet = new Stylesheet(
             new Fonts(new Font()), new Fills(new Fill()), new Borders(new Border()),
-            new CellFormats(new CellFormat(), new CellFormat { NumberFormatId = 14, ApplyNumberFormat = true }));
+            new CellFormats(new uint[] { 0, 14, 22, 20, 37, 49 }.Select(id => new CellFormat { NumberFormatId = id, ApplyNumberFormat = true })));
 
         AddSheet(workbookPart, 1, "People",
-            new Row(Text("A1", "Name"), Text("B1", "Active"), Text("C1", "Born"), Text("D1", "Score")),
-            new Row(Text("A2", "Ann"), Bool("B2", true), Date("C2", 45000), Number("D2", "1.5")),
-            new Row(Text("A3", "Bob"), Bool("B3", false), Date("C3", 45001), Number("D3", "2")));
+            new Row(Text("A1", "Name"), Text("B1", "Active"), Text("C1", "Born"), Text("D1", "Score"), Text("E1", "Taken"), Text("F1", "Clock"), Text("G1", "Amount"), Text("H1", "Code")),
+            new Row(Text("A2", "Ann"), Bool("B2", true), Date("C2", 45000), Number("D2", "1.5"), Number("E2", "45000.5", 2), Number("F2", "0.75", 3), Number("G2", "1234", 4), Text("H2", "007", 5)),
+            new Row(Text("A3", "Bob"), Bool("B3", false), Date("C3", 45001), Number("D3", "2"), Number("E3", "45001.333333333336", 2), Number("F3", "0.33333333333333331", 3), Number("G3", "5", 4), Text("H3", "010", 5)));
         AddSheet(workbookPart, 2, "Empty");
     }
 
@@ -75,8 +75,8 @@ public class ExcelLoaderTests
         workbookPart.Workbook.Sheets!.Append(new Sheet { Id = workbookPart.GetIdOfPart(sheetPart), SheetId = id, Name = name });
     }
 
-    private static Cell Text(string reference, string text) =>
-        new(new InlineString(new Text(text))) { CellReference = reference, DataType = CellValues.InlineString };
+    private static Cell Text(string reference, string text, uint style = 0) =>
+        new(new InlineString(new Text(text))) { CellReference = reference, DataType = CellValues.InlineString, StyleIndex = style };
 
     private static Cell Bool(string reference, bool value) =>
         new(new CellValue(value ? "1" : "0")) { CellReference = reference, DataType = CellValues.Boolean };
@@ -84,6 +84,6 @@ public class ExcelLoaderTests
     private static Cell Date(string reference, int serial) =>
         new(new CellValue(serial.ToString())) { CellReference = reference, StyleIndex = 1 };
 
-    private static Cell Number(string reference, string value) =>
-        new(new CellValue(value)) { CellReference = reference };
+    private static Cell Number(string reference, string value, uint style = 0) =>
+        new(new CellValue(value)) { CellReference = reference, StyleIndex = style };
 }
