@@ -39,6 +39,8 @@ public partial class OpenCommand
         ProgressBars.Start(ctx =>
         {
             progressContext = ctx;
+            // A reopened project draws new bars, not the previous display's.
+            actions.Clear();
 
             gateExitCode = OBVATO.Cat.Clients.CatCli.Program.OpenProject(projectPath, "None", true, ProcessProgressMessage, Options.Quiet, true);
         });
@@ -220,12 +222,11 @@ public partial class OpenCommand
         var consoleTask = actions.FirstOrDefault(ct => ct.Message == e.Message);
         if (consoleTask == null)
         {
-            // A new bar is created from the message's Total; its Done value is not applied until
-            // the next message with the same text.
+            // A new bar is created from the message's Total; its Done value is applied below.
             consoleTask = new ConsoleTask(progressContext.AddTask(e.Message, true, e.Total), e.Message);
             actions.Add(consoleTask);
         }
-        else
+
         {
             int total = e.Total;
             int done = e.Done;

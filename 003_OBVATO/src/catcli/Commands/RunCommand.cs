@@ -202,7 +202,8 @@ public class RunCommand
             consoleTask = new ConsoleTask(progressContext.AddTask(e.Message, true, e.Total), e.Message);
             actions.Add(consoleTask);
         }
-        else
+
+        // The first report of a message updates its new bar too.
         {
             int total = e.Total;
             int done = e.Done;

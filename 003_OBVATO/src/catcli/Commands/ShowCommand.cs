@@ -209,13 +209,12 @@ public class ShowCommand(ShowOptions options)
         // one bar.
         var existing = actions.FirstOrDefault(ct => ct.Message == e.Message);
 
-        // The first message for a text only creates the bar with its total; its Done value is not
-        // applied until the next message with the same text.
+        // The first message for a text creates the bar with its total; its Done value is applied
+        // below.
         if (existing == null)
         {
             existing = new(progressContext.AddTask(e.Message, true, e.Total), e.Message);
             actions.Add(existing);
-            return;
         }
 
         int total = e.Total;

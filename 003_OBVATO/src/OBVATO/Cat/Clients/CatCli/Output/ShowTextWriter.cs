@@ -151,10 +151,10 @@ public static class ShowTextWriter
                 {
                     lines.Add(pair.Key);
                     foreach (var part in pair.Value.Split('\n'))
-                        lines.Add("  " + part);
+                        lines.Add("  " + Clean(part.TrimEnd('\r')));
                 }
                 else
-                    lines.Add(pair.Key.PadRight(keyWidth) + Separator + pair.Value);
+                    lines.Add(pair.Key.PadRight(keyWidth) + Separator + Clean(pair.Value));
             }
             // Ending note: the template the generated test came from, cleaned
             // like every table cell.
