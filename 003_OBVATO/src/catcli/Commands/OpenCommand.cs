@@ -213,38 +213,6 @@ public partial class OpenCommand
 
     private void ProcessProgressMessage(object? sender, ProgressMessage e)
     {
-        // Progress messages are expected only while progress.Start is running.
-        if (progressContext is null)
-        {
-            throw new Exception("Progress context is not set.");
-        }
-
-        var consoleTask = actions.FirstOrDefault(ct => ct.Message == e.Message);
-        if (consoleTask == null)
-        {
-            // A new bar is created from the message's Total; its Done value is applied below.
-            consoleTask = new ConsoleTask(progressContext.AddTask(e.Message, true, e.Total), e.Message);
-            actions.Add(consoleTask);
-        }
-
-        {
-            int total = e.Total;
-            int done = e.Done;
-
-            // A 0/0 report is shown as 1/1, a completed bar, instead of a bar with a zero maximum.
-            if (total == 0 && done == 0)
-            {
-                total = 1;
-                done = 1;
-            }
-
-            consoleTask.ProgressTask.MaxValue = total;
-            consoleTask.ProgressTask.Value = done;
-
-            if (e.IsFinished)
-            {
-                consoleTask.ProgressTask.StopTask();
-            }
-        }
+        ProgressBars.Report(progressContext, actions, e);
     }
 }

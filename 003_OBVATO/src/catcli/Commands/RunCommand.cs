@@ -191,38 +191,7 @@ public class RunCommand
 
     private void ProcessProgressMessage(object? sender, ProgressMessage e)
     {
-        if (progressContext is null)
-        {
-            throw new Exception("Progress context is not set.");
-        }
-
-        var consoleTask = actions.FirstOrDefault(ct => ct.Message == e.Message);
-        if (consoleTask == null)
-        {
-            consoleTask = new ConsoleTask(progressContext.AddTask(e.Message, true, e.Total), e.Message);
-            actions.Add(consoleTask);
-        }
-
-        // The first report of a message updates its new bar too.
-        {
-            int total = e.Total;
-            int done = e.Done;
-
-            // A 0/0 report is shown as a full bar instead of one with a zero maximum.
-            if (total == 0 && done == 0)
-            {
-                total = 1;
-                done = 1;
-            }
-
-            consoleTask.ProgressTask.MaxValue = total;
-            consoleTask.ProgressTask.Value = done;
-
-            if (e.IsFinished)
-            {
-                consoleTask.ProgressTask.StopTask();
-            }
-        }
+        ProgressBars.Report(progressContext, actions, e);
     }
 
     private ProgressContext? progressContext;

@@ -200,41 +200,7 @@ public class ShowCommand(ShowOptions options)
     private readonly List<ConsoleTask> actions = [];
     private void ProcessProgressMessage(object? sender, OBVATO.Cat.Core.Events.Messages.ProgressMessage e)
     {
-        if (progressContext == null)
-        {
-            throw new Exception("Progress context is not set.");
-        }
-
-        // Tasks are matched by message text, so two progress streams with the same message share
-        // one bar.
-        var existing = actions.FirstOrDefault(ct => ct.Message == e.Message);
-
-        // The first message for a text creates the bar with its total; its Done value is applied
-        // below.
-        if (existing == null)
-        {
-            existing = new(progressContext.AddTask(e.Message, true, e.Total), e.Message);
-            actions.Add(existing);
-        }
-
-        int total = e.Total;
-        int done = e.Done;
-
-        // A message with nothing to count would leave a bar at zero of zero; one of one shows it
-        // as complete.
-        if (total == 0 && done == 0)
-        {
-            total = 1;
-            done = 1;
-        }
-
-        existing.ProgressTask.MaxValue = total;
-        existing.ProgressTask.Value = done;
-
-        if (e.IsFinished)
-        {
-            existing.ProgressTask.StopTask();
-        }
+        ProgressBars.Report(progressContext, actions, e);
     }
 }
 

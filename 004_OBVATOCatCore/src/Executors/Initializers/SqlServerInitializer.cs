@@ -84,6 +84,8 @@ namespace OBVATO.Cat.Core.Executors.Initializers
         var connection2 = new SqlConnection(connectionString + $";Application Name=CAT_thread_{threadNumber}_second_query");
         var connection3 = new SqlConnection(connectionString + $";Application Name=CAT_thread_{threadNumber}_output");
 
+        // Each is registered once open; since OpenConnection rethrows, a failed open leaves the
+        // earlier ones for the finalizer to close.
         logger.Debug("Data source {dataSourceName}: - opening first prepared SQL server connection. Hash: {hash}.", dataSource.Name, connection1.GetHashCode());
         OpenConnection(connection1, dataSource.Name, threadNumber, ConnectionSlot.FirstQuery);
         connectionManager.AddPerThreadAndDataSourceConnection(dataSource.Name, ConnectionSlot.FirstQuery, connection1);
@@ -95,8 +97,6 @@ namespace OBVATO.Cat.Core.Executors.Initializers
         logger.Debug("Data source {dataSourceName}: - opening third prepared SQL server connection. Hash: {hash}.", dataSource.Name, connection3.GetHashCode());
         OpenConnection(connection3, dataSource.Name, threadNumber, ConnectionSlot.Output);
         connectionManager.AddPerThreadAndDataSourceConnection(dataSource.Name, ConnectionSlot.Output, connection3);
-        // Each is registered once open; since OpenConnection rethrows, a failed open leaves the
-        // earlier ones for the finalizer to close.
       }
     }
 
