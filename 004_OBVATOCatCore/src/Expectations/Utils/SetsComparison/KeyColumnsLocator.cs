@@ -136,7 +136,8 @@ public class KeyColumnsLocator : IKeyColumnsLocator
 
                 if (int.TryParse(columnReference, out var ordinalPositionOrZero))
                 {
-                    // Ordinals are 1-based and checked against the first set's column count only.
+                    // Ordinals are 1-based and checked here against the first set's column count;
+                    // Locate then refuses a position beyond the second set's.
                     // "3" becomes position 2.
                     if (ordinalPositionOrZero < 1 || ordinalPositionOrZero > firstColumnNames.Length) throw new Exception(
                         $"The provided key ordinal position: '{columnReference}' is out of range. It should be between 1 and {firstColumnNames.Length}.");
