@@ -5,14 +5,14 @@ public static class ConsoleFormatter
 	/// <summary>
 	/// Restores the previous colours after writing. An exception from Write skips the restore.
 	/// </summary>
-	public static void WriteWithColors(this string content, ConsoleColor foreGroundColor,
+	public static void WriteWithColors(this string content, ConsoleColor foregroundColor,
 				ConsoleColor backgroundColor)
 	{
 		var toRestoreBg = Console.BackgroundColor;
 		var toRestoreFg = Console.ForegroundColor;
 
 		Console.BackgroundColor = backgroundColor;
-		Console.ForegroundColor = foreGroundColor;
+		Console.ForegroundColor = foregroundColor;
 		Console.Write(content);
 
 		Console.BackgroundColor = toRestoreBg;

@@ -12,14 +12,11 @@ public class SelectParser
 	/// </summary>
 	public ISelectStructure Parse(string sql)
 	{
-		string originalSQL = sql;
-		string wipSQL = sql;
-
-		wipSQL = removeComments(wipSQL);
+		string wipSQL = removeComments(sql);
 		wipSQL = sanitize(wipSQL);
 		var splitter = new Splitter(wipSQL);
 
-		return parse(originalSQL, splitter);
+		return parse(sql, splitter);
 	}
 
 	/// <summary>

@@ -6,7 +6,7 @@ namespace OBVATO.Cat.Core.Utils.TableFormatting;
 public interface ITableFormatter
 {
 	void SetHeader(params string[] header);
-	void SetFooter(string[] header);
+	void SetFooter(string[] footer);
 
 	void AddRow(IEnumerable<object> values);
 

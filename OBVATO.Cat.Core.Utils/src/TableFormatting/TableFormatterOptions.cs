@@ -30,7 +30,7 @@ public class TableFormatterOptions
 
 		if (emptyRowText is not null)
 		{
-			EmptyRowText = (string)emptyRowText;
+			EmptyRowText = emptyRowText;
 		}
 	}
 }
