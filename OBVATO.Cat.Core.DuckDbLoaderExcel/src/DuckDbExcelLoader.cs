@@ -23,7 +23,7 @@ namespace OBVATO.Cat.Core.DuckDbLoaderExcel
         public event EventHandler<SheetIsEmpty> SheetIsEmpty;
         public event EventHandler<BatchRead> BatchRead;
 
-        private DuckDbExcelLoaderSettings settings = new DuckDbExcelLoaderSettings();
+        private DuckDbExcelLoaderSettings settings;
 
         public DuckDbExcelLoader(string connectionString, DuckDbExcelLoaderSettings settings = null)
         {

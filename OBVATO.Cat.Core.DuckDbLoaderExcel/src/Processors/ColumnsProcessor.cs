@@ -47,11 +47,11 @@ namespace OBVATO.Cat.Core.DuckDbLoaderExcel.Processors
             this.duckDbExecutor = duckDbExecutor;
             eventAggregator.Subscribe<StartReadingSheet>(OnStartReadingSheet);
             eventAggregator.Subscribe<FirstRowRead>(OnFirstRowRead);
-            eventAggregator.Subscribe<ColumnFormatsRead>(OnColumnsFormatsRead);
+            eventAggregator.Subscribe<ColumnFormatsRead>(OnColumnFormatsRead);
             eventAggregator.Subscribe<FinishedReadingSheet>(OnFinishedReadingSheet);
         }
 
-        private void OnColumnsFormatsRead(ColumnFormatsRead read)
+        private void OnColumnFormatsRead(ColumnFormatsRead read)
         {
             columnFormats = read.StyleData;
         }
@@ -86,12 +86,11 @@ namespace OBVATO.Cat.Core.DuckDbLoaderExcel.Processors
                 fieldPosition++;
                 var nameFromLetter = $"Field{fieldPosition}";
                 var nameNormalized = settings.NormalizeColumnNames ? Utils.NormalizeName(nameFromLetter) : nameFromLetter;
-                var fieldNameDatabase = nameNormalized;
                 columns.Add(new ColumnInfo
                 {
                     NameOriginal = null,
                     NameNormalized = nameNormalized,
-                    NameDatabase = fieldNameDatabase,
+                    NameDatabase = nameNormalized,
                     OrdinalPosition = (short)(fieldPosition - 1),
                     DatabaseType = default
                 });
@@ -185,11 +184,9 @@ CREATE TABLE {Utils.QuoteIdentifier(schemaName)}.{Utils.QuoteIdentifier(tableNam
                     var castDate = @$"ALTER TABLE {Utils.QuoteIdentifier(schemaName)}.{Utils.QuoteIdentifier(tableName)} 
 ALTER {Utils.QuoteIdentifier(column.NameDatabase)} TYPE {dateType} 
 USING CAST(TIMESTAMP '1900-01-01' + INTERVAL ((CAST({Utils.QuoteIdentifier(column.NameDatabase)} AS DOUBLE) - 2) * 86400) SECOND AS {dateType});";
+                    if (TryCastAndFailSilently(castDate))
                     {
-                        if (TryCastAndFailSilently(castDate))
-                        {
-                            continue;
-                        }
+                        continue;
                     }
                 }
                 // Reached when the boolean and date attempts fail or do not apply; if DOUBLE also

@@ -2,7 +2,6 @@ using DuckDB.NET.Data;
 using OBVATO.Cat.Core.DuckDbLoaderExcel.DataStructures;
 using OBVATO.Cat.Core.DuckDbLoaderExcel.Events;
 using System.Data;
-using System.Data.Common;
 using ColumnInfo = OBVATO.Cat.Core.DuckDbLoaderExcel.DataStructures.ColumnInfo;
 
 namespace OBVATO.Cat.Core.DuckDbLoaderExcel.Processors
@@ -39,8 +38,8 @@ namespace OBVATO.Cat.Core.DuckDbLoaderExcel.Processors
             try
             {
                 using var command = new DuckDBCommand(commandText, Connection);
-                ((DbCommand)command).Transaction = transaction;
-                ((DbCommand)command).ExecuteNonQuery();
+                command.Transaction = transaction;
+                command.ExecuteNonQuery();
                 transaction.Commit();
                 return true;
             }

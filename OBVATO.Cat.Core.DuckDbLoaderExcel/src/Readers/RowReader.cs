@@ -33,7 +33,7 @@ public class RowReader
     // Cells without a reference take the next position after the previous cell, so "A1, (none),
     // D1" maps to columns 0, 1, 3.
     int autoColumnIndex  = 0;
-    var tempArray = new Dictionary<short, string>();
+    var valuesByColumn = new Dictionary<short, string>();
     foreach (Cell cell in cells)
     {
       int columnIndex;
@@ -57,22 +57,22 @@ public class RowReader
           var cellValue = GetCellValue(cell, _sharedStrings);
           // Add throws if two cells resolve to the same column, for example a referenced cell
           // followed by one that repeats its position.
-          tempArray.Add((short)columnIndex, cellValue);
+          valuesByColumn.Add((short)columnIndex, cellValue);
         }
       }
     }
     // Columns with no cell in the row stay null, which keeps gaps apart from empty strings.
-    string[] row2 = new string[numberOfColumns];
+    string[] rowValues = new string[numberOfColumns];
     for (int i = 0; i < numberOfColumns; i++)
     {
-      row2[i] = null;
+      rowValues[i] = null;
     }
-    foreach (var x in tempArray)
+    foreach (var entry in valuesByColumn)
     {
-      if (x.Key < numberOfColumns)
-        row2[x.Key] = x.Value;
+      if (entry.Key < numberOfColumns)
+        rowValues[entry.Key] = entry.Value;
     }
-    return (rowIndex, row2);
+    return (rowIndex, rowValues);
   }
 
   /// <summary>
@@ -98,7 +98,7 @@ public class RowReader
     int rowIndex = (int)(row.RowIndex?.Value ?? 0);
     IEnumerable<Cell> cells = row.Elements<Cell>();
     int autoColumnIndex = 0;
-    var tempArray = new Dictionary<short, string>();
+    var valuesByColumn = new Dictionary<short, string>();
     foreach (Cell cell in cells)
     {
       int columnIndex;
@@ -118,7 +118,7 @@ public class RowReader
         if (numberOfColumns == 0 || columnIndex < numberOfColumns)
         {
           var cellValue = GetCellValue(cell, _sharedStrings);
-          tempArray.Add((short)columnIndex, cellValue);
+          valuesByColumn.Add((short)columnIndex, cellValue);
 
           // Short-circuit: when StyleIndex is null the DataType check decides; when StyleIndex is
           // present, its HasValue decides on its own.
@@ -139,18 +139,18 @@ public class RowReader
       numberOfColumns = (short)autoColumnIndex;
     }
 
-    string[] row2= new string[numberOfColumns];
+    string[] rowValues = new string[numberOfColumns];
     for (int i = 0; i < numberOfColumns; i++)
     {
-        row2[i] = null;
+        rowValues[i] = null;
     }
-    foreach (var x in tempArray)
+    foreach (var entry in valuesByColumn)
     {
-      if (x.Key < numberOfColumns)
-        row2[x.Key] = x.Value;
+      if (entry.Key < numberOfColumns)
+        rowValues[entry.Key] = entry.Value;
     }
 
-    return (rowIndex, row2, formatList);
+    return (rowIndex, rowValues, formatList);
   }
 
   private static string GetCellValue(Cell cell, Dictionary<int, string> sharedStrings)

@@ -8,7 +8,7 @@ namespace OBVATO.Cat.Core.DuckDbLoaderExcel.Readers;
 
 public class WorkbookReader
 {
-  private DocumentFormat.OpenXml.Spreadsheet.SharedStringTable sharedStringTable;
+  private SharedStringTable sharedStringTable;
   private readonly EventAggregator _eventAggregator;
 
   public WorkbookReader(EventAggregator eventAggregator)
@@ -34,7 +34,7 @@ public class WorkbookReader
 
     Sheets? sheets = workbookPart.Workbook.GetFirstChild<Sheets>();
 
-    IEnumerable<Sheet> requestedSheets = Array.Empty<Sheet>();
+    IEnumerable<Sheet> requestedSheets;
     IEnumerable<Sheet> sheetElements = sheets!.Elements<Sheet>();
     // An empty list of names is treated like null, so every sheet is read.
     if (requestedSheetNames == null || !requestedSheetNames.Any())

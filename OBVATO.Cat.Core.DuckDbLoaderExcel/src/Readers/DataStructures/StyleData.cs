@@ -5,9 +5,9 @@ namespace OBVATO.Cat.Core.DuckDbLoaderExcel.Readers.DataStructures;
 /// </summary>
 public class StyleData
 {
-  public StyleData(short ordinalPostion, char? dataType, uint? styleIndex, int count)
+  public StyleData(short ordinalPosition, char? dataType, uint? styleIndex, int count)
   {
-    OrdinalPosition = ordinalPostion;
+    OrdinalPosition = ordinalPosition;
     DataType = dataType;
     StyleIndex = styleIndex;
     CountOfItems = count;
