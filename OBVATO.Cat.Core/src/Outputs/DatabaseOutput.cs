@@ -57,7 +57,7 @@ public abstract class DatabaseOutput : Output
     /// ignored, so "C_TestName" maps like "TestName". Calling this again adds the mappings a second
     /// time.
     /// </summary>
-    protected void GetMappings()
+    protected void AddMappings()
     {
         foreach (ColumnOrParameter columnOrParameter in initializer.ColumnsOrParameters)
         {
@@ -80,7 +80,7 @@ public abstract class DatabaseOutput : Output
     {
         // Column reading must be checked first; with no columns there is nothing to map.
         EnsureReadingColumnsSuccess();
-        GetMappings();
+        AddMappings();
     }
 
     private void EnsureReadingColumnsSuccess()

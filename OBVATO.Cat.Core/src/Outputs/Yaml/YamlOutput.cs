@@ -37,7 +37,7 @@ namespace OBVATO.Cat.Core.Outputs.Yaml
                 .WithNamingConvention(CamelCaseNamingConvention.Instance)
                 .Build();
 
-            return serializer.Serialize(summary).ToString();
+            return serializer.Serialize(summary);
         }
     }
 }

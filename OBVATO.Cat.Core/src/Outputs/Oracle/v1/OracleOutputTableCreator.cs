@@ -75,7 +75,7 @@ public class OracleOutputTableCreator(ILogger logger) : OutputTableCreator
         {
             logger.Information($"Table '{tableNameExtended}' for storing results of tests does not exist yet. CAT will attempt to create it.");
 
-            var createSpecification =
+            var createTableSql =
                 $"""
 
                             CREATE TABLE {tableNameExtended}
@@ -111,7 +111,7 @@ public class OracleOutputTableCreator(ILogger logger) : OutputTableCreator
                             )
                         """;
             using var command2 = oracleConnection.CreateCommand();
-            command2.CommandText = createSpecification;
+            command2.CommandText = createTableSql;
 
             command2.ExecuteNonQuery();
         }

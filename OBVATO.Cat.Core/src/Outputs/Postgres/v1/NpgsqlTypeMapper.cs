@@ -18,7 +18,7 @@ public static class NpgsqlTypeMapper
     {
         // Any name not listed yields NpgsqlDbType.Unknown rather than an exception, leaving type
         // inference to Npgsql.
-        NpgsqlDbType npgsqlDbType = postgresType.ToLower().Trim() switch
+        return postgresType.ToLower().Trim() switch
         {
             "boolean" => NpgsqlDbType.Boolean,
             "smallint" => NpgsqlDbType.Smallint,
@@ -66,6 +66,5 @@ public static class NpgsqlTypeMapper
             "(internal) char" => NpgsqlDbType.InternalChar,
             _ => NpgsqlDbType.Unknown
         };
-        return npgsqlDbType;
     }
 }

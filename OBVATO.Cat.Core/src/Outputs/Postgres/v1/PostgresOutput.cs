@@ -107,9 +107,9 @@ public class PostgresOutput : DatabaseOutput
     {
         var message =
             $"The data source '{DataSource.Name}' does not have defined connection string.";
-        var exception = "The data source does not have a defined connection string.";
+        var shortMessage = "The data source does not have a defined connection string.";
         var connection = new NpgsqlConnection(DataSource.ConnectionString ??
-                                              throw new CatException(message, exception));
+                                              throw new CatException(message, shortMessage));
         connection.Open();
         return connection;
     }

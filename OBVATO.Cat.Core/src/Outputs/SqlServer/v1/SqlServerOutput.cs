@@ -50,10 +50,10 @@ namespace OBVATO.Cat.Core.Outputs.SqlServer.v1
         {
             // Each name part is bracket-quoted, with "]" doubled, so that names with spaces or
             // brackets stay one identifier. A null part gives empty brackets.
-            string prefix = $"[{initializer.DatabaseObjectName.SchemaName?.Replace("]", "]]")}].[{initializer.DatabaseObjectName.ObjectName?.Replace("]", "]]")}]";
+            string qualifiedName = $"[{initializer.DatabaseObjectName.SchemaName?.Replace("]", "]]")}].[{initializer.DatabaseObjectName.ObjectName?.Replace("]", "]]")}]";
             if (initializer.DatabaseObjectName.CatalogName != null)
             {
-                prefix = $"[{initializer.DatabaseObjectName.CatalogName.Replace("]", "]]")}]." + prefix;
+                qualifiedName = $"[{initializer.DatabaseObjectName.CatalogName.Replace("]", "]]")}]." + qualifiedName;
             }
             for (int i = 0; i < numberOfThreads; i++)
             {
@@ -65,7 +65,7 @@ namespace OBVATO.Cat.Core.Outputs.SqlServer.v1
                     // must match the names the worker looks up.
                     command.CommandText = $"""
 
-                                                        INSERT INTO {prefix}
+                                                        INSERT INTO {qualifiedName}
                                                         (
                                                             {string.Join(",", DatabaseColumnMappings.Select(m => "[" + m.TargetColumnOrParameter.Name.Replace("]", "]]") + "]"))}
                                                         )
@@ -79,7 +79,7 @@ namespace OBVATO.Cat.Core.Outputs.SqlServer.v1
                 {
                     // For a procedure, the quoted name is the command text, and parameters bind by
                     // name rather than by position.
-                    command.CommandText = prefix;
+                    command.CommandText = qualifiedName;
                     command.CommandType = System.Data.CommandType.StoredProcedure;
                 }
                 else

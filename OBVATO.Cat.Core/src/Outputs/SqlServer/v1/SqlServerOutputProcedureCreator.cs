@@ -44,19 +44,19 @@ namespace OBVATO.Cat.Core.Outputs.SqlServer.v1;
                 connection.ChangeDatabase(databaseObjectName.CatalogName);
             }
 
-            var prefix = $"[{databaseObjectName.SchemaName.Replace("]", "]]")}].[{databaseObjectName.ObjectName.Replace("]", "]]")}]";
+            var qualifiedName = $"[{databaseObjectName.SchemaName.Replace("]", "]]")}].[{databaseObjectName.ObjectName.Replace("]", "]]")}]";
             
             using var cmd = connection.CreateCommand();
             // OBJECT_ID resolves the quoted two-part name in the current catalog, which is why the
             // catalog switch has to happen first.
             cmd.CommandText = """SELECT OBJECT_ID(@ObjectName) as ProcID""";
-            cmd.Parameters.AddWithValue("@ObjectName", prefix);
+            cmd.Parameters.AddWithValue("@ObjectName", qualifiedName);
 
             var procID = cmd.ExecuteScalar();
             // ExecuteScalar gives DBNull when OBJECT_ID finds nothing, and an id otherwise.
             if (procID != DBNull.Value)
             {
-                logger.Verbose($"Procedure '{prefix} for SqlServerOutput already exists.");
+                logger.Verbose($"Procedure '{qualifiedName} for SqlServerOutput already exists.");
                 if (previousCatalogName != null)
                 {
                     connection.ChangeDatabase(previousCatalogName);
@@ -64,7 +64,7 @@ namespace OBVATO.Cat.Core.Outputs.SqlServer.v1;
                 return;
             }
 
-            logger.Information($"Procedure '{prefix}' for storing results of tests does not exist yet. CAT will attempt to create it.");
+            logger.Information($"Procedure '{qualifiedName}' for storing results of tests does not exist yet. CAT will attempt to create it.");
 
             // The procedure always inserts into [dbo].[CatTestResult] in the current catalog,
             // whatever name the procedure itself has, so that table is ensured first.
@@ -81,7 +81,7 @@ namespace OBVATO.Cat.Core.Outputs.SqlServer.v1;
             // CREATE PROCEDURE has to be the only statement in its batch, so it is sent alone.
             // Parameter names match the table columns one to one.
             var sql = $"""
-                                    CREATE PROCEDURE {prefix}
+                                    CREATE PROCEDURE {qualifiedName}
                                     (
                                         @ExecutionGuid UNIQUEIDENTIFIER,
                                         @Project NVARCHAR(200),

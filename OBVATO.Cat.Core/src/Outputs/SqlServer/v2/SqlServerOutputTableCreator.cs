@@ -38,27 +38,27 @@ public class SqlServerOutputTableCreator : OutputTableCreator
                 connection.ChangeDatabase(databaseObjectName.CatalogName);
             }
 
-            var prefix = $"[{databaseObjectName.SchemaName.Replace("]", "]]")}].[{databaseObjectName.ObjectName.Replace("]", "]]")}]";
+            var qualifiedName = $"[{databaseObjectName.SchemaName.Replace("]", "]]")}].[{databaseObjectName.ObjectName.Replace("]", "]]")}]";
             
             using var cmd = connection.CreateCommand();
             cmd.CommandText = """SELECT OBJECT_ID(@ObjectName) as ObjectID;""";
-            cmd.Parameters.AddWithValue("@ObjectName", prefix);
+            cmd.Parameters.AddWithValue("@ObjectName", qualifiedName);
 
             var objectId = cmd.ExecuteScalar();
             // Any object with that name counts as existing, even one that is not a table, so no
             // create is attempted.
             if (objectId != DBNull.Value)
             {
-                logger.Verbose($"Table '{prefix} for SqlServerOutput already exists.");
+                logger.Verbose($"Table '{qualifiedName} for SqlServerOutput already exists.");
             }
             else
             {
-                logger.Information($"Table '{prefix}' for storing results of tests does not exist yet. CAT will attempt to create it.");
+                logger.Information($"Table '{qualifiedName}' for storing results of tests does not exist yet. CAT will attempt to create it.");
 
                 // Columns marked NOT NULL need a value on every insert, which means a mapping for
                 // each of them or a null insert fails.
                 var sql = $"""
-                                    CREATE TABLE {prefix}
+                                    CREATE TABLE {qualifiedName}
                                     (
                                         TestResultID INT IDENTITY PRIMARY KEY,
                                         ExecutionGuid UNIQUEIDENTIFIER NOT NULL,
