@@ -25,14 +25,14 @@ namespace OBVATO.Cat.Core.Providers.Exceptions
                 // misspelled key can be spotted by comparison.
                 return "The settings is missing an obligatory key." + Environment.NewLine +
                     "Allowed names for the key: " + AllowedNames.AllFormsAsString + ". " +
-                    Environment.NewLine + "Available names: " + AvailableNamesStrig + "." + Environment.NewLine;
+                    Environment.NewLine + "Available names: " + AvailableNamesString + "." + Environment.NewLine;
             }
         }
 
         public SynonymSet AllowedNames { get; }
         public IEnumerable<string> AvailableNames { get; }
 
-        public string AvailableNamesStrig
+        public string AvailableNamesString
         {
             get
             {

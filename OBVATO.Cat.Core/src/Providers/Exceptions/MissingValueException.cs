@@ -7,14 +7,14 @@ namespace OBVATO.Cat.Core.Providers.Exceptions
     /// </summary>
     public class MissingValueException : CatException
     {
-        string rc;
+        string key;
         public MissingValueException(string key)
         {
-            rc = key;
+            this.key = key;
         }
 
 
-        public string Key { get { return rc; } }
+        public string Key { get { return key; } }
 
         public override string Message
         {

@@ -22,8 +22,7 @@ namespace OBVATO.Cat.Core.Providers.ClickHouse.v1
 
 			settings.ConnectionString = Settings.GetRequiredValue<string>(CatSynonym.ConnectionString, resolve: true);
 
-            var timeout = Settings.GetOptionalValue(CatSynonym.Timeout, defaultValue: 0, resolve: true);	
-			settings.TimeoutInSeconds = timeout;
+			settings.TimeoutInSeconds = Settings.GetOptionalValue(CatSynonym.Timeout, defaultValue: 0, resolve: true);
             
 			return settings;
 		}

@@ -42,8 +42,7 @@ namespace OBVATO.Cat.Core.Providers.CsvOleDB.v1
             }
 
 
-            var timeout = Settings.GetOptionalValue(CatSynonym.Timeout, defaultValue: 0, resolve: true);
-            settings.TimeoutInSeconds = timeout;
+            settings.TimeoutInSeconds = Settings.GetOptionalValue(CatSynonym.Timeout, defaultValue: 0, resolve: true);
 
             return settings;
 		}

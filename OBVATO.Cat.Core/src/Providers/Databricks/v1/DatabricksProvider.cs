@@ -19,7 +19,7 @@ namespace OBVATO.Cat.Core.Providers.Databricks.v1
         private AdbcDataReader? dataReader = null;
         private AdbcCommand? command;
 
-        private long NumberOfRecordsRead = 0;
+        private long numberOfRecordsRead = 0;
 
         // Indexes of the columns whose DateTimeOffset values are passed on as DateTime.
         private List<int> dateTimeOffsetColumnIndexes = [];
@@ -78,14 +78,14 @@ namespace OBVATO.Cat.Core.Providers.Databricks.v1
             bool result = dataReader.Read();
             // The counter is increased before the result is checked, so the final call that finds
             // no row is counted as well.
-            NumberOfRecordsRead++;
-            if (NumberOfRecordsRead == 1)
+            numberOfRecordsRead++;
+            if (numberOfRecordsRead == 1)
             {
                 logger.Debug("{context} - started reading data, received first row.", Context);
             }
-            else if (NumberOfRecordsRead % 100000 == 0)
+            else if (numberOfRecordsRead % 100000 == 0)
             {
-                logger.Information("{context} - still reading data ({NumberOfRecordsRead} read already)", Context, NumberOfRecordsRead);
+                logger.Information("{context} - still reading data ({NumberOfRecordsRead} read already)", Context, numberOfRecordsRead);
             }
 
             if (result)

@@ -33,21 +33,17 @@ namespace OBVATO.Cat.Core.Providers.Excel.v1
         /// </summary>
         protected override ProviderSettings parse()
         {
-            var fileSynonims = CatSynonym.File;
-            string excelFilePath = Settings.GetRequiredValue<string>(fileSynonims, true);
+            string excelFilePath = Settings.GetRequiredValue<string>(CatSynonym.File, true);
 
-            var querySynonims = CatSynonym.Query;
-            string query = Settings.GetRequiredValue<string>(querySynonims, true);
+            string query = Settings.GetRequiredValue<string>(CatSynonym.Query, true);
 
             // This synonym set is built here with a single form, so the row must use exactly that
             // key name to override the default.
             SynonymSet skipStrikedThroughSynonymSet = new SynonymSet("Skip Striked Through");
             // When the key is absent, struck-through rows are skipped (true).
-            bool skipStrikedThough = Settings.GetOptionalValue(skipStrikedThroughSynonymSet, true, true);
+            bool skipStrikedThrough = Settings.GetOptionalValue(skipStrikedThroughSynonymSet, true, true);
 
-            var providerSettings = new ExcelProviderSettings(excelFilePath, query, skipStrikedThough);
-
-            return providerSettings;
+            return new ExcelProviderSettings(excelFilePath, query, skipStrikedThrough);
         }
     }
 }

@@ -13,11 +13,11 @@ namespace OBVATO.Cat.Core.Providers.ExcelOleDB.v1
         protected override ProviderSettings parse()
         {
             var parsed = new ExcelOleDBProviderSettings();
-            const bool SUPRESS_EXISTENCE_CHECK = true;
+            const bool resolveVariables = true;
 
             // A File value may carry driver options after a '|', e.g. "Path.xlsx|HDR=YES;"; only
             // the first segment is the path.
-            var file = Settings.GetRequiredValue<string>(CatSynonym.File, SUPRESS_EXISTENCE_CHECK);
+            var file = Settings.GetRequiredValue<string>(CatSynonym.File, resolveVariables);
             if (file.Contains('|'))
             {
                 var fileAndExtendedProperties = file.Split('|');
@@ -28,11 +28,11 @@ namespace OBVATO.Cat.Core.Providers.ExcelOleDB.v1
                 parsed.FilePath = file;
             }
 
-            parsed.Query = Settings.GetRequiredValue<string>(CatSynonym.Query, SUPRESS_EXISTENCE_CHECK);
+            parsed.Query = Settings.GetRequiredValue<string>(CatSynonym.Query, resolveVariables);
 
             // An explicit "Extended Properties" value wins; the part after the last '|' in File is
             // used only when it is missing or blank.
-            var extendedProperties = Settings.GetOptionalValue<string>(new SynonymSet(new string[] { "Extended Properties" }), resolve: SUPRESS_EXISTENCE_CHECK);
+            var extendedProperties = Settings.GetOptionalValue<string>(new SynonymSet(new string[] { "Extended Properties" }), resolve: resolveVariables);
             if (string.IsNullOrWhiteSpace(extendedProperties))
             {
                 // belongs to the file path e.g. File(Path.xlsx|EXCEL 12.0 XML;HDR=YES;IMEX=1;MAXSCANROWS=0;)
@@ -55,8 +55,7 @@ namespace OBVATO.Cat.Core.Providers.ExcelOleDB.v1
             }
 
             // When Timeout is absent this is the int default, so zero reaches TimeoutInSeconds.
-            var optionalTimeout = Settings.GetOptionalValue<int>(CatSynonym.Timeout, resolve: SUPRESS_EXISTENCE_CHECK);
-            parsed.TimeoutInSeconds = optionalTimeout;
+            parsed.TimeoutInSeconds = Settings.GetOptionalValue<int>(CatSynonym.Timeout, resolve: resolveVariables);
 
             return parsed;
         }
