@@ -29,18 +29,15 @@ namespace OBVATO.Cat.Core.Projects
 			if (project == null)
 				throw new Exception("No project is open");
 
-			var currentProject = project;
-
-
 			var outputs 
-				= currentProject
+				= project
 						.Outputs
 						.Where(o => !string.IsNullOrWhiteSpace( o.Database ));
 
 			foreach (var output in outputs)
 			{
 				var dataSource = 
-					currentProject
+					project
 						.DataSources
 						.FirstOrDefault(ds => NameMatching.Same(ds.Name.Trim(), output.Database?.Trim()));
 				

@@ -67,13 +67,13 @@ namespace OBVATO.Cat.Core.Projects
 		/// </summary>
 		public string GetSummary()
 		{
-			var oneLineProjectPath = Path.GetFileName(ProjectPathInfo?.ResolvedPath) ?? "";
+			var projectFileName = Path.GetFileName(ProjectPathInfo?.ResolvedPath) ?? "";
 			// The folder that holds the project file.
-			var oneLineProjectContainingFolder = Path.GetDirectoryName(ProjectPathInfo?.ResolvedPath) ?? "";
+			var projectFolder = Path.GetDirectoryName(ProjectPathInfo?.ResolvedPath) ?? "";
 
 			var sb = new System.Text.StringBuilder();
-			sb.AppendLine($"Open project: {oneLineProjectPath}" );
-			sb.AppendLine($"\tIn folder: {oneLineProjectContainingFolder}");
+			sb.AppendLine($"Open project: {projectFileName}" );
+			sb.AppendLine($"\tIn folder: {projectFolder}");
 			sb.AppendLine($"\tWorking directory: {ProjectPathInfo?.ResolvedDirectory}");
 
 			// datasources
@@ -82,9 +82,9 @@ namespace OBVATO.Cat.Core.Projects
 			sb.AppendLine($"\tLoaded {DataSources.Count} data sources from {totalDataSourceLists} lists ({dataSourceSchemaProviders}).");
 
 			// tests
-			var totalTests = TestLists.Count;
+			var totalTestLists = TestLists.Count;
 			var testSchemaProviders = string.Join(", ", TestLists.Select(l => l.ProviderNameAndVersion).Distinct());
-			sb.AppendLine($"\tLoaded {Tests.Count} tests from {totalTests} lists ({testSchemaProviders}).");
+			sb.AppendLine($"\tLoaded {Tests.Count} tests from {totalTestLists} lists ({testSchemaProviders}).");
 
 			// output definitions
 			var outputsReport = $"\tDefined outputs:";

@@ -16,7 +16,7 @@ public static class ProjectBuilder
     /// </summary>
     public static Project Build(ParsedProject parsedProject, string projectPath, IProjectPathResolver projectPathResolver)
     {
-        var dataSourceList = new List<DataSourceList>();
+        var dataSourceLists = new List<DataSourceList>();
         foreach (ParsedObjects.ListOfDataSources parsedDataSourceList in parsedProject.ListsOfDataSources)
         {
             var row = new Row("list of data sources");
@@ -29,7 +29,7 @@ public static class ProjectBuilder
             // their own factory methods.
             DataSourceList item = new DataSourceList(row, false);
 
-            dataSourceList.Add(item);
+            dataSourceLists.Add(item);
         }
 
         // If there is only the root data sources key (legacy mode), we need to create the list to pass it to the Project
@@ -39,10 +39,10 @@ public static class ProjectBuilder
             // styles gets both.
             var item = DataSourceList.GetImplicitDataSourceList(projectPath,
                 parsedProject.DataSources.DataSourcesKeyName);
-            dataSourceList.Add(item);
+            dataSourceLists.Add(item);
         }
 
-        var testList = new List<TestList>();
+        var testLists = new List<TestList>();
         foreach (ParsedObjects.ListOfTests parsedTestList in parsedProject.ListsOfTests)
         {
             var row = new Row("list of tests");
@@ -53,17 +53,17 @@ public static class ProjectBuilder
 
             var item = new TestList(row, false);
 
-            testList.Add(item);
+            testLists.Add(item);
         }
 
         // If there is only the root tests key (legacy mode), we need to create the list to pass it to the Project
         if (parsedProject.Tests.HasTestsKey)
         {
             var item = TestList.GetImplicitTestList(projectPath, parsedProject.Tests.TestsKeyName);
-            testList.Add(item);
+            testLists.Add(item);
         }
 
-        var queryList = new List<QueryList>();
+        var queryLists = new List<QueryList>();
         foreach (ParsedObjects.ListOfQueries parsedQueryList in parsedProject.ListsOfQueries)
         {
             var row = new Row("list of queries");
@@ -74,14 +74,14 @@ public static class ProjectBuilder
 
             var item = new QueryList(row, false);
 
-            queryList.Add(item);
+            queryLists.Add(item);
         }
 
         if (parsedProject.Queries.HasQueriesKey)
         {
             var item = QueryList.GetImplicitQueryList(projectPath, parsedProject.Queries.QueriesKeyName);
 
-            queryList.Add(item);
+            queryLists.Add(item);
         }
         
         List<OutputDefinition> outputs = new List<OutputDefinition>();
@@ -104,7 +104,7 @@ public static class ProjectBuilder
         ProjectPathInfo pathInfo = projectPathResolver.GetProjectPathInfo(projectPath);
         
         // Threads is passed as parsed and may be null.
-        Project project = new Project(dataSourceList, testList, queryList, outputs, parsedProject.RootScalarSettings.Threads, pathInfo);
+        Project project = new Project(dataSourceLists, testLists, queryLists, outputs, parsedProject.RootScalarSettings.Threads, pathInfo);
         return project;
     }
 }

@@ -35,7 +35,7 @@ public class ProjectPathResolver : IProjectPathResolver
 
             // Both of these are computed independently of the classification; the empty-path
             // branch later forces the folder flag on so the current directory gets searched.
-            var isEmptyFolder = Directory.Exists(providedPath);
+            var isDirectory = Directory.Exists(providedPath);
             var isFilePath = File.Exists(providedPath);
 
             // Classification order matters: an empty path wins first, then an existing file, then
@@ -56,34 +56,30 @@ public class ProjectPathResolver : IProjectPathResolver
 
             _logger.Debug("Provided project path type: {projectPathType}", projectPathType);
 
-            var pt = projectPathType ?? throw new Exception("Unknown path type.");
+            var pathType = projectPathType ?? throw new Exception("Unknown path type.");
             var resolvedPath = providedPath;
         
-            if (pt == ProvidedProjectPathType.Empty)
+            if (pathType == ProvidedProjectPathType.Empty)
             {
                 resolvedPath = Environment.CurrentDirectory;
-                isEmptyFolder = true;
+                isDirectory = true;
             }
         
             // After the empty case is handled, only an existing file or a directory can pass; a
             // path that is neither is rejected even if it was classified.
-            if (!(isFilePath || isEmptyFolder))
+            if (!(isFilePath || isDirectory))
             {
                 throw new Exception($"You provided wrong project file path: {providedPath}");
             }
 
-            if (isEmptyFolder)
+            if (isDirectory)
             {
                 resolvedPath = FindSingleFileFromDirectory(resolvedPath);
             }
 
             var projectFilePath = Path.GetFullPath(resolvedPath);
         
-            var projectIoDir = new FileInfo(projectFilePath).DirectoryName ?? throw new Exception();
-            // ResolvedPath receives the full file path, not a directory; ResolvedDirectory holds
-            // the folder containing that file.
-            var projectDir = projectFilePath;
-
+            var projectDirectory = new FileInfo(projectFilePath).DirectoryName ?? throw new Exception();
             // Mapping ".cat.yaml" to ".yaml" before stripping the extension drops both suffixes,
             // so "orders.cat.yaml" yields "orders" rather than "orders.cat".
             var projectFileNameNoExt =
@@ -93,9 +89,11 @@ public class ProjectPathResolver : IProjectPathResolver
             {
                 FileNameWithoutExtension = projectFileNameNoExt,
                 ProvidedPath = providedPath,
-                ProvidedProjectPathType = pt,
-                ResolvedDirectory = projectIoDir,
-                ResolvedPath = projectDir
+                ProvidedProjectPathType = pathType,
+                // ResolvedPath receives the full file path, not a directory; ResolvedDirectory holds
+                // the folder containing that file.
+                ResolvedDirectory = projectDirectory,
+                ResolvedPath = projectFilePath
             };
         }
         catch (Exception exc)

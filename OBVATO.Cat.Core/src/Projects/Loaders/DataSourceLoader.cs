@@ -101,7 +101,7 @@ namespace OBVATO.Cat.Core.Projects.Loaders
 
                         // A row with no value under Name or DataSourceName throws here. That
                         // failure is wrapped below and fails the whole list.
-                        string name = (provider.GetCurrentRow() ?? throw new CatException())
+                        (provider.GetCurrentRow() ?? throw new CatException())
                             .GetRequiredValue<string>(new SynonymSet(Synonyms.Name, Synonyms.DataSourceName), true);
 
                         DataSourceDefinition dataSource = new(provider.GetCurrentRow(), dataSourceList.DataSourceListID);

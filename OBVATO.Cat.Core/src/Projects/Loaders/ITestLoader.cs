@@ -8,5 +8,5 @@ public interface ITestLoader
     /// Returns the concrete tests and, through the out parameter, the templates that GenerateTests
     /// expands.
     /// </summary>
-    IEnumerable<TestDefinition> Load(IEnumerable<TestList> testSources, out IEnumerable<TestDefinition> testTemplates);
+    IEnumerable<TestDefinition> Load(IEnumerable<TestList> testLists, out IEnumerable<TestDefinition> testTemplates);
 }

@@ -102,7 +102,7 @@ namespace OBVATO.Cat.Core.Projects.Loaders
 
                         // A row with no value under the Name or DataSourceName synonyms throws
                         // here, which fails the whole list.
-                        string name = (provider.GetCurrentRow() ?? throw new CatException())
+                        (provider.GetCurrentRow() ?? throw new CatException())
                             .GetRequiredValue<string>(new SynonymSet(Synonyms.Name, Synonyms.DataSourceName), true);
 
                         QueryDefinition query = new(provider.GetCurrentRow(), queryList.QueryListID);

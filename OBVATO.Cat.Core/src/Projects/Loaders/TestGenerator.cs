@@ -78,23 +78,23 @@ public class TestGenerator : ITestGenerator
                                 // applied, so a column named like an environment variable is never
                                 // substituted. Example: with a column Region holding "EU",
                                 // "%Region%_orders" becomes "EU_orders".
-                                string result1 = Environment.ExpandEnvironmentVariables(stringValue);
+                                string substitutedValue = Environment.ExpandEnvironmentVariables(stringValue);
                                 foreach (DataColumn column in row.Table.Columns)
                                 {
-                                    object? r = row[column.ColumnName];
+                                    object? columnValue = row[column.ColumnName];
                                     // DBNull and null column values become an empty string rather
                                     // than the text of DBNull.
-                                    if (r == DBNull.Value)
-                                        r = "";
+                                    if (columnValue == DBNull.Value)
+                                        columnValue = "";
                                     else
-                                        r = r?.ToString() ?? "";
-                                    result1 = result1.Replace(
-                                        "%" + column.ColumnName + "%", $"{r}");
+                                        columnValue = columnValue?.ToString() ?? "";
+                                    substitutedValue = substitutedValue.Replace(
+                                        "%" + column.ColumnName + "%", $"{columnValue}");
                                 }
 
                                 // The value is replaced only when substitution changed the text.
-                                if (result1 != value?.ToString())
-                                    value = result1;
+                                if (substitutedValue != value?.ToString())
+                                    value = substitutedValue;
                             }
                         }
 

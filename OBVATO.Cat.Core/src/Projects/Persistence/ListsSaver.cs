@@ -68,9 +68,9 @@ public class ListsSaver : IListsSaver
         }
     }
 
-    private IEnumerable<ListToWrite> ListItemsToWrite(IEnumerable<IProjectList> projectList)
+    private IEnumerable<ListToWrite> ListItemsToWrite(IEnumerable<IProjectList> projectLists)
     {
-        foreach (var list in projectList)
+        foreach (var list in projectLists)
         {
             WritableFormat writableFormat;
             // The format comes from a substring match on the provider name; "csv" is checked

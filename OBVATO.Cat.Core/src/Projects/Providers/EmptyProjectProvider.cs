@@ -19,12 +19,12 @@ internal class EmptyProjectProvider : IProjectProvider
     {
         /* Various bunch of Data, tests and query lists */
         string filePath = parameter as string ?? "";
-        var dataSourceList1 = DataSourceList.GetImplicitDataSourceList(filePath, "Data Sources");
-        var testList1 = TestList.GetImplicitTestList(filePath, "Tests");
-        var queryList1 = QueryList.GetImplicitQueryList(filePath, "Queries");
+        var dataSourceList = DataSourceList.GetImplicitDataSourceList(filePath, "Data Sources");
+        var testList = TestList.GetImplicitTestList(filePath, "Tests");
+        var queryList = QueryList.GetImplicitQueryList(filePath, "Queries");
 
-        Project project = new Project(new List<DataSourceList>() { dataSourceList1},
-            new List<TestList>() { testList1 }, new List<QueryList>() { queryList1 }, new List<OutputDefinition>(), "1", null);
+        Project project = new Project(new List<DataSourceList>() { dataSourceList},
+            new List<TestList>() { testList }, new List<QueryList>() { queryList }, new List<OutputDefinition>(), "1", null);
 
         //Add project path (it helps to find source code or download data if needed)
         if (parameter != null)

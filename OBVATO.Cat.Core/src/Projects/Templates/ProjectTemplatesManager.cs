@@ -54,7 +54,7 @@ public class ProjectTemplatesManager : IProjectTemplatesManager
         try
         {
             logger.Debug("Initializing the project templates manager.");
-            FindTempaltesDirectories();
+            FindTemplatesDirectories();
 
             // With no bundled directory found, the config templates are left as they are.
             if (!string.IsNullOrEmpty(DirectoryWithTemplatesPackedWithCat))
@@ -68,13 +68,12 @@ public class ProjectTemplatesManager : IProjectTemplatesManager
         }
     }
 
-    private void FindTempaltesDirectories()
+    private void FindTemplatesDirectories()
     {
         logger.Debug("Determining directories with CAT project templates.");
 
         //Templates that are packed with CAT 
-        string packedTemplatesDirectory = bundledTemplatesLocator.GetBundledTemplatesDirectory();
-        DirectoryWithTemplatesPackedWithCat = packedTemplatesDirectory;
+        DirectoryWithTemplatesPackedWithCat = bundledTemplatesLocator.GetBundledTemplatesDirectory();
 
         //Templates in the user's directory 
         string catConfigDirectory = defaultsProvider.CatConfigDirectory;
@@ -137,13 +136,13 @@ public class ProjectTemplatesManager : IProjectTemplatesManager
         logger?.Debug("Searching for project templates in this directory: " + directoryPath);
 
         List<ProjectTemplate> projectTemplates = new List<ProjectTemplate>();
-        var json_files = Directory.GetFiles(directoryPath, "*.json", SearchOption.TopDirectoryOnly);
+        var jsonFiles = Directory.GetFiles(directoryPath, "*.json", SearchOption.TopDirectoryOnly);
         JsonSerializerOptions deserializationOptions = new JsonSerializerOptions
         {
             PropertyNamingPolicy = JsonNamingPolicy.CamelCase
         };
 
-        foreach (string jsonFilePath in json_files)
+        foreach (string jsonFilePath in jsonFiles)
         {
             if (Path.GetFileNameWithoutExtension(jsonFilePath) == "project-templates")
             {

@@ -66,46 +66,46 @@ public static class ProjectValidator
             }
         }
 
-        int testsCount = 0;
+        int testListsIndex = 0;
         foreach (var listOfTests in parsedProject.ListsOfTests)
         {
-            testsCount++;
+            testListsIndex++;
             if (string.IsNullOrWhiteSpace(listOfTests.Provider))
             {
                 problems.Add(new ProjectValidationResult(Severity.Error,
-                    $"Get List of Tests from # {testsCount}: 'Provider' is missing. It is an obligatory property."));
+                    $"Get List of Tests from # {testListsIndex}: 'Provider' is missing. It is an obligatory property."));
             }
             if (string.IsNullOrWhiteSpace(listOfTests.ConnectionString))
             {
                 problems.Add(new ProjectValidationResult(Severity.Error,
-                    $"Get List of Tests from # {testsCount}: 'Connection String' is missing. It is an obligatory property."));
+                    $"Get List of Tests from # {testListsIndex}: 'Connection String' is missing. It is an obligatory property."));
             }
             if (string.IsNullOrWhiteSpace(listOfTests.Query))
             {
                 problems.Add(new ProjectValidationResult(Severity.Error,
-                    $"Get List of Tests from # {testsCount}: 'Query' is missing. It is an obligatory property."));
+                    $"Get List of Tests from # {testListsIndex}: 'Query' is missing. It is an obligatory property."));
             }
         }
 
         // Query lists are optional; only the ones present are checked.
-        int queriesCount = 0;
+        int queryListsIndex = 0;
         foreach (var listOfQueries in parsedProject.ListsOfQueries)
         {
-            queriesCount++;
+            queryListsIndex++;
             if (string.IsNullOrWhiteSpace(listOfQueries.Provider))
             {
                 problems.Add(new ProjectValidationResult(Severity.Error,
-                    $"Get List of Queries from # {queriesCount}: 'Provider' is missing. It is an obligatory property."));
+                    $"Get List of Queries from # {queryListsIndex}: 'Provider' is missing. It is an obligatory property."));
             }
             if (string.IsNullOrWhiteSpace(listOfQueries.ConnectionString))
             {
                 problems.Add(new ProjectValidationResult(Severity.Error,
-                    $"Get List of Queries from # {queriesCount}: 'Connection String' is missing. It is an obligatory property."));
+                    $"Get List of Queries from # {queryListsIndex}: 'Connection String' is missing. It is an obligatory property."));
             }
             if (string.IsNullOrWhiteSpace(listOfQueries.Query))
             {
                 problems.Add(new ProjectValidationResult(Severity.Error,
-                    $"Get List of Queries from # {queriesCount}: 'Query' is missing. It is an obligatory property."));
+                    $"Get List of Queries from # {queryListsIndex}: 'Query' is missing. It is an obligatory property."));
             }
         }
         

@@ -6,7 +6,7 @@ namespace OBVATO.Cat.Core.Projects.DataSet.Names
     public static class NamedSetsDefinitionColumns
     {
         public static string Name => "Name";
-        public static string PrDataSourcevider => "DataSource";
-        public static string Query => "ConnectioQuerynString";
+        public static string DataSource => "DataSource";
+        public static string Query => "Query";
     }
 }

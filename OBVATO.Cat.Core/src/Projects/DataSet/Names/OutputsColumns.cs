@@ -10,6 +10,6 @@ namespace OBVATO.Cat.Core.Projects.DataSet.Names
         public static string File => "File";
         public static string Database => "Database";
         public static string Table => "Table";
-        public static string FormStoredProcedureat => "StoredProcedure";
+        public static string StoredProcedure => "StoredProcedure";
     }
 }

@@ -59,12 +59,12 @@ public class GetListOfDataSourcesFromParser : Parser
                             settings.Add(setting.Key?.ToString() ?? "", setting.Value);
                         }
 
-                        var tableList = new ListOfDataSources(name, provider, connectionString, query)
+                        var listOfDataSources = new ListOfDataSources(name, provider, connectionString, query)
                         {
                             Settings = settings
                         };
 
-                        listsOfDataSources.Add(tableList);
+                        listsOfDataSources.Add(listOfDataSources);
                     }
                     else
                     {

@@ -35,23 +35,23 @@ namespace OBVATO.Cat.Core.Projects.Providers.Yaml
                 var namedSetsList = projectYaml[key];
                 if (namedSetsList is IList<Object> namedSetsListAsList)
                 {
-                    foreach (Object namedset in namedSetsListAsList)
+                    foreach (Object item in namedSetsListAsList)
                     {
                         entryNumber++;
                         // Only mapping entries are accepted. Scalars or nested lists are reported
                         // and skipped.
-                        if (namedset is IDictionary<Object, Object> namedSet)
+                        if (item is IDictionary<Object, Object> namedSetDictionary)
                         {
                             var logMessagePrefix = $"Parsing entry #{entryNumber} in '{key}'";
-                            string name = GetStringFromKeyIfExists(new SynonymSet("Name"), namedSet, typeof(string), parsingProblems, logMessagePrefix);
-                            string dataSourceName = GetStringFromKeyIfExists(new SynonymSet("Data Source Name", "Data Source"), namedSet, typeof(string), parsingProblems, logMessagePrefix);
-                            string query = GetStringFromKeyIfExists(CatSynonym.Query, namedSet, typeof(string), parsingProblems, logMessagePrefix);
+                            string name = GetStringFromKeyIfExists(new SynonymSet("Name"), namedSetDictionary, typeof(string), parsingProblems, logMessagePrefix);
+                            string dataSourceName = GetStringFromKeyIfExists(new SynonymSet("Data Source Name", "Data Source"), namedSetDictionary, typeof(string), parsingProblems, logMessagePrefix);
+                            string query = GetStringFromKeyIfExists(CatSynonym.Query, namedSetDictionary, typeof(string), parsingProblems, logMessagePrefix);
                             // The entry is added even when problems were recorded for its fields.
                             namedSets.Add(new ParsedObjects.NamedSet(name, dataSourceName, query));
                         }
                         else
                         {
-                            parsingProblems.Add($"Item #{entryNumber} in {key} has unexpected type: {namedset?.GetType().FullName}. Check the YAML syntax.");
+                            parsingProblems.Add($"Item #{entryNumber} in {key} has unexpected type: {item?.GetType().FullName}. Check the YAML syntax.");
                         }
                     }
                 }

@@ -26,7 +26,7 @@ public abstract class Parser
     public ReadOnlyCollection<string> ParsingProblems => parsingProblems.AsReadOnly();
 
     //Protected/internal helper methods
-    public static string? GetKeyIfExists(SynonymSet synnonymSet, IDictionary<string, object> yaml)
+    public static string? GetKeyIfExists(SynonymSet synonymSet, IDictionary<string, object> yaml)
     {
         ArgumentNullException.ThrowIfNull(yaml);
 
@@ -34,7 +34,7 @@ public abstract class Parser
         {
             // Returns the first root key, in dictionary order, that the synonym set accepts; later
             // matching keys are ignored.
-            if (synnonymSet.Contains(key.ToString()))
+            if (synonymSet.Contains(key.ToString()))
             {
                 return key.ToString();
             }
@@ -56,15 +56,15 @@ public abstract class Parser
         if (actualKey != null)
         {
             valueString = dictionary[actualKey]?.ToString();
-            Type? actualValue = dictionary[actualKey]?.GetType();
+            Type? actualType = dictionary[actualKey]?.GetType();
             // The type must match exactly, so a YAML value that deserializes to a non-string type
             // is rejected and returns null rather than its text; a null value has no type and is
             // rejected too.
-            if (actualValue != expectedType)
+            if (actualType != expectedType)
             {
                 valueString = null;
                 parsingProblems.Add(
-                    $"{context}: The key '{actualKey}' has unexpected type: '{actualValue?.Name}'. Expected '{expectedType.Name}'. Check the YAML syntax.");
+                    $"{context}: The key '{actualKey}' has unexpected type: '{actualType?.Name}'. Expected '{expectedType.Name}'. Check the YAML syntax.");
             }
         }
 

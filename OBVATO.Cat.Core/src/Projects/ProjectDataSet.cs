@@ -25,7 +25,7 @@ public class ProjectDataSet : System.Data.DataSet
 
         NamedSetsDefinition = AddTable("NamedSetsDefinition",
             (NamedSetsDefinitionColumns.Name, typeof(string)),
-            (NamedSetsDefinitionColumns.PrDataSourcevider, typeof(string)),
+            (NamedSetsDefinitionColumns.DataSource, typeof(string)),
             (NamedSetsDefinitionColumns.Query, typeof(string)));
 
         DataSources = AddTable("DataSources",
@@ -70,7 +70,7 @@ public class ProjectDataSet : System.Data.DataSet
             (OutputsColumns.File, typeof(string)),
             (OutputsColumns.Database, typeof(string)),
             (OutputsColumns.Table, typeof(string)),
-            (OutputsColumns.FormStoredProcedureat, typeof(string)));
+            (OutputsColumns.StoredProcedure, typeof(string)));
 
         Settings = AddTable("Settings",
             (SettingsColumns.Key, typeof(string)),
