@@ -24,7 +24,7 @@ namespace OBVATO.Cat.Core.Expectations
                 .AsSelf();
 
             builder.RegisterType<SetIsEmptyEvaluator>().AsSelf();
-            builder.RegisterType<SetIsEmptyMesssageFormatter>().AsSelf();
+            builder.RegisterType<SetIsEmptyMessageFormatter>().AsSelf();
         }
     }
 }

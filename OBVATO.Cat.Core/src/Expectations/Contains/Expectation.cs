@@ -50,15 +50,15 @@ public class Expectation(ExpectationSettings testSettings,
                 TrySortProviders(ref leftSubsetProvider, ref rightSubsetProvider, SetIncludesSettings.Key, keyColumnsLocator, new KeyComparator(KeyComparisonMode.Lenient));
             }
 
-            var c = new SetsComparator(setsSchemaComparator, logger, keyColumnsLocator, keyComparator);
+            var setsComparator = new SetsComparator(setsSchemaComparator, logger, keyColumnsLocator, keyComparator);
 
-            var result = c.CompareSets(firstProvider: leftSubsetProvider,
+            var result = setsComparator.CompareSets(firstProvider: leftSubsetProvider,
                                        secondProvider: rightSubsetProvider,
                                        valueComparatorSettings: SetIncludesSettings.ValueComparatorSettings,
                                        maximumErrorsLogged: SetIncludesSettings.MaximumErrorsLogged,
                                        maximumSampleColumnLength: SetIncludesSettings.MaximumSampleColumnLength,
                                        keyColumnName: SetIncludesSettings.Key,
-                                       superSetQuerySide: SetIncludesSettings.SupperSetQuerySide);
+                                       superSetQuerySide: SetIncludesSettings.SuperSetQuerySide);
 
             Message = result.Message;
             

@@ -22,20 +22,20 @@ public class Parser(Row settings, IEnumerable<DataSourceDefinition> dataSources,
 
         var settings = base.ParseProtected();
 
-        var supperSetQuerySide = QuerySide.First; // Default.
+        var superSetQuerySide = QuerySide.First; // Default.
         
-        var supperSetArgumentQuerySideSynonyms = new SynonymSet("Second Contains First");
+        var superSetArgumentQuerySideSynonyms = new SynonymSet("Second Contains First");
 
         // The expectation text chooses the direction: "Second Contains First" makes the second
         // query the superset; anything else keeps the first.
         var expectation = Settings.GetRequiredValue<string>(new SynonymSet(nameof(CatSynonym.Expectation)));
 
-        if (supperSetArgumentQuerySideSynonyms.Contains(expectation))
+        if (superSetArgumentQuerySideSynonyms.Contains(expectation))
         {
-            supperSetQuerySide = QuerySide.Second;
+            superSetQuerySide = QuerySide.Second;
         }
 
-        logger.Debug("The superset query side is: {side}", supperSetQuerySide.ToString());
+        logger.Debug("The superset query side is: {side}", superSetQuerySide.ToString());
 
         return new Settings()
         {
@@ -49,7 +49,7 @@ public class Parser(Row settings, IEnumerable<DataSourceDefinition> dataSources,
 
             ValueComparatorSettings = settings.ValueComparatorSettings,
 
-            SupperSetQuerySide = supperSetQuerySide,
+            SuperSetQuerySide = superSetQuerySide,
 
             Key = settings.Key,
 

@@ -9,7 +9,7 @@ namespace OBVATO.Cat.Core.Expectations.Contains;
 /// </summary>
 public class Settings : SetComparisonSettings
 {    
-    public required QuerySide SupperSetQuerySide
+    public required QuerySide SuperSetQuerySide
     {
         get;
         set;

@@ -18,12 +18,12 @@ public class Expectation(ExpectationSettings testSettings,
                          string context,
                          ILogger logger,
                          SetIsEmptyEvaluator setIsEmptyEvaluator,
-                         SetIsEmptyMesssageFormatter messsageFormatter,
+                         SetIsEmptyMessageFormatter messageFormatter,
                          IConnectionManager? connectionManager = null)
     : Expectations.Expectation(testSettings, providerFactory, context, logger, connectionManager)
 {
     SetIsEmptyEvaluator setIsEmptyEvaluator = setIsEmptyEvaluator;
-    SetIsEmptyMesssageFormatter messsageFormatter = messsageFormatter;
+    SetIsEmptyMessageFormatter messageFormatter = messageFormatter;
 
     Settings SetIsEmptySettings => ExpectationSettings as Settings ?? throw new Exception();
 
@@ -31,25 +31,25 @@ public class Expectation(ExpectationSettings testSettings,
     {
         // The provider receives the data source settings plus the query and timeout as one row of
         // settings.
-        Row r = new(Context);
+        Row row = new(Context);
         
         foreach (var kvp in SetIsEmptySettings.DataSource.Settings)
         {
-            r.Add(kvp.Key, kvp.Value);
+            row.Add(kvp.Key, kvp.Value);
         }
 
-        r.Add("Query", SetIsEmptySettings.Query);
-        r.Add("Timeout", SetIsEmptySettings.TimeoutInSeconds);
+        row.Add("Query", SetIsEmptySettings.Query);
+        row.Add("Timeout", SetIsEmptySettings.TimeoutInSeconds);
         
-        var p = ProviderFactory.GetProvider(SetIsEmptySettings.DataSource.ProviderTypeAndVersion,
+        var provider = ProviderFactory.GetProvider(SetIsEmptySettings.DataSource.ProviderTypeAndVersion,
                                             Context,
-                                            r,
+                                            row,
                                             SetIsEmptySettings.DataSource.Name,
                                             connectionManager,
                                             ConnectionSlot.FirstQuery);
 
         // Registering the provider with the base class keeps it tracked alongside the expectation.
-        this.providers.Add(p);
+        this.providers.Add(provider);
 
         try
         {
@@ -57,17 +57,17 @@ public class Expectation(ExpectationSettings testSettings,
             // non-empty set; 0 only hides the data in the message.
             var stopEvaluationAfterErrorCount = SetIsEmptySettings.MaximumErrorsLogged == 0 ? 1 : SetIsEmptySettings.MaximumErrorsLogged;
 
-            var result = setIsEmptyEvaluator.Evaluate(p, stopEvaluationAfterErrorCount, SetIsEmptySettings.LogNumberOfErrors, SetIsEmptySettings.OutputDetails);
+            var result = setIsEmptyEvaluator.Evaluate(provider, stopEvaluationAfterErrorCount, SetIsEmptySettings.LogNumberOfErrors, SetIsEmptySettings.OutputDetails);
 
             NumberOfErrors = result.NumberOfErrorsFound;
             
             TestResult = result.SetIsEmpty ? TestResult.Passed : TestResult.Failed;
             
-            Message = messsageFormatter.GetMessage(result, p.Columns.Select(c => c.ColumnName).ToArray(), SetIsEmptySettings.MaximumErrorsLogged, SetIsEmptySettings.MaximumSampleColumnLength);                       
+            Message = messageFormatter.GetMessage(result, provider.Columns.Select(c => c.ColumnName).ToArray(), SetIsEmptySettings.MaximumErrorsLogged, SetIsEmptySettings.MaximumSampleColumnLength);                       
         }
         finally 
         {
-            FirstRowsRead = p.RowsRead;    
+            FirstRowsRead = provider.RowsRead;    
         }
     }
 }

@@ -26,10 +26,6 @@ public class Parser(Row settings, IEnumerable<DataSourceDefinition> dataSources)
         }
 
 
-        // The resolved first data source is the one stored in the settings despite this variable's
-        // name.
-        var secondDsName = firstDs;
-
         var firstQuery = Settings.GetRequiredValue<string>(CatSynonym.FirstQuery);
 
         var secondDs = Settings.GetOptionalValue<string?>(CatSynonym.SecondDataSource, null);
@@ -60,7 +56,7 @@ public class Parser(Row settings, IEnumerable<DataSourceDefinition> dataSources)
 
         var timeout = Settings.GetOptionalValue(CatSynonym.Timeout, 0);        
         
-        return    new Settings(secondDsName,
+        return    new Settings(firstDs,
                                firstQuery,
                                maximumErrorsLogged: numberOfErrorsToLog,
                                logNumberOfErrors: logNumberOfErrors,

@@ -22,16 +22,16 @@ public class Parser : ExpectationSettingsParser
         var query = Settings.GetRequiredValue<string>(CatSynonym.FirstQuery, true);       
         // The expected count is accepted under the second-query synonyms as well as under the
         // "Expected Row Count" names.
-        var rowCountSynonyms = CatSynonym.SecondQuery.AllForms;
+        var secondQuerySynonyms = CatSynonym.SecondQuery.AllForms;
         var expectedRowCountSynonyms = new SynonymSet("Expected Row Count",
                 "Expected RowCount")
             .AllForms;
 
-        var synonyms = new string[rowCountSynonyms.Length + expectedRowCountSynonyms.Length];
-        rowCountSynonyms.CopyTo(synonyms, 0);
-        expectedRowCountSynonyms.CopyTo(synonyms, rowCountSynonyms.Length);
+        var synonyms = new string[secondQuerySynonyms.Length + expectedRowCountSynonyms.Length];
+        secondQuerySynonyms.CopyTo(synonyms, 0);
+        expectedRowCountSynonyms.CopyTo(synonyms, secondQuerySynonyms.Length);
         // The expected count must parse as a long.
-        var expectedResults = Settings.GetRequiredValue<long>(new SynonymSet(synonyms), true);
+        var expectedRowCount = Settings.GetRequiredValue<long>(new SynonymSet(synonyms), true);
         
         var secondDataSource = Settings.GetOptionalValue<string?>(CatSynonym.SecondDataSource, null, true);
 
@@ -42,7 +42,6 @@ public class Parser : ExpectationSettingsParser
         
         // A missing timeout defaults to zero.
         int timeout = Settings.GetOptionalValue(CatSynonym.Timeout, 0, true);
-        var expected = new Settings(matchingFirstDataSource, expectedResults, query) { TimeoutInSeconds = timeout };
-        return expected;
+        return new Settings(matchingFirstDataSource, expectedRowCount, query) { TimeoutInSeconds = timeout };
     }
 }

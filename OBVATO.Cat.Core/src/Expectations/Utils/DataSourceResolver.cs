@@ -27,7 +27,7 @@ namespace OBVATO.Cat.Core.Expectations.Utils
         /// </summary>
         private static readonly DataSourceDefinition EnteredData =
             new DataSourceDefinition(
-                new Row("built-in data source") { { "Name", "EnteredData" }, { "Provider", "EnteredData@1" } },
+                new Row("built-in data source") { { "Name", EnteredDataName }, { "Provider", EnteredDataProvider } },
                 Guid.Empty);
 
         public static DataSourceDefinition? Find(

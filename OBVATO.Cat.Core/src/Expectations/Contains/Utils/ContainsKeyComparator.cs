@@ -68,7 +68,7 @@ internal class ContainsKeyComparator
                                                                      keyColumnsLocation));
 
         // At least one difference is always sought, so a limit of 0 still detects failure.
-        var evaluateTopContent = maximumErrorsLogged == 0 ? 1 : maximumErrorsLogged;
+        var maximumErrorsLoggedAdjusted = maximumErrorsLogged == 0 ? 1 : maximumErrorsLogged;
 
         // Both providers are advanced once so that the loop starts on their first rows.
         firstProvider.Read();
@@ -83,7 +83,7 @@ internal class ContainsKeyComparator
         }
 
         // The loop stops once enough differences are collected, so later rows are never read.
-        while (output.Count < evaluateTopContent)
+        while (output.Count < maximumErrorsLoggedAdjusted)
         {
             if (firstProvider.IsOutOfRows && secondProvider.IsOutOfRows)
             {

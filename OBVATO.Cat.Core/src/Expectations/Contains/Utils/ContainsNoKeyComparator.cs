@@ -39,8 +39,8 @@ internal class ContainsNoKeyComparator
 
         // A limit of zero still allows one error, so the loop can end after the first difference.
         // For example, 0 becomes 1 and 5 stays 5.
-        var q = maximumErrorsLogged == 0 ? 1 : maximumErrorsLogged;
-        while (errors.Count < q)
+        var maximumErrorsLoggedAdjusted = maximumErrorsLogged == 0 ? 1 : maximumErrorsLogged;
+        while (errors.Count < maximumErrorsLoggedAdjusted)
         {
             if (firstProvider.IsOutOfRows && secondProvider.IsOutOfRows)
             {

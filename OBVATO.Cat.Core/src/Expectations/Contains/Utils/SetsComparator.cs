@@ -33,10 +33,10 @@ public class SetsComparator
     {
         // Incompatible schemas return a failed result that carries only the schema message, and no
         // rows are compared.
-        var sschema = setsSchemaComparator.CompareSets(firstProvider, secondProvider);
-        if (sschema.SchemasCompatible == false)
+        var schemaComparison = setsSchemaComparator.CompareSets(firstProvider, secondProvider);
+        if (schemaComparison.SchemasCompatible == false)
         {
-            return new SetsComparisonResult(false, null, null, sschema.Message);
+            return new SetsComparisonResult(false, null, null, schemaComparison.Message);
         }
 
         // Any non-null key name selects the key-based comparison.
@@ -45,12 +45,12 @@ public class SetsComparator
             logger.Verbose("Key was provided ({key}), going to compare using key.", keyColumnName);
             // When the superset is on the second side, the providers are swapped so the comparator
             // always gets the superset first. Both branches must swap the same way.
-            var keyComparator = new ContainsKeyComparator(
+            var containsKeyComparator = new ContainsKeyComparator(
                 superSetQuerySide == QuerySide.Second ? secondProvider : firstProvider,
                 superSetQuerySide == QuerySide.Second ? firstProvider : secondProvider,
                 valueComparatorSettings,
-                maximumErrorsLogged, maximumSampleColumnLength, keyColumnName, logger,  keyColumnsLocator, this.keyComparator);
-            return InFirstAndSecondTerms(keyComparator.Compare(), superSetQuerySide);
+                maximumErrorsLogged, maximumSampleColumnLength, keyColumnName, logger,  keyColumnsLocator, keyComparator);
+            return InFirstAndSecondTerms(containsKeyComparator.Compare(), superSetQuerySide);
         }
         
         logger.Verbose("Key was not provided.");

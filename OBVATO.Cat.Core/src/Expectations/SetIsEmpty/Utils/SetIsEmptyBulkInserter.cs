@@ -23,11 +23,11 @@ public class SetIsEmptyBulkInserter : IDisposable
     /// </summary>
     static int bufferSize = 1000;
 
-    public SetIsEmptyBulkInserter(string connnectionString, string[] columnNames)
+    public SetIsEmptyBulkInserter(string connectionString, string[] columnNames)
     {
         this.columnNames = columnNames;
 
-        bulkCopy = new SqlBulkCopy(connnectionString)
+        bulkCopy = new SqlBulkCopy(connectionString)
         {
             DestinationTableName = "Test.TestResultDetail"
         };
@@ -35,7 +35,7 @@ public class SetIsEmptyBulkInserter : IDisposable
         // Only column 0 is mapped, so the destination's first column receives the JSON text.
         bulkCopy.ColumnMappings.Add(0, 0);
 
-        bulkCopy.BatchSize = 1000;
+        bulkCopy.BatchSize = bufferSize;
 
         jsonSerializerOptions = new JsonSerializerOptions
         {

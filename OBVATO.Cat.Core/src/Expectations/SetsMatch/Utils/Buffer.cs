@@ -81,7 +81,7 @@ public class Buffer
             if (First.Count > i)
             {
                 // Each row is joined with commas and right-aligned in 30 characters.
-                sb.Append($"{string.Join(',', ((object[])First.Rows[i]).Select(o => o?.ToString()) ?? Enumerable.Empty<string>()),30}");
+                sb.Append($"{string.Join(',', First.Rows[i].Select(o => o?.ToString()) ?? Enumerable.Empty<string>()),30}");
             }
             else
             {
@@ -91,7 +91,7 @@ public class Buffer
             sb.Append(" | ");
             if (Second.Count > i)
             {
-                sb.Append($"{string.Join(',', ((object[])Second.Rows[i]).Select(o => o?.ToString()) ?? Enumerable.Empty<string>()),30}");
+                sb.Append($"{string.Join(',', Second.Rows[i].Select(o => o?.ToString()) ?? Enumerable.Empty<string>()),30}");
             }
             else
             {
@@ -127,7 +127,7 @@ public record BufferSide(Provider Provider)
     
     public string[] GetValuesAsStrings(int rowNumber)
     {
-        return ((object[])Rows[rowNumber]).Select(v => v?.ToString() ?? "").ToArray()
+        return Rows[rowNumber].Select(v => v?.ToString() ?? "").ToArray()
             ?? throw new Exception();
     }
     

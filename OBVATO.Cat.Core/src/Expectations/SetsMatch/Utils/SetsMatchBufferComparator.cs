@@ -46,8 +46,7 @@ public class SetsMatchBufferComparator
         // limit is reached or a buffer overflows.
         while (buffer.Read())
         {
-            var processCurrentResult = ProcessCurrent(buffer, errors);
-            if (!processCurrentResult)
+            if (!ProcessCurrent(buffer, errors))
                 break;
         }        
         
@@ -100,13 +99,13 @@ public class SetsMatchBufferComparator
             // with its differing columns, and the scan ends.
             if (_maximumErrorsLogged <= 1)
             {
-                var indexesOfMatching = RowsComparator.GetIndexesOfNonMatchingColumns(buffer.CurrentBufferSide.CurrentRow!, 
+                var indexesOfNonMatching = RowsComparator.GetIndexesOfNonMatchingColumns(buffer.CurrentBufferSide.CurrentRow!, 
                     buffer.OtherSide.CurrentRow!, _settings);
                 
                 if(buffer.CurrentBufferSide == buffer.First)
-                    errors.Add(buffer.CurrentBufferSide.CurrentRow!, buffer.OtherSide.CurrentRow!, null, indexesOfMatching);
+                    errors.Add(buffer.CurrentBufferSide.CurrentRow!, buffer.OtherSide.CurrentRow!, null, indexesOfNonMatching);
                 else
-                    errors.Add(buffer.OtherSide.CurrentRow!, buffer.CurrentBufferSide.CurrentRow!, null, indexesOfMatching);
+                    errors.Add(buffer.OtherSide.CurrentRow!, buffer.CurrentBufferSide.CurrentRow!, null, indexesOfNonMatching);
 
                 return false;
             }
@@ -133,7 +132,7 @@ public class SetsMatchBufferComparator
         // they are reported as missing; the matched row and those before it are then removed.
         if (indexOfMatch != null)
         {
-            var differenceType = (DifferenceType)(buffer.CurrentBufferSide == buffer.First ? DifferenceType.MissingInFirst : DifferenceType.MissingInSecond);
+            var differenceType = buffer.CurrentBufferSide == buffer.First ? DifferenceType.MissingInFirst : DifferenceType.MissingInSecond;
             if (indexOfMatch > 0)
             {
                 for (int i = 0; i < indexOfMatch!; i++)
@@ -144,7 +143,7 @@ public class SetsMatchBufferComparator
 
             buffer.OtherSide.RemoveTillIndex(indexOfMatch.Value);
             
-            differenceType = (DifferenceType)(buffer.CurrentBufferSide == buffer.Second ? DifferenceType.MissingInFirst : DifferenceType.MissingInSecond);
+            differenceType = buffer.CurrentBufferSide == buffer.Second ? DifferenceType.MissingInFirst : DifferenceType.MissingInSecond;
             // Earlier rows buffered on the current side are also reported, excluding the current
             // row; a null slot marks the end of the filled part.
             foreach (var row in buffer.CurrentBufferSide.Rows)
@@ -172,13 +171,13 @@ public class SetsMatchBufferComparator
             {
                 if (buffer.First.Rows[i] != null)
                 {
-                    var difference = (DifferenceType)(buffer.Second.Rows[i] != null ? DifferenceType.DifferentColumnValuesInFirst : DifferenceType.MissingInSecond);
+                    var difference = buffer.Second.Rows[i] != null ? DifferenceType.DifferentColumnValuesInFirst : DifferenceType.MissingInSecond;
                     errors.Add(difference, buffer.First.Rows[i]!);
                 }
 
                 if (buffer.Second.Rows[i] != null)
                 {
-                    var difference = (DifferenceType)(buffer.First.Rows[i] != null ? DifferenceType.DifferentColumnValuesInSecond : DifferenceType.MissingInFirst);
+                    var difference = buffer.First.Rows[i] != null ? DifferenceType.DifferentColumnValuesInSecond : DifferenceType.MissingInFirst;
                     errors.Add(difference, buffer.Second.Rows[i]!);
                 }
             }

@@ -38,7 +38,7 @@ public class SetsMatchKeyComparator
         _key = key;
     }
     
-    private KeyColumnsLocation keyPositions;
+    private KeyColumnsLocation keyColumnsLocation;
     private ErrorCollection errors;
 
     public SetsComparisonResult CompareSets()
@@ -48,10 +48,9 @@ public class SetsMatchKeyComparator
         var firstProviderHeader = _firstProvider.Columns.Select(c => c.ColumnName).ToArray();
         var secondProviderHeader = _secondProvider.Columns.Select(c => c.ColumnName).ToArray();
 
-        // Column names are passed to the locator here as well, despite the variable names.
-        var firstTypes = _firstProvider.Columns.Select(c => c.ColumnName).ToArray();
-        var secondTypes = _secondProvider.Columns.Select(c => c.ColumnName).ToArray();
-        keyPositions = _keyColumnsLocator.Locate(firstTypes, secondTypes, _key);
+        var firstColumnNames = _firstProvider.Columns.Select(c => c.ColumnName).ToArray();
+        var secondColumnNames = _secondProvider.Columns.Select(c => c.ColumnName).ToArray();
+        keyColumnsLocation = _keyColumnsLocator.Locate(firstColumnNames, secondColumnNames, _key);
 
         errors = new ErrorCollection(new ErrorCollectionSettings(firstProviderHeader, 
             secondProviderHeader, 
@@ -59,7 +58,7 @@ public class SetsMatchKeyComparator
             _maximumSampleColumnLength,
             firstProviderHeader.Length,
             _key,
-            keyPositions));
+            keyColumnsLocation));
         
         // Both sides are primed with their first row before the merge loop.
         ReadFirst();
@@ -86,7 +85,7 @@ public class SetsMatchKeyComparator
                 {
                     if (!_secondProvider.IsOutOfRows)
                     {
-                        var missingInFirstKeyValues = GetKeyValues(_secondProvider, keyPositions);                                            
+                        var missingInFirstKeyValues = GetKeyValues(_secondProvider, keyColumnsLocation);                                            
                         errors.Add(DifferenceType.MissingInFirst, _secondProvider.CurrentData!, missingInFirstKeyValues);
                         ReadSecond();
                     }
@@ -106,7 +105,7 @@ public class SetsMatchKeyComparator
                 {
                     if (!_firstProvider.IsOutOfRows)
                     {
-                        var missingInSecondKeyValues = GetKeyValues(_firstProvider, keyPositions);                                            
+                        var missingInSecondKeyValues = GetKeyValues(_firstProvider, keyColumnsLocation);                                            
                         errors.Add(DifferenceType.MissingInSecond, _firstProvider.CurrentData!, missingInSecondKeyValues);
                         ReadFirst();
                     }
@@ -123,40 +122,40 @@ public class SetsMatchKeyComparator
             // When keys differ, the row with the lower key has no partner, since a sorted set
             // cannot produce that key again later. For example, first=5 and second=3 reports row 3
             // and advances the second side.
-            var keyCompararisonResult = _keyComparator.Compare(_firstProvider.CurrentData, _secondProvider.CurrentData, keyPositions.KeyPositions);
+            var keyComparisonResult = _keyComparator.Compare(_firstProvider.CurrentData, _secondProvider.CurrentData, keyColumnsLocation.KeyPositions);
 
-            if (keyCompararisonResult == KeyComparisonResult.BothHaveSameKey)
+            if (keyComparisonResult == KeyComparisonResult.BothHaveSameKey)
             {
                 // Equal keys with differing column values are reported as a pair, and both sides
                 // advance.
-                var indexesOfMatching = RowsComparator.GetIndexesOfNonMatchingColumns(_firstProvider.CurrentData, _secondProvider.CurrentData, _settings);
-                if (indexesOfMatching.Length > 0)
+                var indexesOfNonMatching = RowsComparator.GetIndexesOfNonMatchingColumns(_firstProvider.CurrentData, _secondProvider.CurrentData, _settings);
+                if (indexesOfNonMatching.Length > 0)
                 {
-                    var keyValues = GetKeyValues(_firstProvider, keyPositions);
+                    var keyValues = GetKeyValues(_firstProvider, keyColumnsLocation);
 
-                    errors.Add(_firstProvider.CurrentData, _secondProvider.CurrentData, keyValues, indexesOfMatching);
+                    errors.Add(_firstProvider.CurrentData, _secondProvider.CurrentData, keyValues, indexesOfNonMatching);
                 }
                 
                 ReadFirst();
                 ReadSecond();
             }
-            else if (keyCompararisonResult == KeyComparisonResult.FirstHasHigherKey)
+            else if (keyComparisonResult == KeyComparisonResult.FirstHasHigherKey)
             {
-                var missingInSecondKeyValues = GetKeyValues(_secondProvider, keyPositions);
+                var missingInFirstKeyValues = GetKeyValues(_secondProvider, keyColumnsLocation);
                                                                 
-                errors.Add(DifferenceType.MissingInFirst, _secondProvider.CurrentData!, missingInSecondKeyValues);
+                errors.Add(DifferenceType.MissingInFirst, _secondProvider.CurrentData!, missingInFirstKeyValues);
                 ReadSecond();
             }             
-            else if (keyCompararisonResult == KeyComparisonResult.SecondHasHigherKey)
+            else if (keyComparisonResult == KeyComparisonResult.SecondHasHigherKey)
             {
-                var missingInFirstKeyValues = GetKeyValues(_firstProvider, keyPositions);
+                var missingInSecondKeyValues = GetKeyValues(_firstProvider, keyColumnsLocation);
                                                 
-                errors.Add(DifferenceType.MissingInSecond, _firstProvider.CurrentData!, missingInFirstKeyValues);
+                errors.Add(DifferenceType.MissingInSecond, _firstProvider.CurrentData!, missingInSecondKeyValues);
                 ReadFirst();
             }
         }
 
-        return new SetsComparisonResult(!errors.Any(), errors, keyPositions, null);
+        return new SetsComparisonResult(!errors.Any(), errors, keyColumnsLocation, null);
     }
     
     private object[]? firstProviderPreviousRow;
@@ -182,26 +181,26 @@ public class SetsMatchKeyComparator
         
         if (previousRow != null && !provider.IsOutOfRows)
         {
-            var firstProviderCurrentComparison = _keyComparator.Compare(previousRow, provider.CurrentData!, keyPositions.KeyPositions);
+            var previousRowComparison = _keyComparator.Compare(previousRow, provider.CurrentData!, keyColumnsLocation.KeyPositions);
 
             string newWarning = "";
 
-            if (firstProviderCurrentComparison == KeyComparisonResult.FirstHasHigherKey && errors.KeyDecreasingWarning == null)
+            if (previousRowComparison == KeyComparisonResult.FirstHasHigherKey && errors.KeyDecreasingWarning == null)
             {
                 newWarning = "IMPORTANT WARNING!!! When key is provided, CAT expects the data to be SORTED. Consult the documentation.\nFound decreasing key in the " + setName + " set.";
                 if (MaximumErrorsLoggedAdjusted != 0)
                 {
-                    newWarning += "\nKey: " +  GetKeyStringRepresentation(previousRow, keyPositions!.KeyPositions) + " => " + GetKeyStringRepresentation(provider.CurrentData!,  keyPositions.KeyPositions);;
+                    newWarning += "\nKey: " +  GetKeyStringRepresentation(previousRow, keyColumnsLocation!.KeyPositions) + " => " + GetKeyStringRepresentation(provider.CurrentData!,  keyColumnsLocation.KeyPositions);;
                 }
                         
                 errors.SetDecreasingKeyWarning(newWarning);
             }
-            else if (firstProviderCurrentComparison == KeyComparisonResult.BothHaveSameKey && errors.KeyDuplicityWarning == null)
+            else if (previousRowComparison == KeyComparisonResult.BothHaveSameKey && errors.KeyDuplicityWarning == null)
             {
                 newWarning = "IMPORTANT WARNING!!! When key is provided, CAT expects the data to be UNIQUE. Consult the documentation.\nFound duplicity in the key in the " + setName +" set. ";
                 if (MaximumErrorsLoggedAdjusted != 0)
                 {
-                    newWarning += "\nKey: " +  GetKeyStringRepresentation(previousRow, keyPositions!.KeyPositions);;
+                    newWarning += "\nKey: " +  GetKeyStringRepresentation(previousRow, keyColumnsLocation!.KeyPositions);;
                 }
                 
                 errors.SetDuplicityInKeyWarning(newWarning);
@@ -217,12 +216,12 @@ public class SetsMatchKeyComparator
     /// Joins key values with "-", and nulls become empty text; for example, keys 7 and null give
     /// "7-".
     /// </summary>
-    private static string GetKeyStringRepresentation(object[] values, int[] keyPositions)
+    private static string GetKeyStringRepresentation(object[] values, int[] keyColumnsLocation)
     {
-        var items = new string[keyPositions.Length];
-        for (int i = 0; i < keyPositions.Length; i++)
+        var items = new string[keyColumnsLocation.Length];
+        for (int i = 0; i < keyColumnsLocation.Length; i++)
         {
-            var index = keyPositions[i];
+            var index = keyColumnsLocation[i];
             items[i] = values[index]?.ToString() ?? string.Empty;
         }
 

@@ -149,9 +149,9 @@ public abstract class SetsComparisonExpectation : Expectation
     private Provider SortProvider(Provider provider, int[] sortPositions, IKeyComparator keyComparator,
         string name)
     {
-        var sortedFirst = new SortingProvider(provider, sortPositions, keyComparator, name, logger);
+        var sortedProvider = new SortingProvider(provider, sortPositions, keyComparator, name, logger);
         // Initialized before returning, so the caller always receives an already sorted set.
-        sortedFirst.Initialize();
-        return sortedFirst;
+        sortedProvider.Initialize();
+        return sortedProvider;
     }
 }

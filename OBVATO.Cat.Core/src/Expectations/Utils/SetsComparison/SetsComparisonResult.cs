@@ -3,7 +3,7 @@ namespace OBVATO.Cat.Core.Expectations.Utils.SetsComparison;
 public record SetsComparisonResult(
     bool SetsMatch,
     ErrorCollection Errors,
-    KeyColumnsLocation keyColumnsLocation,
+    KeyColumnsLocation KeyColumnsLocation,
     string? CustomMessage = null)
 {
     /// <summary>

@@ -45,12 +45,9 @@ public class SetsComparisonSettingsParser : ExpectationSettingsParser
 
         var valueComparatorSettings = new ValueComparatorSettings();
         // Falls back to "en-US" when the setting is missing or null.
-        var culture = Settings.GetOptionalValue<string?>(new SynonymSet(new[] { "Culture", "Locale" }), null) ?? "en-US";
-        valueComparatorSettings.Culture = culture;
-        var ignoreCase = Settings.GetOptionalValue(new SynonymSet(new[] { "Ignore Case" }), true);
-        valueComparatorSettings.IgnoreCase = ignoreCase;
-        var tolerance = Settings.GetOptionalValue(new SynonymSet(new[] { "Tolerance" }), 0M);
-        valueComparatorSettings.Tolerance = tolerance;
+        valueComparatorSettings.Culture = Settings.GetOptionalValue<string?>(new SynonymSet(new[] { "Culture", "Locale" }), null) ?? "en-US";
+        valueComparatorSettings.IgnoreCase = Settings.GetOptionalValue(new SynonymSet(new[] { "Ignore Case" }), true);
+        valueComparatorSettings.Tolerance = Settings.GetOptionalValue(new SynonymSet(new[] { "Tolerance" }), 0M);
         // The ?? covers a setting that is present but null, which the default value alone would
         // not replace.
         var toleranceModeSetting = Settings.GetOptionalValue<string?>(new SynonymSet(new[] { "Tolerance Mode" }), "absolute") ?? "absolute";

@@ -9,7 +9,7 @@ namespace OBVATO.Cat.Core.Expectations.SetIsEmpty.Utils;
 /// <summary>
 /// Builds the SetIsEmpty result message, including a table of sample rows.
 /// </summary>
-public class SetIsEmptyMesssageFormatter(ITableFormatter tableFormatter)
+public class SetIsEmptyMessageFormatter(ITableFormatter tableFormatter)
 {
     ITableFormatter tableFormatter = tableFormatter;
 
