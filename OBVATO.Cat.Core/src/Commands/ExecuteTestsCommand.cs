@@ -107,7 +107,7 @@ internal class ExecuteTestsCommand : CatCommand
     protected override void PerformJob()
     {
         Limitation limitations = limitationProvider.CurrentLimitations;
-        ICatSession session = Parameters.CatSesion;
+        ICatSession session = Parameters.CatSession;
 
         // Default to the requested number of threads — if the plan doesn't cap it, this is what we actually use.
         // Override with the cap below when CheckNumberOfThreads reports a violation.
@@ -180,7 +180,7 @@ internal class ExecuteTestsCommand : CatCommand
             ExecutionSummary.ChecksNotGranted = checksGrant.Requested - checksGrant.Granted;
         }
 
-        Parameters.CatSesion.LatestRunSummary = ExecutionSummary;
+        Parameters.CatSession.LatestRunSummary = ExecutionSummary;
     }
 
     /// <summary>

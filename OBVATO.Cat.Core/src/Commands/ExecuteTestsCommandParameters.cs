@@ -43,7 +43,7 @@ internal class ExecuteTestsCommandParameters : CatCommandParameters
     /// <summary>
     /// Carries the signed-in user, plan and DuckDB used by the run, and receives the run summary.
     /// </summary>
-    public ICatSession CatSesion { get; init; } = default!;
+    public ICatSession CatSession { get; init; } = default!;
     public IEnumerable<string> IncludeTags { get; internal set; }
     public IEnumerable<string> ExcludeTags { get; internal set; }
     public bool SkipAllOutputs { get; internal set; }

@@ -22,11 +22,11 @@ internal class SignInCommand(Serilog.ILogger logger, ITelemetryService telemetry
     /// </summary>
     private SignInCommandParameters Parameters => this.CatCommandParameters as SignInCommandParameters ?? throw new Exception();
 
-    public bool IsSuccessfull { get; set; }
+    public bool IsSuccessful { get; set; }
 
     protected override void CollectTelemetry()
     {
-         ((SignInEvent)this.telemetryEvent! ?? throw new Exception()).IsSuccesssfull = IsSuccessfull;
+         ((SignInEvent)this.telemetryEvent! ?? throw new Exception()).IsSuccesssfull = IsSuccessful;
     }
 
     protected override void CreateTelemetryEvent()
@@ -41,7 +41,7 @@ internal class SignInCommand(Serilog.ILogger logger, ITelemetryService telemetry
             this.catOnlineClient.SignIn(Parameters.Email, Parameters.Password);
             // This is set only after SignIn returns without an exception, so telemetry records
             // success only in that case.
-            IsSuccessfull = true;
+            IsSuccessful = true;
             logger.Information("Successfully signed in.");
         }
         catch (Exception ex)

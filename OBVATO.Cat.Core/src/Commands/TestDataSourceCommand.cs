@@ -122,8 +122,8 @@ namespace OBVATO.Cat.Core.Commands {
                 foreach (var kvp in dataSource.Settings) {
                     config.Add(kvp.Key, kvp.Value);
                 }
-                ((Dictionary<string, object>)config)["Query"] = PlaceholderQuery;
-                ((Dictionary<string, object>)config)["Timeout"] = ProbeTimeoutInSeconds;
+                config["Query"] = PlaceholderQuery;
+                config["Timeout"] = ProbeTimeoutInSeconds;
 
                 // Csv@2 and Excel@2 load their files as a run does, so a missing folder or
                 // workbook fails the probe with the loader's message.

@@ -29,7 +29,6 @@ internal class ExecutionThreadFactory : IExecutionThreadFactory
         var testExecutor = new TestExecutor(this.expectationFactory, this.logger, this.eventAggregator);
         var dataSourceInitializer = new DataSourceInitializer(this.dataSourceInitializerProvider);
 
-        var thread = new ExecutionThread(this.logger, testExecutor, dataSourceInitializer);
-        return thread;
+        return new ExecutionThread(this.logger, testExecutor, dataSourceInitializer);
     }
 }

@@ -27,12 +27,11 @@ public class TagsConsolidator
         }
 
         var list = new List<string>();
-        foreach (var i in input)
+        foreach (var item in input)
         {
-            if (!string.IsNullOrWhiteSpace(i))
+            if (!string.IsNullOrWhiteSpace(item))
             {
-                var i2 = i.Replace(';', ',');
-                list.AddRange(i2.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+                list.AddRange(item.Replace(';', ',').Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
             }
         }
 

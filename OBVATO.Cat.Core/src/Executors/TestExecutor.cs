@@ -91,8 +91,8 @@ namespace OBVATO.Cat.Core.Executors
             {
                 // Messages are formatted so it can be alayzed where the error came from.
                 result.RawMessage = result.Message;
-                var formattedMessage = new MessageFormatter(test, result.Message ?? "");
-                result.Message = formattedMessage.ErrorMessageFormatted;
+                var messageFormatter = new MessageFormatter(test, result.Message ?? "");
+                result.Message = messageFormatter.ErrorMessageFormatted;
 
                 if (result.TestResult != TestResult.Passed)
                 {

@@ -25,29 +25,29 @@ public class PowerBI2Initializer(ILogger logger) : AbstractDatasourceInitializer
                 continue;
 
             // First conn.
-            var aconn1 = connectionManager.GetPerThreadAndDataSourceConnection(dataSource.Name, ConnectionSlot.FirstQuery) as AdomdConnection;
-            if (aconn1 is null)
+            var connection1 = connectionManager.GetPerThreadAndDataSourceConnection(dataSource.Name, ConnectionSlot.FirstQuery) as AdomdConnection;
+            if (connection1 is null)
             {
                 logger.Warning($"The first connection is already null for thread {threadNumber}, cannot close it.");
             }
             else
             {
-                logger.Debug("Data source {dataSourceName}: - closing first prepared PowerBI connection, thread {threadNumber}. Hash: {hash}.", dataSource.Name, threadNumber, aconn1.GetHashCode());
-                aconn1?.Close();
-                aconn1?.Dispose();
+                logger.Debug("Data source {dataSourceName}: - closing first prepared PowerBI connection, thread {threadNumber}. Hash: {hash}.", dataSource.Name, threadNumber, connection1.GetHashCode());
+                connection1?.Close();
+                connection1?.Dispose();
             }
 
             // Second conn.
-            var aconn2 = connectionManager.GetPerThreadAndDataSourceConnection(dataSource.Name, ConnectionSlot.SecondQuery) as AdomdConnection;
-            if (aconn2 is null)
+            var connection2 = connectionManager.GetPerThreadAndDataSourceConnection(dataSource.Name, ConnectionSlot.SecondQuery) as AdomdConnection;
+            if (connection2 is null)
             {
                 logger.Warning($"The second connection is already null for thread {threadNumber}, cannot close it.");
             }
             else
             {
-                logger.Debug("Data source {dataSourceName}: - closing second prepared PowerBI connection, thread {threadNumber}. Hash: {hash}.", dataSource.Name, threadNumber, aconn2.GetHashCode());
-                aconn2?.Close();
-                aconn2?.Dispose();
+                logger.Debug("Data source {dataSourceName}: - closing second prepared PowerBI connection, thread {threadNumber}. Hash: {hash}.", dataSource.Name, threadNumber, connection2.GetHashCode());
+                connection2?.Close();
+                connection2?.Dispose();
             }
         }
     }
@@ -76,15 +76,15 @@ public class PowerBI2Initializer(ILogger logger) : AbstractDatasourceInitializer
             // process is located only once per source.
             string connectionStringLocal = BuildLocalConnectionString(name);
 
-            var conn = new AdomdConnection(connectionStringLocal);
-            logger.Debug("Data source {dataSourceName}: - opening first prepared PowerBI connection. Hash: {hash}.", dataSource.Name, conn.GetHashCode());
-            this.OpenConnection(conn, dataSource.Name, threadNumber, ConnectionSlot.FirstQuery);
-            connectionManager.AddPerThreadAndDataSourceConnection(dataSource.Name, ConnectionSlot.FirstQuery, conn);
+            var connection1 = new AdomdConnection(connectionStringLocal);
+            logger.Debug("Data source {dataSourceName}: - opening first prepared PowerBI connection. Hash: {hash}.", dataSource.Name, connection1.GetHashCode());
+            this.OpenConnection(connection1, dataSource.Name, threadNumber, ConnectionSlot.FirstQuery);
+            connectionManager.AddPerThreadAndDataSourceConnection(dataSource.Name, ConnectionSlot.FirstQuery, connection1);
 
-            var conn2 = new AdomdConnection(connectionStringLocal);
-            logger.Debug("Data source {dataSourceName}: - opening second prepared PowerBI connection. Hash: {hash}.", dataSource.Name, conn2.GetHashCode());
-            this.OpenConnection(conn2, dataSource.Name, threadNumber, ConnectionSlot.SecondQuery);
-            connectionManager.AddPerThreadAndDataSourceConnection(dataSource.Name, ConnectionSlot.SecondQuery, conn2);
+            var connection2 = new AdomdConnection(connectionStringLocal);
+            logger.Debug("Data source {dataSourceName}: - opening second prepared PowerBI connection. Hash: {hash}.", dataSource.Name, connection2.GetHashCode());
+            this.OpenConnection(connection2, dataSource.Name, threadNumber, ConnectionSlot.SecondQuery);
+            connectionManager.AddPerThreadAndDataSourceConnection(dataSource.Name, ConnectionSlot.SecondQuery, connection2);
         }
     }
 

@@ -257,13 +257,13 @@ namespace OBVATO.Cat.Core.Executors.Initializers
 
             // Splitting "A, ,B" gives ["A","B"]. A null Sheets value gives null SheetNames, which
             // means all sheets are loaded.
-            var sheetsNames = sheets?.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
+            var sheetNames = sheets?.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
 
             // The raw Sheets text is kept alongside the split names, so the fingerprint tracks the
             // setting exactly as written.
             return new ExcelLoadSettings(FilePath: dataSource.ConnectionString ?? throw new Exception($"Missing connection string for data source {dataSource.Name}."),
                 Sheets: sheets,
-                SheetNames: sheetsNames,
+                SheetNames: sheetNames,
                 Headers: headers, NormalizeColumnNames: normalizeColumnNames, NormalizeTableNames: normalizeTableNames,
                 AllVarchars: allVarchars);
         }
