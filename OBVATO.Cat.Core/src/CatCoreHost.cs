@@ -25,7 +25,7 @@ using Serilog.Core;
 namespace OBVATO.Cat.Core;
 
 /// <summary>
-/// What a client builds to run the core: the logger, the container of every module of 001 and 004, the instance (config and license
+/// What a client builds to run the core: the logger, the container of every module of OBVATO.Cat.Core.Utils and OBVATO.Cat.Core, the instance (config and license
 /// key) and the invocation context. <see cref="CreateSession"/> gives the session the client works through; the engine's progress and
 /// finished tests come out as <see cref="ProgressMessage"/> and <see cref="TestFinished"/>.
 /// </summary>

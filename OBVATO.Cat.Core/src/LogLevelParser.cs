@@ -43,10 +43,9 @@ public class LogLevelParser
                 $"Try with 'none' if you don't need initial logging or any of these: {logLevels}.", "Setup initial logging.");
         }
 
-        var loggingPath = LoggingPath;
         // A relative path is resolved against the current working directory at parse time, so
         // later directory changes do not move the log.
-        loggingPath = Path.GetFullPath(loggingPath);
+        var loggingPath = Path.GetFullPath(LoggingPath);
 
         LoggingSettings = new LoggingSettings(isLoggingTurnedOn, loggingLevel, loggingPath);
     }

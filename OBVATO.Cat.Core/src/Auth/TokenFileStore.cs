@@ -117,9 +117,9 @@ public sealed class TokenFileStore(IDefaultsProvider defaultsProvider) : ITokenF
 
         using var stream = new FileStream(path, options);
         // Written without a byte-order mark so the YAML begins with its first key.
-        using var out_ = new StreamWriter(stream, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
+        using var fileWriter = new StreamWriter(stream, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
 
-        out_.Write(yaml.ToString());
+        fileWriter.Write(yaml.ToString());
     }
 
     /// <summary>

@@ -80,10 +80,8 @@ namespace OBVATO.Cat.Core.Services
         {
             var request = new RestRequest($"api/project-templates/{templateCode}", Method.Get);
             // A null download becomes a CatException that names the template code.
-            byte[] responseData = restClient.DownloadData(request) 
+            return restClient.DownloadData(request) 
                 ?? throw new CatException($"Failed to retrieve zip file for template {templateCode}.");
-
-            return responseData;
         }
 
     }

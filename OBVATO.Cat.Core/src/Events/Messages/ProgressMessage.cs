@@ -13,7 +13,6 @@ namespace OBVATO.Cat.Core.Events.Messages
 
     public ProgressMessage(object sender, string message, bool isFinished, int done, int total) : base(sender)
     {
-      Sender = sender;
       Message = message;
       IsFinished = isFinished;
       Done = done;

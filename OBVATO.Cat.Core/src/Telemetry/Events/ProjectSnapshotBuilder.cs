@@ -82,8 +82,7 @@ internal static class ProjectSnapshotBuilder
         {
             if (string.IsNullOrWhiteSpace(dataSourceName)) return (string.Empty, null);
             if (!dataSourcesByName.TryGetValue(dataSourceName, out var ds)) return (ProviderNameParsing.Unrecognized, null);
-            (string name, int version) = ProviderNameParsing.Parse(() => ds.ProviderTypeAndVersion);
-            return (name, version);
+            return ProviderNameParsing.Parse(() => ds.ProviderTypeAndVersion);
         }
 
         TestGroupKey KeyOf(TestDefinition test)
