@@ -41,8 +41,8 @@ public class ExecCommand {
       try {
         c = Program.CatSession.InvokeCommand(
           Options.Command, Options.DataSource);
-      } catch (Exception missing) when (format == "csv") {
-        Console.Error.WriteLine($"Error: {missing.Message}");
+      } catch (Exception ex) when (format == "csv") {
+        Console.Error.WriteLine($"Error: {ex.Message}");
         return 1;
       }
 
@@ -56,10 +56,10 @@ public class ExecCommand {
         if (c.Exception is not null)
           Console.Error.WriteLine($"Error: {c.Exception.Message}");
         // An error carried in the result still exits 0.
-        return 0;
+        return SysExitCode.Success;
       }
 
-      var rows = new Table();
+      var table = new Table();
       foreach (System.Data.DataColumn col in c.Data.Columns) {
         var justify = Justify.Left;
         // Only these types are right-aligned; every other type stays left.
@@ -70,7 +70,7 @@ public class ExecCommand {
             typeof(DateTime), typeof(DateOnly), typeof(TimeOnly)
           }.Contains(col.DataType))
           justify = Justify.Right;
-        rows.AddColumn(col.ColumnName.EscapeMarkup(), conf =>
+        table.AddColumn(col.ColumnName.EscapeMarkup(), conf =>
         {
           conf.Alignment = justify;
         });
@@ -78,21 +78,21 @@ public class ExecCommand {
       foreach (System.Data.DataRow row in c.Data.Rows) {
         // Nulls become empty cells; values are escaped because Spectre reads square brackets as
         // markup.
-        rows.AddRow(row.ItemArray.Select(i =>
+        table.AddRow(row.ItemArray.Select(i =>
           i == DBNull.Value || i is null ? "" : i.ToString()!.EscapeMarkup())
           .ToArray());
       }
-      AnsiConsole.Write(rows);
+      AnsiConsole.Write(table);
       AnsiConsole.WriteLine();
       AnsiConsole.MarkupLine(
-        $"The command returned [#C2508B]{rows.Rows.Count} rows[/].");
+        $"The command returned [{Constants.Lipstick}]{table.Rows.Count} rows[/].");
       if (c.Exception is not null) {
         AnsiConsole.WriteLine();
         AnsiConsole.MarkupLine(
           $"[red]!!! Error: {c.Exception.Message.EscapeMarkup()}[/]");
         AnsiConsole.WriteLine();
       }
-      return 0;
+      return SysExitCode.Success;
     } finally {
       (Program.CatSession as IDisposable)?.Dispose();
       Program.CatSession = null;

@@ -39,8 +39,8 @@ public class InstanceCommand {
       if (Options.Show) {
         var catInstance = Program.CatSession.GetCatInstance();
         var table = new Table();
-        table.AddColumn("[#974EC3]Property[/]");
-        table.AddColumn("[#974EC3]Value[/]");
+        table.AddColumn($"[{Constants.Amethyst}]Property[/]");
+        table.AddColumn($"[{Constants.Amethyst}]Value[/]");
         table.Border(TableBorder.Rounded);
         // Thrown before the table is written, so no partial table appears; the catch below prints
         // it and returns 1.

@@ -65,7 +65,7 @@ public class NewCommand
                 session.NewProject(Options.TemplateCode, Options.ProjectName, Options.TargetDirectory, Options.Commented, Options.Force, Options.Online, Options.WrapInDirectory);
             }
 
-            return 0;
+            return SysExitCode.Success;
         }
         finally
         {

@@ -6,6 +6,7 @@ using Spectre.Console.Rendering;
 using OBVATO.Cat.Core.Expectations;
 using OBVATO.Cat.Core.Events.Messages;
 using OBVATO.Cat.Core.Utils.Formatting;
+using OBVATO.Cat.Clients.CatCli;
 using OBVATO.Cat.Clients.CatCli.Options;
 using OBVATO.Cat.Core;
 using OBVATO.Cat.Core.Auth;
@@ -19,7 +20,7 @@ public partial class OpenCommand
     /// Progress bars are matched to messages by their text, so one message text keeps updating a
     /// single bar.
     /// </summary>
-    private readonly List<ConsoleTask> actions = [];
+    private readonly List<ConsoleTask> progressTasks = [];
     private ProgressContext? progressContext;
 
     public OpenOptions Options { get; set; }
@@ -40,7 +41,7 @@ public partial class OpenCommand
         {
             progressContext = ctx;
             // A reopened project draws new bars, not the previous display's.
-            actions.Clear();
+            progressTasks.Clear();
 
             gateExitCode = OBVATO.Cat.Clients.CatCli.Program.OpenProject(projectPath, "None", true, ProcessProgressMessage, Options.Quiet, true);
         });
@@ -59,7 +60,7 @@ public partial class OpenCommand
         // From here on, each finished test prints one line through TestFinished.
         OBVATO.Cat.Clients.CatCli.Program.CatCoreHost.TestFinished += TestFinished;
 
-        return 0;
+        return SysExitCode.Success;
     }
 
     internal int Invoke()
@@ -73,7 +74,7 @@ public partial class OpenCommand
         // Only "exit" or a failed reopen on "rerun" leaves this loop.
         while (true)
         {
-            string command = AnsiConsole.Ask<string>("Command to execute ([#C2508B]run[/], [#C2508B]rerun[/], [#C2508B]result[/], [#C2508B]exit[/]):");
+            string command = AnsiConsole.Ask<string>($"Command to execute ([{Constants.Lipstick}]run[/], [{Constants.Lipstick}]rerun[/], [{Constants.Lipstick}]result[/], [{Constants.Lipstick}]exit[/]):");
 
             // Commands are matched case-insensitively, ignoring surrounding whitespace.
             switch (command.ToLower().Trim())
@@ -104,9 +105,9 @@ public partial class OpenCommand
                     OBVATO.Cat.Clients.CatCli.Program.CatSession = null;
                     OBVATO.Cat.Clients.CatCli.Program.CatCoreHost?.Dispose();
                     OBVATO.Cat.Clients.CatCli.Program.CatCoreHost = null;
-                    return 0;
+                    return SysExitCode.Success;
                 default:
-                    AnsiConsole.MarkupLine($"Unknown command: [#C2508B]{command.EscapeMarkup()}[/]");
+                    AnsiConsole.MarkupLine($"Unknown command: [{Constants.Lipstick}]{command.EscapeMarkup()}[/]");
                     break;
             }
         }
@@ -117,13 +118,13 @@ public partial class OpenCommand
     /// OpenCommand instance shares it. With 3 non-passed tests, calls show #1, #2, #3, then the
     /// restart notice and #1 again.
     /// </summary>
-    private static int failedTestIterator;
+    private static int nonPassedTestIndex;
 
     private void Result()
     {
         if (OBVATO.Cat.Clients.CatCli.Program.CatSession?.LatestRunSummary is null)
         {
-            AnsiConsole.MarkupLine("There are no results. Use [#C2508B]run[/] command first.");
+            AnsiConsole.MarkupLine($"There are no results. Use [{Constants.Lipstick}]run[/] command first.");
             return;
         }
 
@@ -131,32 +132,32 @@ public partial class OpenCommand
         var testOutputs = OBVATO.Cat.Clients.CatCli.Program.CatSession.LatestRunSummary.Results.Where(r => r.TestResult != TestResult.Passed).ToArray();
         if (testOutputs.Any() is false)
         {
-            AnsiConsole.MarkupLine("[bold #5E4DAB]😻 Hurray![/] All the tests [green]passed[/]! Congratulations!");
+            AnsiConsole.MarkupLine($"[bold {Constants.Royal}]😻 Hurray![/] All the tests [green]passed[/]! Congratulations!");
             return;
         }
 
         bool startFromTheBeginning = false;
         // Also catches a newer run that has fewer non-passed tests than the stored position.
-        if (failedTestIterator >= testOutputs.Length)
+        if (nonPassedTestIndex >= testOutputs.Length)
         {
-            failedTestIterator = 0;
+            nonPassedTestIndex = 0;
             startFromTheBeginning = true;
         }
 
-        var testOutput = testOutputs[failedTestIterator];
+        var testOutput = testOutputs[nonPassedTestIndex];
         var headerPanel = new Panel(Environment.NewLine + testOutput.Description?.EscapeMarkup()) { Expand = true };
-        headerPanel.Header($"[bold #974EC3 on white]{testOutput.TestFullName.EscapeMarkup()}[/]");
+        headerPanel.Header($"[bold {Constants.Amethyst} on white]{testOutput.TestFullName.EscapeMarkup()}[/]");
 
         // The raw message is preferred over the exception message. Text is escaped so brackets in
         // test output are not read as Spectre markup.
         var resultPanel = new Panel((testOutput.RawMessage ?? testOutput.ExceptionMessage ?? "").EscapeMarkup()) { Expand = true };
 
-        var queryPanel = new Panel((testOutput.FirstQuery ?? "").EscapeMarkup()) { Expand = true };
-        queryPanel.Header($"{testOutput.FirstDataSource?.EscapeMarkup()}");
+        var firstQueryPanel = new Panel((testOutput.FirstQuery ?? "").EscapeMarkup()) { Expand = true };
+        firstQueryPanel.Header($"{testOutput.FirstDataSource?.EscapeMarkup()}");
 
-        var queryPanel2 = new Panel((testOutput.SecondQuery ?? "").EscapeMarkup());
-        queryPanel2.Header($"{testOutput.SecondDataSource?.EscapeMarkup()}");
-        queryPanel2.Expand = true;
+        var secondQueryPanel = new Panel((testOutput.SecondQuery ?? "").EscapeMarkup());
+        secondQueryPanel.Header($"{testOutput.SecondDataSource?.EscapeMarkup()}");
+        secondQueryPanel.Expand = true;
 
         // These layout names are the keys used to fill the regions below.
         var layout = new Layout("Root")
@@ -170,8 +171,8 @@ public partial class OpenCommand
                         new Layout("secondQuery")));
 
         IRenderable infoRenderable = startFromTheBeginning
-            ? new Markup($"\n\n[#F57DBA]All non-passed tests were iterated already. Starting from the beginning again.[/]\nShowing non-passed test # {failedTestIterator + 1} / {testOutputs.Length}:")
-            : new Markup($"\n\nShowing non-passed test # {failedTestIterator + 1} / {testOutputs.Length}:");
+            ? new Markup($"\n\n[{Constants.Pink}]All non-passed tests were iterated already. Starting from the beginning again.[/]\nShowing non-passed test # {nonPassedTestIndex + 1} / {testOutputs.Length}:")
+            : new Markup($"\n\nShowing non-passed test # {nonPassedTestIndex + 1} / {testOutputs.Length}:");
 
         // Iterator, header and queries rows get fixed heights of 4, 4 and 10. The message row
         // takes the remaining height.
@@ -179,13 +180,13 @@ public partial class OpenCommand
         layout["header"].Size(4).Update(headerPanel);
         layout["message"].Update(resultPanel);
         layout["queries"].Size(10);
-        layout["firstQuery"].Update(queryPanel);
-        layout["secondQuery"].Update(queryPanel2);
+        layout["firstQuery"].Update(firstQueryPanel);
+        layout["secondQuery"].Update(secondQueryPanel);
 
         AnsiConsole.Write(layout);
 
         // The counter advances only after rendering, so it always points at the next test to show.
-        failedTestIterator++;
+        nonPassedTestIndex++;
     }
 
     private void TestFinished(object? sender, TestFinishedMessage e)
@@ -213,6 +214,6 @@ public partial class OpenCommand
 
     private void ProcessProgressMessage(object? sender, ProgressMessage e)
     {
-        ProgressBars.Report(progressContext, actions, e);
+        ProgressBars.Report(progressContext, progressTasks, e);
     }
 }

@@ -101,12 +101,12 @@ public class PingCommand
 
             // Only a named data source has its exceptions caught and reported with exit 1. When
             // testing all sources, exceptions propagate after the finally block runs.
-            if (Options.DataSource is { Length: > 0 } one)
+            if (Options.DataSource is { Length: > 0 } dataSourceName)
             {
                 DataSourceTestResult result;
                 try
                 {
-                    result = session.TestDataSource(one);
+                    result = session.TestDataSource(dataSourceName);
                 }
                 catch (Exception ex)
                 {

@@ -7,6 +7,7 @@ using OBVATO.Cat.Core.Events.Messages;
 using OBVATO.Cat.Core.Executors;
 using OBVATO.Cat.Core.Instance.Limitations;
 using OBVATO.Cat.Core.Utils.Formatting;
+using OBVATO.Cat.Clients.CatCli;
 using OBVATO.Cat.Clients.CatCli.Options;
 using OBVATO.Cat.Clients.CatCli.Output;
 using OBVATO.Cat.Core;
@@ -18,7 +19,7 @@ namespace catcli.Commands;
 public class RunCommand
 {
     private RunOptions options;
-    private readonly List<ConsoleTask> actions;
+    private readonly List<ConsoleTask> progressTasks;
 
     /// <summary>
     /// The exit code of a run that had failures or no tests, in any exit code mode but run.
@@ -28,7 +29,7 @@ public class RunCommand
     public RunCommand(RunOptions options)
     {
         this.options = options;
-        actions = [];
+        progressTasks = [];
     }
 
     /// <summary>
@@ -65,7 +66,7 @@ public class RunCommand
             try
             {
                 WithProgress(progress, () => summary = session.ExecuteTests(
-                    null, options.FilterTestName, options.InlcudeTags, options.ExcludeTags, options.NoOutputs));
+                    null, options.FilterTestName, options.IncludeTags, options.ExcludeTags, options.NoOutputs));
             }
             catch (Exception ex) when (RefusalExitCode(ex) is int refusalExitCode)
             {
@@ -121,9 +122,9 @@ public class RunCommand
             {
                 return FailuresExitCode;
             }
-            return 0;
+            return SysExitCode.Success;
         }
-        return 0;
+        return SysExitCode.Success;
     }
 
     private void TestFinished(object? sender, TestFinishedMessage e)
@@ -191,7 +192,7 @@ public class RunCommand
 
     private void ProcessProgressMessage(object? sender, ProgressMessage e)
     {
-        ProgressBars.Report(progressContext, actions, e);
+        ProgressBars.Report(progressContext, progressTasks, e);
     }
 
     private ProgressContext? progressContext;

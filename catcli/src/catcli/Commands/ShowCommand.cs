@@ -48,9 +48,9 @@ public class ShowCommand(ShowOptions options)
 
     internal int Invoke()
     {
-        if (UsageError(Options) is { } linkError)
+        if (UsageError(Options) is { } usageError)
         {
-            Console.Error.WriteLine(linkError);
+            Console.Error.WriteLine(usageError);
             return 1;
         }
 
@@ -66,12 +66,12 @@ public class ShowCommand(ShowOptions options)
             string projectPath = Options.ProjectFile ?? Environment.CurrentDirectory;
 
             // No logging level, or "none" in any case, counts as logging off.
-            bool machineMode = string.IsNullOrWhiteSpace(Options.LoggingLevel) ||
+            bool loggingOff = string.IsNullOrWhiteSpace(Options.LoggingLevel) ||
                 Options.LoggingLevel?.ToLower() == "none";
             // Bars are drawn only for text output with logging off and stdout on a console, so
             // they never mix with JSON, log lines or piped output.
             bool progress =
-                Options.ShowProgress && format == TextFormat && machineMode && !Console.IsOutputRedirected;
+                Options.ShowProgress && format == TextFormat && loggingOff && !Console.IsOutputRedirected;
             bool expandTemplates = !Options.Raw;
             int gateExitCode = 0;
             try
@@ -127,10 +127,9 @@ public class ShowCommand(ShowOptions options)
                 throw new Exception("Failed to open project.");
             }
 
-            var project = session.Project;
 
-            Print(project, format);
-            return 0;
+            Print(session.Project, format);
+            return SysExitCode.Success;
         }
         finally
         {
@@ -197,10 +196,10 @@ public class ShowCommand(ShowOptions options)
     }
 
     private ProgressContext? progressContext;
-    private readonly List<ConsoleTask> actions = [];
+    private readonly List<ConsoleTask> progressTasks = [];
     private void ProcessProgressMessage(object? sender, OBVATO.Cat.Core.Events.Messages.ProgressMessage e)
     {
-        ProgressBars.Report(progressContext, actions, e);
+        ProgressBars.Report(progressContext, progressTasks, e);
     }
 }
 

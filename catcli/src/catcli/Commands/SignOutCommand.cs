@@ -56,7 +56,7 @@ public class SignOutCommand
                         {
                             new OutputLine("Signed out on this machine.", false),
                             new OutputLine("The stored sign-in could not be read, so it was not ended on CAT Portal. It is still listed there as " +
-                                           $"a personal access token named \"CAT CLI, signed in …\". Revoke it under Developer -> Personal access tokens: {patsUrl}", true)
+                                           $"a personal access token named {TokenName}. Revoke it under Developer -> Personal access tokens: {patsUrl}", true)
                         }, SysExitCode.Success)
                 },
 

@@ -25,7 +25,6 @@ namespace OBVATO.Cat.Clients.CatCli
 
         static Program()
         {
-            CatCliVersion = "";
             CatCliVersion = Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? "0.0.0";
         }
 
@@ -56,7 +55,7 @@ namespace OBVATO.Cat.Clients.CatCli
                     Console.Error.WriteLine("Could not open a browser here; use the URLs above.");
                 }
             }
-            return 0;
+            return SysExitCode.Success;
         }
 
         /// <summary>

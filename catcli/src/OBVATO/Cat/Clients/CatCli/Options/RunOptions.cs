@@ -18,12 +18,8 @@ public class RunOptions
   [Option('f', "filter", Required = false, HelpText = "Run only tests whose full name matches the pattern. '*' stands for any text, '?' for one character; case does not matter and the square brackets of the full name are ignored, so 'Sales.*' selects a suite and '*orders*' every test with orders in its name.")]
   public string? FilterTestName { get; set; }
 
-  /// <summary>
-  /// The property name keeps its spelling because other code binds to it by name; the help text,
-  /// not this name, is what users see.
-  /// </summary>
   [Option('i', "includeTags", Required = false, HelpText = "Run only tests with only one of specified tags.")]
-  public string? InlcudeTags { get; set; }
+  public string? IncludeTags { get; set; }
 
   [Option('e', "excludeTags", Required = false, HelpText = "Run only tests that do not have any of specified tags.")]
   public string? ExcludeTags { get; set; }

@@ -22,7 +22,7 @@ public sealed record SummaryModel(
    /// true only for the exact, case-sensitive value "raw".
    /// </summary>
    [JsonIgnore]
-   public bool Raw => View == "raw";
+   public bool Raw => View == ShowView.Raw;
 }
 
 /// <summary>

@@ -48,10 +48,10 @@ public static class ShowModelBuilder
         // A data source actually named EnteredData is counted as an ordinary source in its row, so
         // the manually entered count is zero then; otherwise tests that name EnteredData without a
         // defined source are counted here instead.
-        var manuallyEntered = project.DataSources.Any(ds => NameMatching.Same(ds.Name, "EnteredData"))
+        var manuallyEntered = project.DataSources.Any(ds => NameMatching.Same(ds.Name, DataSourceResolver.EnteredDataName))
             ? 0
-            : project.Tests.Count(t => NameMatching.Same(t.FirstDataSource, "EnteredData")
-                                       || NameMatching.Same(t.SecondDataSource, "EnteredData"));
+            : project.Tests.Count(t => NameMatching.Same(t.FirstDataSource, DataSourceResolver.EnteredDataName)
+                                       || NameMatching.Same(t.SecondDataSource, DataSourceResolver.EnteredDataName));
         var queries = project.Queries.Select(q => new QueryRow(
             q.QueryName,
             DataSourceResolver.Find(project.DataSources, q.DataSourceName)?.Name
@@ -77,7 +77,7 @@ public static class ShowModelBuilder
             project.Tests.Count(t => t.TestListID == l.TestListID))));
         var outputs = OutputRows(project);
         return new SummaryModel(
-            "resolved",
+            ShowView.Resolved,
             ProjectInfo(project, project.Threads),
             new SummaryCounts(project.Tests.Count, suites.Count, dataSources.Count,
                 queries.Count, templates.Count, outputs.Count, manuallyEntered),
@@ -121,7 +121,7 @@ public static class ShowModelBuilder
             + project.TestTemplates.Count(t => t.TestListID == l.TestListID))));
         var outputs = OutputRows(project);
         return new SummaryModel(
-            "raw",
+            ShowView.Raw,
             ProjectInfo(project,
                 string.IsNullOrWhiteSpace(project.ThreadsRaw) ? "1" : project.ThreadsRaw.Trim()),
             new SummaryCounts(project.Tests.Count, suites.Count, dataSources.Count,
@@ -174,7 +174,7 @@ public static class ShowModelBuilder
     {
         // Only the exact lowercase kind "database" is formatted as database and target; any other
         // kind falls back to file or path.
-        if (output.Kind == "database")
+        if (output.Kind == OutputDefinition.DatabaseKind)
         {
             // A table takes precedence over a stored procedure; with neither, only the database is
             // shown.
@@ -238,19 +238,16 @@ public static class ShowModelBuilder
     /// </summary>
     public static TestListModel TestList(Project project, Selection selection)
     {
-        var mode = selection.Raw ? "raw" : "resolved";
-        var total = selection.Total;
-        var selected = selection.Selected;
-        var filtered = selection.Filtered;
+        var mode = selection.Raw ? ShowView.Raw : ShowView.Resolved;
         var items = new List<TestListItem>();
         // Each item pairs the definition with its line; the list only needs the line, the detail
         // view uses both.
         items.AddRange(Items(project, selection).Select(x => x.Item2));
         return new TestListModel(
             View: mode,
-            Selected: selected,
-            Total: total,
-            Filtered: filtered,
+            Selected: selection.Selected,
+            Total: selection.Total,
+            Filtered: selection.Filtered,
             Tests: items);
     }
 
@@ -260,18 +257,15 @@ public static class ShowModelBuilder
     /// </summary>
     public static TestDetailModel TestDetail(Project project, Selection selection)
     {
-        var mode = selection.Raw ? "raw" : "resolved";
-        var total = selection.Total;
-        var selected = selection.Selected;
-        var filtered = selection.Filtered;
+        var mode = selection.Raw ? ShowView.Raw : ShowView.Resolved;
         var items = new List<TestDetailItem>();
         items.AddRange(Items(project, selection)
             .Select(x => ToDetail(project, selection.Raw, x.Item1, x.Item2)));
         return new TestDetailModel(
             View: mode,
-            Selected: selected,
-            Total: total,
-            Filtered: filtered,
+            Selected: selection.Selected,
+            Total: selection.Total,
+            Filtered: selection.Filtered,
             Tests: items);
     }
 

@@ -13,5 +13,5 @@ public sealed record TestListModel(
     /// Raw is true only for the exact, case-sensitive view "raw"; JsonIgnore keeps it and Filtered
     /// out of the serialized output.
     /// </summary>
-    [JsonIgnore] public bool Raw => View == "raw";
+    [JsonIgnore] public bool Raw => View == ShowView.Raw;
 }
