@@ -32,14 +32,14 @@ public class Expectation(ExpectationSettings testSettings,
 
     public override void Execute()
     {
-        var leftSubsetProvider = GetProvider("first", SetIncludesSettings.FirstDataSource, SetIncludesSettings.FirstQuery, ConnectionSlot.FirstQuery);
+        var firstProvider = GetProvider("first", SetIncludesSettings.FirstDataSource, SetIncludesSettings.FirstQuery, ConnectionSlot.FirstQuery);
 
-        var rightSubsetProvider = GetProvider("second", SetIncludesSettings.SecondDataSource, SetIncludesSettings.SecondQuery, ConnectionSlot.SecondQuery);
+        var secondProvider = GetProvider("second", SetIncludesSettings.SecondDataSource, SetIncludesSettings.SecondQuery, ConnectionSlot.SecondQuery);
 
         // The original providers are kept because sorting may replace the variables, and row
         // counts must come from the providers that were read.
-        var leftProvider = leftSubsetProvider;
-        var rightProvider = rightSubsetProvider;
+        var firstUnsortedProvider = firstProvider;
+        var secondUnsortedProvider = secondProvider;
 
         try
         {            
@@ -47,13 +47,13 @@ public class Expectation(ExpectationSettings testSettings,
             {
                 // Sorting uses a lenient key comparator, separate from the injected comparator
                 // used in the comparison.
-                TrySortProviders(ref leftSubsetProvider, ref rightSubsetProvider, SetIncludesSettings.Key, keyColumnsLocator, new KeyComparator(KeyComparisonMode.Lenient));
+                TrySortProviders(ref firstProvider, ref secondProvider, SetIncludesSettings.Key, keyColumnsLocator, new KeyComparator(KeyComparisonMode.Lenient));
             }
 
             var setsComparator = new SetsComparator(setsSchemaComparator, logger, keyColumnsLocator, keyComparator);
 
-            var result = setsComparator.CompareSets(firstProvider: leftSubsetProvider,
-                                       secondProvider: rightSubsetProvider,
+            var result = setsComparator.CompareSets(firstProvider: firstProvider,
+                                       secondProvider: secondProvider,
                                        valueComparatorSettings: SetIncludesSettings.ValueComparatorSettings,
                                        maximumErrorsLogged: SetIncludesSettings.MaximumErrorsLogged,
                                        maximumSampleColumnLength: SetIncludesSettings.MaximumSampleColumnLength,
@@ -77,8 +77,8 @@ public class Expectation(ExpectationSettings testSettings,
         }
         finally
         {
-            FirstRowsRead = leftProvider.RowsRead;
-            SecondRowsRead = rightProvider.RowsRead;
+            FirstRowsRead = firstUnsortedProvider.RowsRead;
+            SecondRowsRead = secondUnsortedProvider.RowsRead;
         }        
     }
 }

@@ -11,10 +11,7 @@ public class Buffer
     public BufferSide First { get; set; }
     public BufferSide Second { get; set; }
 
-    /// <summary>
-    /// Full here means one side has run out of rows, not that the arrays are at capacity.
-    /// </summary>
-    public bool IsBufferFull => First.IsOutOfRows || Second.IsOutOfRows;
+    public bool IsAnySideOutOfRows => First.IsOutOfRows || Second.IsOutOfRows;
 
     public BufferSide CurrentBufferSide { get; private set; }
     public BufferSide OtherSide { get; private set; }
