@@ -19,7 +19,7 @@ namespace OBVATO.Cat.Core.DuckDbLoaderExcel.Processors
             this.columnsProcessor = columnsProcessor;
             this.duckDbExecutor = duckDbExecutor;
             eventAggregator.Subscribe<BatchRead>(OnBatchRead);
-            eventAggregator.Subscribe<StartReadingSheet>(changed => { (schemaName, tableName) = (changed.SchemaName, changed.TableName); });
+            eventAggregator.Subscribe<StartReadingSheet>(started => { (schemaName, tableName) = (started.SchemaName, started.TableName); });
         }
 
         private void OnBatchRead(BatchRead read)

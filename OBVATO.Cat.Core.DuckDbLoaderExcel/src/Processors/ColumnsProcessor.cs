@@ -56,13 +56,13 @@ namespace OBVATO.Cat.Core.DuckDbLoaderExcel.Processors
             columnFormats = read.StyleData;
         }
 
-        private void OnStartReadingSheet(StartReadingSheet changed)
+        private void OnStartReadingSheet(StartReadingSheet started)
         {
             // Clears the previous sheet's columns, because the list is reused for every sheet.
             columns.Clear();
-            schemaName = changed.SchemaName;
-            tableName = changed.TableName;
-            stylesheet = changed.Stylesheet;
+            schemaName = started.SchemaName;
+            tableName = started.TableName;
+            stylesheet = started.Stylesheet;
         }
 
         private void OnFirstRowRead(FirstRowRead firstRowRead)
